@@ -624,6 +624,16 @@ public partial class LouveHud : MonoBehaviour
     return image;
   }
 
+  internal TextMeshProUGUI Texte(string nom, Transform parent, float taille, Color couleur, TextAlignmentOptions alignement, bool courant)
+  {
+    Polices();
+    TextMeshProUGUI texte = Rect(nom, parent).gameObject.AddComponent<TextMeshProUGUI>();
+    texte.font = courant ? policeCourante : police;
+    texte.fontSize = taille; texte.color = couleur; texte.alignment = alignement;
+    texte.textWrappingMode = TextWrappingModes.NoWrap; texte.raycastTarget = false;
+    return texte;
+  }
+
   // Polices : Norse (grasse de préférence) pour la louve, Averia (serif de préférence) ensuite ;
   // à défaut, celle de la santé du jeu.
   // Fonts: Norse (bold preferred) for the wolf, Averia (serif preferred) next; failing that,
@@ -652,7 +662,7 @@ public partial class LouveHud : MonoBehaviour
 
   private static string Doree(string touche) => "<color=#E8B04A>" + touche + "</color>";
 
-  internal static void Etirer(RectTransform rt, float marge)
+  internal static void Etirer(RectTransform rt, float marge = 0f)
   {
     rt.anchorMin = Vector2.zero;
     rt.anchorMax = Vector2.one;
