@@ -783,6 +783,7 @@ namespace MelvoLin
             Vector3 axe = dirTete.normalized;
             Vector3 centre = base_ + axe * (longueur * 0.35f);
             Vector3[] monde = PointsMonde(peau);
+            Meche.Construire(peau, monde, tete, Visuel.transform.forward, Visuel.layer);
             // The collar's "down" direction is the world vertical flattened onto the plane of the
             // neck. If the neck is nearly vertical, the world forward axis is used instead.
             Vector3 bas = Vector3.ProjectOnPlane(Vector3.down, axe).normalized;

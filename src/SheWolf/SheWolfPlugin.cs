@@ -30,6 +30,7 @@ namespace SheWolf
             MelvoLin.Portee.Configurer(Config);
             MelvoLin.Marques.Configurer(Config);
             MelvoLin.Silhouette.Configurer(Config);
+            MelvoLin.Meche.Configurer(Config);
             MelvoLin.CompetenceLoup.Configurer(Config);
             MelvoLin.ArbreLouve.Configurer(Config);
             MelvoLin.CapacitesLouve.Configurer(Config);
