@@ -30,7 +30,7 @@ namespace SheWolf.Tests
         }
 
         /// <summary>Drinks one essence and lets the body change.</summary>
-        private static Player Boire()
+        internal static Player Boire()
         {
             Player p = Joueur;
             ItemDrop.ItemData essence = p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Louve.NomEssence), 1);
@@ -40,8 +40,9 @@ namespace SheWolf.Tests
         }
 
         /// <summary>Leaves the player human, empty-handed, at level 0 with no saved time.</summary>
-        private static void Finir(Player p)
+        internal static void Finir(Player p)
         {
+            p.SetMoveDir(Vector3.zero);
             p.GetSEMan().RemoveStatusEffect(Louve.Effet.NameHash());
             p.GetInventory().m_inventory.Clear();
             p.m_customData.Remove(Louve.CleRestant);

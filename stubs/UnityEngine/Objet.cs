@@ -93,7 +93,9 @@ namespace UnityEngine
         public Transform transform { get { return (Transform)composants[0]; } }
         public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return actif; } }
-        public bool activeInHierarchy { get { return actif && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
+        /// <summary>A prefab asset: a root kept out of the scene (its copies are in it).</summary>
+        public bool Modele;
+        public bool activeInHierarchy { get { return actif && !Modele && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
         public Scene scene { get { return default(Scene); } }
 
         public void SetActive(bool value)

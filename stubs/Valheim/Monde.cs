@@ -13,7 +13,6 @@ using Object = UnityEngine.Object;
 
 public static class Monde
 {
-    private static Transform racine;
     private static readonly List<GameObject> prefabs = new List<GameObject>();
     private static readonly List<GameObject> objets = new List<GameObject>();
     public static GameObject Scene;
@@ -21,9 +20,6 @@ public static class Monde
     /// <summary>Builds the content, then wakes the scene: ZNetScene, ObjectDB, the HUD.</summary>
     public static void Demarrer()
     {
-        GameObject r = new GameObject("_Prefabs");
-        r.SetActive(false);
-        racine = r.transform;
         Localization.MotsDuJeu["English"] = new Dictionary<string, string> { ["KEY_Use"] = "E", ["enemy_wolf"] = "Wolf" };
 
         AudioMixerGroup sfx = new AudioMixerGroup { name = "SFX" };
@@ -46,6 +42,7 @@ public static class Monde
         club.m_attack.m_attackAnimation = "swing_axe";
         Objet("TrophyWolf", ItemDrop.ItemData.ItemType.Trophy, "$item_trophy_wolf");
         Modele(Objets.Last().transform, "attach");
+        Objet("HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, "$item_helmetleather");
         Objet("RawMeat", ItemDrop.ItemData.ItemType.Material, "$item_boar_meat");
         ItemDrop.ItemData.SharedData cuite = Objet("CookedMeat", ItemDrop.ItemData.ItemType.Consumable, "$item_boar_meat_cooked");
         cuite.m_food = 30f;
@@ -172,8 +169,7 @@ public static class Monde
     /// <summary>A prefab: it sleeps under the inactive root until copied.</summary>
     private static GameObject Prefab(string nom)
     {
-        GameObject go = new GameObject(nom);
-        go.transform.SetParent(racine, false);
+        GameObject go = new GameObject(nom) { Modele = true };
         prefabs.Add(go);
         return go;
     }

@@ -74,14 +74,14 @@ public class Character : MonoBehaviour, Hoverable
         UpdateMotion(dt);
     }
 
-    /// <summary>The movement of one step: the move direction becomes a velocity, which the
-    /// status effects modify, then root motion is added.</summary>
+    /// <summary>The movement of one step: the move direction becomes the walk velocity, the body's
+    /// velocity starts from it and the status effects modify it, then root motion is added.</summary>
     protected virtual void UpdateMotion(float dt)
     {
         float vitesse = m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed;
         Vector3 vel = m_moveDir * vitesse;
-        m_seman.ModifyWalkVelocity(ref vel);
         m_currentVel = vel;
+        m_seman.ModifyWalkVelocity(ref vel);
         m_rootMotion = Vector3.zero;
         AddRootMotion(ref vel);
         transform.position += vel * dt + m_rootMotion;
@@ -216,7 +216,7 @@ public class Humanoid : Character
     {
         if (item == null || !item.IsEquipable()) return false;
         if (item.IsWeapon()) { if (m_rightItem != null) m_rightItem.m_equipped = false; m_rightItem = item; }
-        else { if (m_leftItem != null) m_leftItem.m_equipped = false; m_leftItem = item; }
+        else if (item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Shield or ItemDrop.ItemData.ItemType.Torch or ItemDrop.ItemData.ItemType.Tool) { if (m_leftItem != null) m_leftItem.m_equipped = false; m_leftItem = item; }
         item.m_equipped = true;
         return true;
     }
