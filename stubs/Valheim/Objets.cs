@@ -46,7 +46,6 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) { return GetItemPrefab(name.GetStableHashCode()); }
     public GameObject GetItemPrefab(int hash) { return m_itemByHash.TryGetValue(hash, out GameObject p) ? p : null; }
     public StatusEffect GetStatusEffect(int nameHash) { return m_StatusEffects.FirstOrDefault(s => s != null && s.NameHash() == nameHash); }
-    public Recipe GetRecipe(ItemDrop.ItemData item) { return m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name); }
 }
 
 public class ItemDrop : MonoBehaviour, Interactable, Hoverable
@@ -251,7 +250,6 @@ public class EffectList
         }
         return crees.ToArray();
     }
-    public bool HasEffects() { return m_effectPrefabs.Any(e => e != null && e.m_enabled && e.m_prefab != null); }
 }
 
 [Serializable]

@@ -144,7 +144,6 @@ public class Character : MonoBehaviour, Hoverable
     public float GetRadius() { return 0.5f; }
     public float GetHeight() { return 1.8f; }
     public Vector3 GetLookDir() { return m_lookDir; }
-    public Vector3 GetMoveDir() { return m_moveDir; }
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
     public void SetRun(bool run) { m_run = run; }
     public virtual bool IsOnGround() { return transform.position.y <= Physics.Sol + 0.05f; }
@@ -266,7 +265,6 @@ public class Humanoid : Character
         if (!onlyRightHand && m_hiddenLeftItem != null) { EquipItem(m_hiddenLeftItem, false); m_hiddenLeftItem = null; }
     }
 
-    public ItemDrop.ItemData GetRightItem() { return m_rightItem; }
     public ItemDrop.ItemData GetCurrentWeapon()
     {
         if (m_rightItem != null && m_rightItem.IsWeapon()) return m_rightItem;
@@ -300,7 +298,6 @@ public class Humanoid : Character
         return true;
     }
     public override bool InAttack() { return m_currentAttack != null && Time.time < m_finAttaque; }
-    public Attack DerniereAttaque() { return m_currentAttack; }
 }
 
 /// <summary>The game's saved character: its name, custom data and skills outlive the player object.</summary>
@@ -584,7 +581,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool IsHungry() { return ZNet.instance.GetTimeSeconds() - m_nourri > m_fedDuration; }
-    public void Nourrir() { m_nourri = ZNet.instance.GetTimeSeconds(); }
     public bool Interact(Humanoid user, bool hold, bool alt) { return GetComponent<Character>()?.IsTamed() ?? false; }
     public string GetHoverText() { return GetComponent<Character>()?.GetHoverName() ?? ""; }
     public string GetHoverName() { return GetHoverText(); }
@@ -733,7 +729,6 @@ public class Game : MonoBehaviour
         joueur.Load(m_profile);
         return joueur;
     }
-    public PlayerProfile GetPlayerProfile() { return m_profile; }
 
     internal void Mort(Player joueur)
     {

@@ -36,7 +36,6 @@ public static class Utils
         int i = name.IndexOf("(Clone)", StringComparison.Ordinal);
         return (i >= 0 ? name.Substring(0, i) : name).Trim();
     }
-    public static float DistanceXZ(Vector3 a, Vector3 b) { return new Vector2(a.x - b.x, a.z - b.z).magnitude; }
 }
 
 public static class ZInput
@@ -223,7 +222,6 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() { return Horloge; }
     public static long GetUID() { return Id; }
     public bool IsServer() { return true; }
-    public bool IsDedicated() { return false; }
 
     public List<PlayerInfo> GetPlayerList()
     {
