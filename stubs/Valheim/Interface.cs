@@ -206,11 +206,16 @@ public class SpawnSystem : MonoBehaviour
 public class MaterialMan
 {
     private static MaterialMan moi;
-    public readonly Dictionary<(GameObject, int), (object valeur, bool mis)> Valeurs = new Dictionary<(GameObject, int), (object, bool)>();
+    private readonly Dictionary<(GameObject, int), (object valeur, bool mis)> valeurs = new Dictionary<(GameObject, int), (object, bool)>();
+    /// <summary>The values on live objects: a destroyed object's go with it.</summary>
+    public Dictionary<(GameObject, int), (object valeur, bool mis)> Valeurs
+    {
+        get { foreach (var k in valeurs.Keys.Where(k => !k.Item1).ToList()) valeurs.Remove(k); return valeurs; }
+    }
     public static MaterialMan instance { get { return moi ?? (moi = new MaterialMan()); } }
 
-    public void SetValue(GameObject go, int nameId, Color value, bool setOnce = false) { Valeurs[(go, nameId)] = (value, setOnce); }
-    public void ResetValue(GameObject go, int nameId) { Valeurs.Remove((go, nameId)); }
+    public void SetValue(GameObject go, int nameId, Color value, bool setOnce = false) { valeurs[(go, nameId)] = (value, setOnce); }
+    public void ResetValue(GameObject go, int nameId) { valeurs.Remove((go, nameId)); }
 }
 
 /// <summary>An area that hurts and pushes what stands in it.</summary>

@@ -361,8 +361,11 @@ public class Player : Humanoid
     public override bool IsPlayer() { return true; }
     public string GetPlayerName() { return m_nomJoueur; }
     public long GetPlayerID() { return m_playerID; }
+    /// <summary>What the player was told (its own peer's HUD); the local player's also reach this HUD.</summary>
+    public readonly List<string> Recus = new List<string>();
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
+        Recus.Add(msg);
         if (this == m_localPlayer) MessageHud.instance?.ShowMessage(type, msg, amount, icon);
     }
     public Skills GetSkills() { return m_skills; }
