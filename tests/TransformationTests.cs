@@ -17,7 +17,7 @@ namespace SheWolf.Tests
         private static StatusEffect Forme(Player p) => p.GetSEMan().GetStatusEffect(Louve.Effet.NameHash());
         private static bool HumainVisible(Player p) => p.GetVisual().GetComponentsInChildren<Renderer>(true).All(r => !r.forceRenderingOff);
 
-        private static void Niveau(Player p, float niveau)
+        internal static void Niveau(Player p, float niveau)
         {
             p.RaiseSkill(CompetenceLoup.Type, 0f);
             p.GetSkills().GetSkillList().Single(s => s.m_info.m_skill == CompetenceLoup.Type).m_level = niveau;

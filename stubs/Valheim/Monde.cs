@@ -21,6 +21,7 @@ public static class Monde
     public static void Demarrer()
     {
         Localization.MotsDuJeu["English"] = new Dictionary<string, string> { ["KEY_Use"] = "E", ["enemy_wolf"] = "Wolf" };
+        foreach ((string touche, string nom) in new[] { ("SecondaryAttack", "MMB"), ("Block", "RMB"), ("Jump", "Space") }) Localization.MotsDuJeu["English"]["KEY_" + touche] = nom;
 
         AudioMixerGroup sfx = new AudioMixerGroup { name = "SFX" };
         GameObject sonCoup = Prefab("sfx_club_hit");
@@ -128,6 +129,11 @@ public static class Monde
         Scene.SetActive(false);
         ZNetScene scene = Scene.AddComponent<ZNetScene>();
         scene.m_prefabs = Objets.Concat(new[] { chaudron, cuisson, joueur, loup, petit, mainsNues }).ToList();
+        GameObject frimas = Prefab("vfx_Frost");
+        GameObject gerbe = new GameObject("frost");
+        gerbe.transform.SetParent(frimas.transform, false);
+        gerbe.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "frost" };
+        scene.m_nonNetViewPrefabs.Add(frimas);
         ObjectDB db = Scene.AddComponent<ObjectDB>();
         db.m_items = Objets.ToList();
         db.m_recipes = new List<Recipe> { recette };
@@ -151,6 +157,7 @@ public static class Monde
         Hud hud = hudObjet.gameObject.AddComponent<Hud>();
         hud.m_rootObject = Ui("hudroot", hudObjet).gameObject;
         hud.m_crosshair = Ui("crosshair", hud.m_rootObject.transform).gameObject.AddComponent<Image>();
+        hud.m_crosshair.sprite = Sprite.Create(new Texture2D(16, 16) { name = "crosshair" }, new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 100f);
         hud.m_healthPanel = Ui("healthpanel", hud.m_rootObject.transform);
         hud.m_healthBarFast = Barre("bar_fast", hud.m_healthPanel, new Color(0.8f, 0.2f, 0.2f));
         hud.m_healthBarSlow = Barre("bar_slow", hud.m_healthPanel, new Color(0.5f, 0.1f, 0.1f));
