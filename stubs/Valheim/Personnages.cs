@@ -85,6 +85,8 @@ public class Character : MonoBehaviour, Hoverable
         m_rootMotion = Vector3.zero;
         AddRootMotion(ref vel);
         transform.position += vel * dt + m_rootMotion;
+        // Nothing holds a body up: off the ground and not rising, it falls back to it.
+        if (vel.y <= 0f && transform.position.y > Physics.Sol) transform.position = new Vector3(transform.position.x, Mathf.Max(Physics.Sol, transform.position.y - 10f * dt), transform.position.z);
         if (m_moveDir.sqrMagnitude > 0.01f) m_lookDir = m_moveDir.normalized;
         if (m_zanim != null)
         {
