@@ -581,6 +581,8 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool IsHungry() { return ZNet.instance.GetTimeSeconds() - m_nourri > m_fedDuration; }
+    /// <summary>The animal has eaten: it is fed for m_fedDuration seconds.</summary>
+    public void OnConsumedItem(ItemDrop item) { m_nourri = ZNet.instance.GetTimeSeconds(); }
     public bool Interact(Humanoid user, bool hold, bool alt) { return GetComponent<Character>()?.IsTamed() ?? false; }
     public string GetHoverText() { return GetComponent<Character>()?.GetHoverName() ?? ""; }
     public string GetHoverName() { return GetHoverText(); }

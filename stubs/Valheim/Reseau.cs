@@ -217,7 +217,7 @@ public class ZNet : MonoBehaviour
 
     public static ZNet instance { get { return moi != null ? moi : moi = new GameObject("_ZNet").AddComponent<ZNet>(); } }
 
-    private void Update() { Horloge += Time.deltaTime; }
+    private void Update() { if (this == instance) Horloge += Time.deltaTime; }
 
     public double GetTimeSeconds() { return Horloge; }
     public static long GetUID() { return Id; }
