@@ -121,6 +121,8 @@ namespace SheWolf.Tests
 
                 autre = Object.Instantiate(Game.instance.m_playerPrefab).GetComponent<Player>();
                 autre.GetComponent<ZNetView>().GetZDO().Set("louve_niveau", 70);
+                // Another player's kill earns nothing.
+                Assert.Equal(0f, Gain(() => Loup(0f, 3f).Damage(Coup(autre, 1000f))));
                 Assert.Equal(70, CompetenceLoup.NiveauDe(autre));
             }
             finally

@@ -77,12 +77,11 @@ namespace SheWolf.Tests
                 // Without the wolf's howl clip, her neck and head lift and her jaw opens.
                 Moteur.Avancer(1f);
                 anim.runtimeAnimatorController = null;
-                Hurler();
-                Moteur.Avancer(0.5f);
                 Transform[] os = anim.GetComponentsInChildren<Transform>();
                 Transform[] pose = new[] { "Neck", "Head", "Jaw" }.Select(n => os.Single(t => t.name == n)).ToArray();
                 Quaternion[] avant = pose.Select(t => t.localRotation).ToArray();
-                Moteur.Frame();
+                Hurler();
+                Moteur.Avancer(0.5f);
                 float[] leve = pose.Select((t, i) => (t.localRotation * Quaternion.Inverse(avant[i]) * Vector3.forward).y).ToArray();
                 Assert.True(leve[0] > 0.3f && leve[1] > 0.3f && leve[2] < -0.2f, string.Join(" ", leve));
 

@@ -28,6 +28,8 @@ namespace SheWolf.Tests
             return loup;
         }
 
+        private static float Points(Player p) => p.GetSkills().GetSkillList().Single(s => s.m_info.m_skill == CompetenceLoup.Type).m_accumulator;
+
         private static Vector3 Derriere(Player p, float metres) => p.transform.position - p.transform.forward * metres;
 
         /// <summary>Removes every creature but the players, and the bodies left behind.</summary>
@@ -101,10 +103,14 @@ namespace SheWolf.Tests
             SansHasard(() =>
             {
                 Player p = TransformationTests.Boire();
+                TransformationTests.Niveau(p, 50f);
+                float points = Points(p);
                 Character loup = Loup(Derriere(p, 2f));
                 Portee.Ecrire(p, Portee.CleAmour, 3);
                 Moteur.Avancer(10.5f);
                 Assert.Contains(Textes.T("portee_attente", loup.GetHoverName()), Messages);
+                // Mating is worth 60 points of the Wolf skill (times 0.375), beside the time's.
+                Assert.InRange(Points(p) - points, 22.5f, 23.3f);
                 Assert.False(p.m_customData.ContainsKey(Portee.CleAmour));
                 StatusEffect effet = p.GetSEMan().GetStatusEffect(Portee.Effet.NameHash());
                 Assert.InRange(effet.GetRemaningTime(), 170f, 180f);
@@ -133,6 +139,8 @@ namespace SheWolf.Tests
             SansHasard(() =>
             {
                 Player p = TransformationTests.Boire();
+                TransformationTests.Niveau(p, 50f);
+                float points = Points(p);
                 Character loup = Loup(Derriere(p, 2f));
                 loup.SetLevel(2);
                 Portee.GestationMinutes.Value = 0.1f;
@@ -143,6 +151,8 @@ namespace SheWolf.Tests
 
                     List<Character> petits = Petits();
                     Assert.InRange(petits.Count, 1, 2);
+                    // Mating and birth: 60 and 100 points (times 0.375), beside the time's.
+                    Assert.InRange(Points(p) - points, 60f, 61f);
                     Assert.Contains(petits.Count > 1 ? Textes.T("portee_nes", 2) : Textes.T("portee_ne"), Messages);
                     foreach (Character petit in petits)
                     {

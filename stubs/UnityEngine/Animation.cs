@@ -25,7 +25,11 @@ namespace UnityEngine
     public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
-    /// <summary>Keeps its parameters by hash (a trigger is a bool that stays set until reset).</summary>
+    /// <summary>
+    /// Keeps its parameters by hash (a trigger is a bool that stays set until reset). Each frame,
+    /// between Update and LateUpdate, it writes its bodies' bones back to their first pose, as an
+    /// evaluated clip would: what LateUpdate adds to a bone lasts one frame.
+    /// </summary>
     public sealed class Animator : Behaviour
     {
         public RuntimeAnimatorController runtimeAnimatorController;
@@ -66,6 +70,13 @@ namespace UnityEngine
         public void SetTrigger(int id) { SetBool(id, true); }
         public void ResetTrigger(string name) { SetBool(name, false); }
         public void ResetTrigger(int id) { SetBool(id, false); }
+
+        private Dictionary<Transform, Quaternion> pose;
+        internal void Evaluer()
+        {
+            if (pose == null) pose = GetComponentsInChildren<SkinnedMeshRenderer>(true).SelectMany(r => r.bones).Where(b => b != null).Distinct().ToDictionary(b => b, b => b.localRotation);
+            foreach (KeyValuePair<Transform, Quaternion> os in pose) if (os.Key) os.Key.localRotation = os.Value;
+        }
     }
 
     public sealed class AudioClip : Object

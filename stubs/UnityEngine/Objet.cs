@@ -384,6 +384,7 @@ namespace UnityEngine
                 if (etape == "Update")
                 {
                     foreach (Coroutine r in Routines.Where(r => r.reveil <= Time.time).ToArray()) r.Avancer();
+                    foreach (Animator a in Vivants.OfType<Animator>().ToArray()) if (a && a.enabled && a.gameObject.activeInHierarchy) a.Evaluer();
                 }
             }
             Input.Relacher();
