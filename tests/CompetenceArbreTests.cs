@@ -169,6 +169,13 @@ namespace SheWolf.Tests
                 Moteur.Frame();
                 Assert.False(StoreGui.IsVisible());
 
+                // While it is open the game takes no keys: her howl waits.
+                TransformationTests.Boire();
+                F4();
+                Touche(Hurlement.Touche.Value);
+                Assert.False(p.transform.Find("LouveVoix")?.GetComponent<AudioSource>().isPlaying ?? false);
+                F4();
+
                 F4();
                 Touche(KeyCode.Escape);
                 Assert.False(ArbreLouve.Ouvert);

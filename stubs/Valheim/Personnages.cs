@@ -102,10 +102,10 @@ public class Character : MonoBehaviour, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void AddRootMotion(ref Vector3 vel) { vel += m_rootMotion; }
 
-    /// <summary>The local player takes the keys unless a menu or a text input holds them.</summary>
+    /// <summary>The local player takes the keys unless a menu, the store or a text input holds them.</summary>
     protected bool TakeInput()
     {
-        return this == Player.m_localPlayer && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Console.IsVisible()
+        return this == Player.m_localPlayer && !InventoryGui.IsVisible() && !Menu.IsVisible() && !StoreGui.IsVisible() && !Console.IsVisible()
             && !TextInput.IsVisible() && !Minimap.InTextInput() && !(Chat.instance != null && Chat.instance.HasFocus());
     }
 
