@@ -202,7 +202,6 @@ public class ZNet : MonoBehaviour
 {
     /// <summary>This peer's id.</summary>
     public const long Id = 1L;
-    private static ZNet moi;
     /// <summary>The game clock in seconds.</summary>
     public static double Horloge;
 
@@ -215,9 +214,10 @@ public class ZNet : MonoBehaviour
         public Vector3 m_position;
     }
 
-    public static ZNet instance { get { return moi != null ? moi : moi = new GameObject("_ZNet").AddComponent<ZNet>(); } }
+    public static ZNet instance;
 
-    private void Update() { if (this == instance) Horloge += Time.deltaTime; }
+    private void Awake() { instance = this; }
+    private void Update() { Horloge += Time.deltaTime; }
 
     public double GetTimeSeconds() { return Horloge; }
     public static long GetUID() { return Id; }
