@@ -18,28 +18,13 @@ namespace SheWolf.Tests
         private static Player Joueur => Player.m_localPlayer;
         private static List<string> Messages => MessageHud.instance.m_messages;
 
-        private static ConfigEntry<float> Recharge => Object.FindAnyObjectByType<SheWolfPlugin>().Config.Bind("Louve", "FacteurRechargePouvoirs", 1f, "");
-
-        private static Skills.Skill Competence(Player p)
-        {
-            p.GetSkillLevel(CompetenceLoup.Type);
-            return p.GetSkills().GetSkillList().Single(s => s.m_info.m_skill == CompetenceLoup.Type);
-        }
+        internal static ConfigEntry<float> Recharge => Object.FindAnyObjectByType<SheWolfPlugin>().Config.Bind("Louve", "FacteurRechargePouvoirs", 1f, "");
 
         private static void Niveau(Player p, float niveau, float accumulateur = 0f)
         {
-            Competence(p).m_level = niveau;
-            Competence(p).m_accumulator = accumulateur;
+            TransformationTests.Competence(p).m_level = niveau;
+            TransformationTests.Competence(p).m_accumulator = accumulateur;
         }
-
-        private static void Touche(KeyCode touche)
-        {
-            Input.Appuyer(touche);
-            Moteur.Frame();
-        }
-
-        private static void Commandes(Player p, bool attaque = false, bool bond = false, bool accroupi = false)
-            => p.SetControls(Vector3.zero, attaque, attaque, bond, bond, false, false, false, accroupi, false, false);
 
         /// <summary>A wolf at a place near the player.</summary>
         private static Character Loup(float x, float z, int niveau = 1)
@@ -57,7 +42,7 @@ namespace SheWolf.Tests
         }
 
         /// <summary>Removes the creatures, bodies and drops a test left.</summary>
-        private static void Nettoyer()
+        internal static void Nettoyer()
         {
             foreach (Character c in Character.GetAllCharacters().Where(c => !c.IsPlayer())) Object.Destroy(c.gameObject);
             foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) Object.Destroy(r.gameObject);
@@ -82,12 +67,12 @@ namespace SheWolf.Tests
             {
                 Assert.Equal("LouveHud_hud_logo", p.GetSkills().m_skills.Single(d => d.m_skill == CompetenceLoup.Type).m_icon.name);
                 Assert.Equal(12f, p.GetSkillLevel(CompetenceLoup.Type));
-                Assert.Equal(3f, Competence(p).m_accumulator);
+                Assert.Equal(3f, TransformationTests.Competence(p).m_accumulator);
 
                 // A human earns nothing; a new she-wolf starts at level 1.
                 Niveau(p, 0f);
                 Loup(0f, 3f).Damage(Coup(p, 1000f));
-                Assert.Equal(0f, Competence(p).m_accumulator);
+                Assert.Equal(0f, TransformationTests.Competence(p).m_accumulator);
                 TransformationTests.Boire();
                 Assert.Equal(1f, p.GetSkillLevel(CompetenceLoup.Type));
                 Assert.Equal(1, p.GetComponent<ZNetView>().GetZDO().GetInt("louve_niveau"));
@@ -97,9 +82,9 @@ namespace SheWolf.Tests
                 Assert.Equal(50, p.GetComponent<ZNetView>().GetZDO().GetInt("louve_niveau"));
                 float Gain(Action faire)
                 {
-                    float avant = Competence(p).m_accumulator;
+                    float avant = TransformationTests.Competence(p).m_accumulator;
                     faire();
-                    return Competence(p).m_accumulator - avant;
+                    return TransformationTests.Competence(p).m_accumulator - avant;
                 }
                 Character loup = Loup(0f, 3f, 3);
                 Assert.Equal(0.375f, Gain(() => loup.Damage(Coup(p, 5f))), 3);
@@ -119,7 +104,7 @@ namespace SheWolf.Tests
                 Moteur.Avancer(8f);
                 Assert.Equal(0f, Gain(() => Assert.True(etat.Hurler())));
 
-                autre = Object.Instantiate(Game.instance.m_playerPrefab).GetComponent<Player>();
+                autre = HurlementLaisseTests.Autre("Autre", Vector3.zero);
                 autre.GetComponent<ZNetView>().GetZDO().Set("louve_niveau", 70);
                 // Another player's kill earns nothing.
                 Assert.Equal(0f, Gain(() => Loup(0f, 3f).Damage(Coup(autre, 1000f))));
@@ -139,7 +124,7 @@ namespace SheWolf.Tests
         public void LaToucheOuvreEtFermeLArbre()
         {
             Player p = Joueur;
-            void F4() => Touche(ArbreLouve.Touche.Value);
+            void F4() => TransformationTests.Touche(ArbreLouve.Touche.Value);
             Action<bool>[] portes =
             {
                 v => global::Console.Visible = v, v => Chat.instance.m_focus = v, v => TextInput.Visible = v,
@@ -172,12 +157,12 @@ namespace SheWolf.Tests
                 // While it is open the game takes no keys: her howl waits.
                 TransformationTests.Boire();
                 F4();
-                Touche(Hurlement.Touche.Value);
+                TransformationTests.Touche(Hurlement.Touche.Value);
                 Assert.False(p.transform.Find("LouveVoix")?.GetComponent<AudioSource>().isPlaying ?? false);
                 F4();
 
                 F4();
-                Touche(KeyCode.Escape);
+                TransformationTests.Touche(KeyCode.Escape);
                 Assert.False(ArbreLouve.Ouvert);
 
                 F4();
@@ -208,7 +193,7 @@ namespace SheWolf.Tests
             Recharge.Value = 0.01f;
             try
             {
-                Touche(ArbreLouve.Touche.Value);
+                TransformationTests.Touche(ArbreLouve.Touche.Value);
                 Assert.Equal("47", Texte("Niveau"));
                 Assert.Equal(Textes.T("arbre_vers", 48, 62), Texte("Vers"));
                 Assert.Equal(Textes.T("arbre_gouttes", 3, 3), Texte("Gouttes"));
@@ -225,21 +210,21 @@ namespace SheWolf.Tests
                 Assert.Contains(Textes.T("arbre_pouvoir", 5), Texte("Genre"));
                 Assert.Equal("3", Texte("Touche"));
                 Assert.Equal(Textes.T("arbre_lance"), Texte("Lancer"));
-                Touche(KeyCode.UpArrow);
+                TransformationTests.Touche(KeyCode.UpArrow);
                 Assert.Equal(Textes.T("cap_55_nom"), Texte("Nom"));
                 Assert.Equal(Textes.T("arbre_pas_en_jeu"), Texte("Etat"));
-                Touche(KeyCode.DownArrow);
-                Touche(KeyCode.DownArrow);
+                TransformationTests.Touche(KeyCode.DownArrow);
+                TransformationTests.Touche(KeyCode.DownArrow);
                 Assert.Equal(Textes.T("arbre_debloquee"), Texte("Etat"));
 
                 // Level 100 fills the dial; a power on cooldown shows its wait.
                 Niveau(p, 100f);
                 Moteur.Avancer(0.3f);
                 Assert.Equal(Textes.T("arbre_max"), Texte("Vers"));
-                Touche(ArbreLouve.Touche.Value);
+                TransformationTests.Touche(ArbreLouve.Touche.Value);
                 TransformationTests.Boire();
-                Touche(KeyCode.Alpha1);
-                Touche(ArbreLouve.Touche.Value);
+                TransformationTests.Touche(KeyCode.Alpha1);
+                TransformationTests.Touche(ArbreLouve.Touche.Value);
                 Survoler(15);
                 Assert.Equal(Textes.T("arbre_pret_dans", 3), Texte("Lancer"));
                 Moteur.Avancer(3.3f);
@@ -248,7 +233,7 @@ namespace SheWolf.Tests
                 // Enter on the form's milestone closes the tree and switches form.
                 Survoler(25);
                 Assert.Equal(Textes.T("cap_25_nom"), Texte("Nom"));
-                Touche(KeyCode.Return);
+                TransformationTests.Touche(KeyCode.Return);
                 Assert.False(ArbreLouve.Ouvert);
                 Assert.True(Metamorphose.EnPause(p));
                 Assert.False(Louve.EstLouve(p));
@@ -256,7 +241,7 @@ namespace SheWolf.Tests
             finally
             {
                 Recharge.Value = 1f;
-                if (ArbreLouve.Ouvert) Touche(KeyCode.Escape);
+                if (ArbreLouve.Ouvert) TransformationTests.Touche(KeyCode.Escape);
                 TransformationTests.Finir(p);
             }
         }
@@ -273,20 +258,20 @@ namespace SheWolf.Tests
                 // Above her level, attacking or staggered, a key does nothing.
                 int messages = Messages.Count;
                 Niveau(p, 14f);
-                Touche(KeyCode.Alpha1);
+                TransformationTests.Touche(KeyCode.Alpha1);
                 Niveau(p, 100f);
-                Commandes(p, attaque: true);
-                Touche(KeyCode.Alpha1);
+                CorpsTests.Commandes(p, Vector3.zero, attaque: true);
+                TransformationTests.Touche(KeyCode.Alpha1);
                 Moteur.Avancer(1.5f);
                 p.Stagger(Vector3.back);
-                Touche(KeyCode.Alpha1);
+                TransformationTests.Touche(KeyCode.Alpha1);
                 Assert.Equal(messages, Messages.Count);
                 Moteur.Avancer(1.1f);
 
                 // Hati pushes, staggers and frightens what is near; the power then waits 300 s × 0.01.
-                Touche(KeyCode.Alpha1);
+                TransformationTests.Touche(KeyCode.Alpha1);
                 Assert.Equal(Textes.T("cap_15_nom"), Messages.Last());
-                Touche(KeyCode.Alpha1);
+                TransformationTests.Touche(KeyCode.Alpha1);
                 Assert.Equal(Textes.T("pouvoir_pas_pret", 3), Messages.Last());
                 float avant = loup.transform.position.z;
                 Moteur.Avancer(0.5f);
@@ -302,14 +287,14 @@ namespace SheWolf.Tests
                 Moteur.Frame();
                 ZInput.Appuyes.Clear();
                 Assert.Equal(Textes.T("cap_35_nom"), Messages.Last());
-                Touche(KeyCode.Alpha4);
+                TransformationTests.Touche(KeyCode.Alpha4);
                 Assert.Equal(Textes.T("pouvoir_inactif"), Messages.Last());
 
                 // Bifröst: a 10 m invulnerable rush that hurts each enemy once.
                 Moteur.Avancer(1f);
                 loup = Loup(0f, 5f, 3);
                 Vector3 depart = p.transform.position;
-                Touche(KeyCode.Alpha3);
+                TransformationTests.Touche(KeyCode.Alpha3);
                 Assert.True(p.IsDodgeInvincible());
                 Moteur.Avancer(0.6f);
                 Assert.InRange((p.transform.position - depart).z, 9f, 11f);
@@ -324,10 +309,10 @@ namespace SheWolf.Tests
                     return vie - loup.GetHealth();
                 }
                 Assert.Equal(4f, Mordre(), 3);
-                Touche(KeyCode.Alpha5);
+                TransformationTests.Touche(KeyCode.Alpha5);
                 Assert.Equal(5f, Mordre(), 3);
                 loup.transform.position = p.transform.position + new Vector3(0f, 0f, 3f);
-                Touche(KeyCode.Alpha6);
+                TransformationTests.Touche(KeyCode.Alpha6);
                 Assert.Equal(Textes.T("cap_100_nom"), Messages.Last());
                 Assert.True(loup.transform.position.z - p.transform.position.z > 3.5f);
                 Assert.Equal(7.5f, Mordre(), 3);
@@ -370,7 +355,7 @@ namespace SheWolf.Tests
                 Niveau(p, 100f);
                 Color couleur = Marques.Couleur(100);
                 Color.RGBToHSV(couleur, out float teinte, out float s, out float v);
-                Touche(KeyCode.Alpha3);
+                TransformationTests.Touche(KeyCode.Alpha3);
                 GameObject copie = Object.FindObjectsOfType<ParticleSystem>().Single(ps => ps.name == "fx_perfectdodge(Clone)").gameObject;
                 Assert.Null(copie.GetComponent<ZNetView>().GetZDO());
                 Color.RGBToHSV(copie.GetComponent<ParticleSystem>().main.startColor.color, out float h, out s, out v);
@@ -386,7 +371,7 @@ namespace SheWolf.Tests
                 Transform corps = Louve.Etat(p).Visuel.transform;
                 Material marques = corps.GetComponentInChildren<SkinnedMeshRenderer>().material;
                 float eclat = marques.GetColor("_EmissionColor").r, taille = corps.localScale.y;
-                Touche(KeyCode.Alpha6);
+                TransformationTests.Touche(KeyCode.Alpha6);
                 Moteur.Avancer(1f);
                 Assert.Equal(1.3f * taille, corps.localScale.y, 2);
                 Assert.Equal(2.6f * eclat, marques.GetColor("_EmissionColor").r, 2);
@@ -452,7 +437,7 @@ namespace SheWolf.Tests
                 Niveau(p, 30f);
                 Character proie = Loup(0f, 8f, 10);
                 Vector3 depart = p.transform.position;
-                Commandes(p, bond: true);
+                CorpsTests.Commandes(p, Vector3.zero, secondaire: true);
                 Moteur.Avancer(0.5f);
                 Assert.InRange((p.transform.position - depart).z, 5.5f, 7f);
                 Assert.True(proie.IsStaggering());
@@ -460,14 +445,14 @@ namespace SheWolf.Tests
 
                 // 40: free sneaking, and the first strike from the ambush pose is doubled; 45: night healing.
                 Niveau(p, 45f);
-                Commandes(p, accroupi: true);
+                CorpsTests.Commandes(p, Vector3.zero, accroupi: true);
                 EnvMan.Nuit = true;
                 Moteur.Avancer(1.5f);
                 Assert.Equal(-1f, forme.m_sneakStaminaUseModifier);
                 Assert.Equal(1.5f, forme.m_healthRegenMultiplier);
                 Assert.Equal(26f, Total(p, 10f), 3);
                 Assert.Equal(13f, Total(p, 10f), 3);
-                Commandes(p, accroupi: true);
+                CorpsTests.Commandes(p, Vector3.zero, accroupi: true);
 
                 // 65: her tamed wolves hit harder, more so during Ragnarök.
                 Character ami = Loup(2f, 0f);
@@ -475,7 +460,7 @@ namespace SheWolf.Tests
                 Assert.Equal(10f, Total(ami, 10f), 3);
                 Niveau(p, 80f);
                 Assert.Equal(12f, Total(ami, 10f), 3);
-                Touche(KeyCode.Alpha5);
+                TransformationTests.Touche(KeyCode.Alpha5);
                 Assert.Equal(15f, Total(ami, 10f), 3);
 
                 // 75: a kill heals her 8 %; 85: blows on her are cut by 15 %.

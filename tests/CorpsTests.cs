@@ -113,8 +113,8 @@ namespace SheWolf.Tests
             }
         }
 
-        private static void Commandes(Player p, Vector3 dir, bool attaque = false, bool secondaire = false, bool garde = false, bool saut = false, bool accroupi = false, bool esquive = false)
-            => p.SetControls(dir, attaque, attaque, secondaire, secondaire, garde, garde, saut, accroupi, false, false, esquive);
+        internal static void Commandes(Player p, Vector3 dir, bool attaque = false, bool secondaire = false, bool garde = false, bool saut = false, bool accroupi = false, bool esquive = false, bool course = false)
+            => p.SetControls(dir, attaque, attaque, secondaire, secondaire, garde, garde, saut, accroupi, course, false, esquive);
 
         [Fact]
         public void LesCrocsEnchainentLeCombo()

@@ -19,11 +19,7 @@ namespace SheWolf.Tests
         private static Transform Calque => Hud.instance.m_rootObject.transform.Find("LouveHud");
         private static T Piece<T>(string chemin) where T : Component => Calque.Find(chemin).GetComponent<T>();
         private static string Texte(string chemin) => Piece<TMP_Text>(chemin).text;
-        private static StatusEffect Forme(Player p) => p.GetSEMan().GetStatusEffect(Louve.Effet.NameHash());
         private static string Doree(string touche) => "<color=#E8B04A>" + touche + "</color>";
-
-        private static void Commander(Player p, Vector3 dir, bool accroupi = false, bool course = false)
-            => p.SetControls(dir, false, false, false, false, false, false, false, accroupi, course, false);
 
         [Fact]
         public void LInterfaceDeLaLouveRecouvreLeHud()
@@ -120,13 +116,13 @@ namespace SheWolf.Tests
             Player p = Joueur;
             TransformationTests.Niveau(p, 25f);
             TransformationTests.Boire();
-            Player tenant = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), p.transform.position, Quaternion.identity).GetComponent<Player>();
+            Player tenant = HurlementLaisseTests.Autre("Astrid", p.transform.position);
             ZNetView vue = p.GetComponent<ZNetView>();
             try
             {
                 // 100.5 s of form and two drops of a minute each: 3:41, the chevrons pulse red.
                 p.GetInventory().AddItem(Louve.Gouttes, 2);
-                Forme(p).m_time = Forme(p).m_ttl - 100.5f;
+                TransformationTests.Forme(p).m_time = TransformationTests.Forme(p).m_ttl - 100.5f;
                 Moteur.Frame();
                 Assert.Equal(Textes.T("hud_temps", "3:41"), Texte("Etat/Temps"));
                 Color plein = Piece<Image>("Embleme/Chevron29").color;
@@ -135,7 +131,6 @@ namespace SheWolf.Tests
                 Assert.Equal(Textes.T("hud_commandes", Doree("MMB"), Doree("RMB"), Doree("Space"), Doree(Hurlement.Touche.Value.ToString())), Texte("Aide"));
                 Assert.Equal("", Texte("Etat/Laisse"));
 
-                tenant.m_nomJoueur = "Astrid";
                 vue.InvokeRPC(Louve.RpcLaisse, tenant.GetZDOID());
                 Moteur.Avancer(1f);
                 Assert.True(Piece<Image>("Etat/IconeLaisse").enabled);
@@ -322,10 +317,10 @@ namespace SheWolf.Tests
             }
             try
             {
-                Commander(p, Vector3.forward, course: true);
+                CorpsTests.Commandes(p, Vector3.forward, course: true);
                 Moteur.Avancer(0.5f);
                 Assert.True(Emet("Braises"));
-                Commander(p, Vector3.zero);
+                CorpsTests.Commandes(p, Vector3.zero);
                 Moteur.Avancer(0.5f);
                 Assert.False(Emet("Braises"));
 
@@ -350,12 +345,12 @@ namespace SheWolf.Tests
                 Assert.True(eclats.Max() - eclats.Min() > 0.2f);
 
                 // In the ambush pose the mist hides her and dims the markings.
-                Commander(p, Vector3.zero, accroupi: true);
+                CorpsTests.Commandes(p, Vector3.zero, accroupi: true);
                 Moteur.Avancer(0.5f);
                 Assert.True(visuel.Find("Louve_Brume").gameObject.activeSelf);
                 Assert.False(Emet("RayonDeLune"));
                 Assert.Equal(1.7f * 0.35f, peau.GetColor("_EmissionColor").r, 3);
-                Commander(p, Vector3.zero, accroupi: true);
+                CorpsTests.Commandes(p, Vector3.zero, accroupi: true);
                 Moteur.Avancer(0.5f);
                 Assert.False(visuel.Find("Louve_Brume").gameObject.activeSelf);
             }
@@ -363,7 +358,7 @@ namespace SheWolf.Tests
             {
                 EnvMan.Nuit = EnvMan.Froid = false;
                 EnvMan.Biome = Heightmap.Biome.Meadows;
-                Commander(p, Vector3.zero, accroupi: p.IsCrouching());
+                CorpsTests.Commandes(p, Vector3.zero, accroupi: p.IsCrouching());
                 TransformationTests.Finir(p);
             }
         }

@@ -16,14 +16,10 @@ namespace SheWolf.Tests
         private static List<string> Messages => MessageHud.instance.m_messages;
         private static readonly int Emission = Shader.PropertyToID("_EmissionColor");
 
-        private static void Hurler()
-        {
-            Input.Appuyer(Hurlement.Touche.Value);
-            Moteur.Frame();
-        }
+        private static void Hurler() => TransformationTests.Touche(Hurlement.Touche.Value);
 
         /// <summary>Another player in the world, besides the local one.</summary>
-        private static Player Autre(string nom, Vector3 ou)
+        internal static Player Autre(string nom, Vector3 ou)
         {
             Player q = Object.Instantiate(Game.instance.m_playerPrefab, ou, Quaternion.identity).GetComponent<Player>();
             q.m_nomJoueur = nom;
@@ -39,8 +35,6 @@ namespace SheWolf.Tests
         }
 
         private static ZDOID Tenant(Player p) => p.GetComponent<ZNetView>().GetZDO().GetZDOID(Louve.HashLaisse);
-
-        private static void Commandes(Player p, Vector3 dir) => p.SetControls(dir, false, false, false, false, false, false, false, false, false, false);
 
         [Fact]
         public void LaLouveHurleALaLune()
@@ -165,28 +159,28 @@ namespace SheWolf.Tests
                 q.Interact(p.gameObject, false, false);
                 Player.m_localPlayer = p;
 
-                Commandes(p, Vector3.zero);
+                CorpsTests.Commandes(p, Vector3.zero);
                 Moteur.Frame();
                 Assert.True(p.IsRunning());
                 Assert.True(Ecart() < 5f);
                 Placer(2.5f);
-                Commandes(p, Vector3.zero);
+                CorpsTests.Commandes(p, Vector3.zero);
                 Moteur.Frame();
                 Assert.False(p.IsRunning());
                 Assert.True(Ecart() < 2.5f);
                 Placer(1.5f);
-                Commandes(p, Vector3.zero);
+                CorpsTests.Commandes(p, Vector3.zero);
                 Moteur.Frame();
                 Assert.Equal(1.5f, Ecart(), 3);
 
                 // Her own steering only brings a reminder, at most every 6 s.
                 int rappels = Messages.Count(m => m == mene);
-                Commandes(p, Vector3.left);
+                CorpsTests.Commandes(p, Vector3.left);
                 Moteur.Avancer(1f);
-                Commandes(p, Vector3.left);
+                CorpsTests.Commandes(p, Vector3.left);
                 Assert.Equal(rappels + 1, Messages.Count(m => m == mene));
                 Moteur.Avancer(5.5f);
-                Commandes(p, Vector3.left);
+                CorpsTests.Commandes(p, Vector3.left);
                 Assert.Equal(rappels + 2, Messages.Count(m => m == mene));
 
                 // Beyond the leash's length she cannot move away; a longer leash lets her.

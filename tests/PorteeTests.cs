@@ -10,9 +10,6 @@ namespace SheWolf.Tests
     [Collection("Jeu")]
     public class PorteeTests
     {
-        private readonly Jeu jeu;
-        public PorteeTests(Jeu jeu) { this.jeu = jeu; }
-
         private static List<string> Messages => MessageHud.instance.m_messages;
         private static int Compte(string texte) => Messages.Count(m => m == texte);
         private static ZDO Fiche(Component c) => c.GetComponent<ZNetView>().GetZDO();
@@ -28,16 +25,7 @@ namespace SheWolf.Tests
             return loup;
         }
 
-        private static float Points(Player p) => p.GetSkills().GetSkillList().Single(s => s.m_info.m_skill == CompetenceLoup.Type).m_accumulator;
-
         private static Vector3 Derriere(Player p, float metres) => p.transform.position - p.transform.forward * metres;
-
-        /// <summary>Removes every creature but the players, and the bodies left behind.</summary>
-        private static void Nettoyer()
-        {
-            foreach (Character c in Character.GetAllCharacters().Where(c => !(c is Player))) Object.Destroy(c.gameObject);
-            foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) Object.Destroy(r.gameObject);
-        }
 
         /// <summary>Runs a test with every try of the Wolf's rules a success (the rules are put back after).</summary>
         private static void SansHasard(System.Action test)
@@ -51,7 +39,7 @@ namespace SheWolf.Tests
                 regles.m_pregnancyChance = chance;
                 Player.m_localPlayer.m_customData.Remove(Portee.CleAmour);
                 TransformationTests.Finir(Player.m_localPlayer);
-                Nettoyer();
+                CompetenceArbreTests.Nettoyer();
             }
         }
 
@@ -104,13 +92,13 @@ namespace SheWolf.Tests
             {
                 Player p = TransformationTests.Boire();
                 TransformationTests.Niveau(p, 50f);
-                float points = Points(p);
+                float points = TransformationTests.Competence(p).m_accumulator;
                 Character loup = Loup(Derriere(p, 2f));
                 Portee.Ecrire(p, Portee.CleAmour, 3);
                 Moteur.Avancer(10.5f);
                 Assert.Contains(Textes.T("portee_attente", loup.GetHoverName()), Messages);
                 // Mating is worth 60 points of the Wolf skill (times 0.375), beside the time's.
-                Assert.InRange(Points(p) - points, 22.5f, 23.3f);
+                Assert.InRange(TransformationTests.Competence(p).m_accumulator - points, 22.5f, 23.3f);
                 Assert.False(p.m_customData.ContainsKey(Portee.CleAmour));
                 StatusEffect effet = p.GetSEMan().GetStatusEffect(Portee.Effet.NameHash());
                 Assert.InRange(effet.GetRemaningTime(), 170f, 180f);
@@ -140,7 +128,7 @@ namespace SheWolf.Tests
             {
                 Player p = TransformationTests.Boire();
                 TransformationTests.Niveau(p, 50f);
-                float points = Points(p);
+                float points = TransformationTests.Competence(p).m_accumulator;
                 Character loup = Loup(Derriere(p, 2f));
                 loup.SetLevel(2);
                 Portee.GestationMinutes.Value = 0.1f;
@@ -152,7 +140,7 @@ namespace SheWolf.Tests
                     List<Character> petits = Petits();
                     Assert.InRange(petits.Count, 1, 2);
                     // Mating and birth: 60 and 100 points (times 0.375), beside the time's.
-                    Assert.InRange(Points(p) - points, 60f, 61f);
+                    Assert.InRange(TransformationTests.Competence(p).m_accumulator - points, 60f, 61f);
                     Assert.Contains(petits.Count > 1 ? Textes.T("portee_nes", 2) : Textes.T("portee_ne"), Messages);
                     foreach (Character petit in petits)
                     {
@@ -189,14 +177,12 @@ namespace SheWolf.Tests
         public void GeriEtFrekiSuiventLaLouveTrenteSecondes()
         {
             Player p = TransformationTests.Boire();
-            p.RaiseSkill(CompetenceLoup.Type, 0f);
-            p.GetSkills().GetSkillList().Single(s => s.m_info.m_skill == CompetenceLoup.Type).m_level = 35f;
-            ConfigEntry<float> recharge = jeu.Plugin.Config.Bind("Louve", "FacteurRechargePouvoirs", 1f, "");
+            TransformationTests.Niveau(p, 35f);
+            ConfigEntry<float> recharge = CompetenceArbreTests.Recharge;
             recharge.Value = 0f;
             try
             {
-                Input.Appuyer(KeyCode.Alpha2);
-                Moteur.Frame();
+                TransformationTests.Touche(KeyCode.Alpha2);
                 Moteur.Avancer(0.6f);
                 List<Character> esprits = Esprits();
                 Assert.Equal(2, esprits.Count);
@@ -242,7 +228,7 @@ namespace SheWolf.Tests
             {
                 recharge.Value = 1f;
                 TransformationTests.Finir(p);
-                Nettoyer();
+                CompetenceArbreTests.Nettoyer();
             }
         }
 
@@ -280,7 +266,7 @@ namespace SheWolf.Tests
             finally
             {
                 TransformationTests.Finir(p);
-                Nettoyer();
+                CompetenceArbreTests.Nettoyer();
             }
         }
     }

@@ -14,20 +14,25 @@ namespace SheWolf.Tests
         private static List<string> Messages => MessageHud.instance.m_messages;
         private static string NomGouttes => Louve.Gouttes.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
         private static int Gouttes(Player p) => p.GetInventory().CountItems(NomGouttes);
-        private static StatusEffect Forme(Player p) => p.GetSEMan().GetStatusEffect(Louve.Effet.NameHash());
+        internal static StatusEffect Forme(Player p) => p.GetSEMan().GetStatusEffect(Louve.Effet.NameHash());
         private static bool HumainVisible(Player p) => p.GetVisual().GetComponentsInChildren<Renderer>(true).All(r => !r.forceRenderingOff);
 
-        internal static void Niveau(Player p, float niveau)
+        internal static Skills.Skill Competence(Player p)
         {
-            p.RaiseSkill(CompetenceLoup.Type, 0f);
-            p.GetSkills().GetSkillList().Single(s => s.m_info.m_skill == CompetenceLoup.Type).m_level = niveau;
+            p.GetSkillLevel(CompetenceLoup.Type);
+            return p.GetSkills().GetSkillList().Single(s => s.m_info.m_skill == CompetenceLoup.Type);
         }
 
-        private static void Presser()
+        internal static void Niveau(Player p, float niveau) { Competence(p).m_level = niveau; }
+
+        /// <summary>Presses a key for one frame.</summary>
+        internal static void Touche(KeyCode touche)
         {
-            Input.Appuyer(KeyCode.U);
+            Input.Appuyer(touche);
             Moteur.Frame();
         }
+
+        private static void Presser() => Touche(KeyCode.U);
 
         /// <summary>Drinks one essence and lets the body change.</summary>
         internal static Player Boire()
