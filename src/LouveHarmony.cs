@@ -114,7 +114,7 @@ namespace MelvoLin
             if (go == null || !Louve.EstLouve(__instance)) return true;
             Interactable cible = go.GetComponentInParent<Interactable>();
             // A null target is left to the original method.
-            if (cible == null || cible is Door || cible is Bed || cible is ItemDrop || cible is TombStone || cible is Tameable || cible is LouveJoueur || Recolte(cible)) return true;
+            if (cible == null || cible is Door || cible is Bed || cible is ItemDrop || cible is TombStone || cible is Tameable || cible is LouveJoueur autre && autre.Louve || Recolte(cible)) return true;
             Louve.Dire(__instance, Textes.T("impossible")); return false;
         }
 

@@ -197,7 +197,7 @@ namespace MelvoLin
             {
                 if (instance == null || Utils.GetPrefabName(instance.gameObject) != nom) continue;
                 var candidat = instance.GetComponent<Character>();
-                if (candidat == null || candidat.IsDead() || !candidat.IsTamed()) continue;
+                if (candidat == null || candidat.IsDead() || !candidat.IsTamed() || EspritsLouve.EstEsprit(candidat)) continue;
                 var distance = Vector3.Distance(candidat.transform.position, joueur.transform.position);
                 // Rejected wolves within 15 metres are collected into a diagnostic line. Only six
                 // such logs are written per session, since the counter is static.

@@ -127,9 +127,11 @@ namespace SheWolf.Tests
                 Assert.False(collier.activeSelf);
                 Assert.False(corde.gameObject.activeSelf);
 
-                // A she-wolf cannot hold a leash.
-                q.GetSEMan().AddStatusEffect(Louve.Effet, true);
+                // A she-wolf cannot hold a leash: a human is out of her reach, another she-wolf tells her why.
                 Player.m_localPlayer = p;
+                Assert.False(p.Interact(q.gameObject, false, false));
+                Assert.Equal(Textes.T("impossible"), Messages.Last());
+                q.GetSEMan().AddStatusEffect(Louve.Effet, true);
                 Moteur.Avancer(1f);
                 Assert.False(p.Interact(q.gameObject, false, false));
                 Assert.Equal(Textes.T("louve_sans_laisse"), Messages.Last());

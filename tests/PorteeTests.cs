@@ -69,9 +69,17 @@ namespace SheWolf.Tests
                 Assert.Equal(avant + 1, Compte(affame));
                 Assert.False(p.m_customData.ContainsKey(Portee.CleAmour));
 
+                // A fed spirit is no partner: the hungry wolf is still the only one.
+                Character esprit = Loup(Derriere(p, 2f) + Vector3.left);
+                Fiche(esprit).Set(EspritsLouve.CleNiveau, 10);
+                Fiche(esprit).Set(EspritsLouve.CleFin, long.MaxValue);
+                Moteur.Avancer(10f);
+                Assert.False(p.m_customData.ContainsKey(Portee.CleAmour));
+                Object.Destroy(esprit.gameObject);
+
                 loup.GetComponent<Tameable>().OnConsumedItem(null);
                 Character[] foule = Enumerable.Range(1, 3).Select(i => Loup(Derriere(p, 3f) + Vector3.right * i, false, false)).ToArray();
-                Moteur.Avancer(20f);
+                Moteur.Avancer(30f);
                 Procreation regles = Portee.Modele();
                 Assert.Contains(Textes.T("portee_trop", regles.m_maxCreatures, regles.m_totalCheckRange), Messages);
                 Assert.False(p.m_customData.ContainsKey(Portee.CleAmour));
