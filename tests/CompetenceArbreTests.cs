@@ -280,6 +280,10 @@ namespace SheWolf.Tests
                 avant = loup.transform.position.z;
                 Moteur.Avancer(2f);
                 Assert.True(loup.transform.position.z - avant > 5f);
+                Moteur.Avancer(4.2f);
+                avant = loup.transform.position.z;
+                Moteur.Avancer(1f);
+                Assert.Equal(avant, loup.transform.position.z, 3);
                 Object.Destroy(loup.gameObject);
 
                 // The hot-bar button casts too; Gleipnir is not in play.
@@ -296,8 +300,13 @@ namespace SheWolf.Tests
                 Vector3 depart = p.transform.position;
                 TransformationTests.Touche(KeyCode.Alpha3);
                 Assert.True(p.IsDodgeInvincible());
+                float vie = p.GetHealth();
+                p.Damage(new HitData { m_damage = { m_blunt = 5f }, m_dodgeable = true });
+                Assert.Equal(vie, p.GetHealth());
                 Moteur.Avancer(0.6f);
                 Assert.InRange((p.transform.position - depart).z, 9f, 11f);
+                p.Damage(new HitData { m_damage = { m_blunt = 5f }, m_dodgeable = true });
+                Assert.True(p.GetHealth() < vie);
                 Assert.Equal((35f + 25f) * 1.44f * 1.15f, loup.GetMaxHealth() - loup.GetHealth(), 1);
                 Moteur.Avancer(1f);
 
@@ -342,14 +351,12 @@ namespace SheWolf.Tests
         {
             Player p = TransformationTests.Boire();
             Recharge.Value = 0.01f;
-            Dictionary<int, GameObject> prefabs = Traverse.Create(ZNetScene.instance).Field("m_namedPrefabs").GetValue<Dictionary<int, GameObject>>();
-            GameObject modele = new GameObject("fx_perfectdodge") { Modele = true };
-            modele.AddComponent<ZNetView>();
-            modele.AddComponent<Aoe>();
-            ParticleSystem.MainModule main = modele.AddComponent<ParticleSystem>().main;
+            // The game's effect, given for this test a network view, a damage area and a light.
+            GameObject modele = ZNetScene.instance.GetPrefab("fx_perfectdodge");
+            Component[] ajouts = { modele.AddComponent<ZNetView>(), modele.AddComponent<Aoe>(), modele.AddComponent<Light>() };
+            ParticleSystem.MainModule main = modele.GetComponent<ParticleSystem>().main;
             main.startColor = new Color(0.1f, 0.2f, 0.9f);
-            modele.AddComponent<Light>().color = new Color(0.9f, 0.9f, 0.9f);
-            prefabs["fx_perfectdodge".GetStableHashCode()] = modele;
+            modele.GetComponent<Light>().color = new Color(0.9f, 0.9f, 0.9f);
             try
             {
                 Niveau(p, 100f);
@@ -382,8 +389,7 @@ namespace SheWolf.Tests
             finally
             {
                 Recharge.Value = 1f;
-                prefabs.Remove("fx_perfectdodge".GetStableHashCode());
-                Object.Destroy(modele);
+                foreach (Component c in ajouts) Object.Destroy(c);
                 TransformationTests.Finir(p);
                 Moteur.Avancer(3f);
             }
@@ -392,6 +398,11 @@ namespace SheWolf.Tests
         [Fact]
         public void LesTraitsSuiventLeNiveau()
         {
+            // Frost hurts a human; her fur is immune to it.
+            HitData Gel() => new HitData { m_damage = { m_frost = 5f } };
+            float vie = Joueur.GetHealth();
+            Joueur.Damage(Gel());
+            Assert.True(Joueur.GetHealth() < vie);
             Player p = TransformationTests.Boire();
             Recharge.Value = 0.01f;
             p.transform.rotation = Quaternion.identity;
@@ -404,25 +415,42 @@ namespace SheWolf.Tests
                 (cible ?? loup).Damage(coup);
                 return coup.GetTotalDamage();
             }
+            // What a second of running or sneaking costs her, and what a second heals her.
+            float Endurance(bool course)
+            {
+                float avant = p.GetStamina();
+                CorpsTests.Commandes(p, Vector3.back, accroupi: !course, course: course);
+                Moteur.Avancer(1f);
+                CorpsTests.Commandes(p, Vector3.zero, accroupi: !course);
+                return avant - p.GetStamina();
+            }
+            float Soin()
+            {
+                p.SetHealth(p.GetMaxHealth() / 2f);
+                Moteur.Avancer(1f);
+                return p.GetHealth() - p.GetMaxHealth() / 2f;
+            }
             bool Lucioles() => loup.GetComponentsInChildren<ParticleSystem>().Any(ps => ps.name == "Louve_Lucioles");
             try
             {
-                SE_Stats forme = (SE_Stats)p.GetSEMan().GetStatusEffect(Louve.Effet.NameHash());
                 Niveau(p, 4f);
                 Total(p, 40f);
                 p.GetSEMan().AddStatusEffect(mouille);
                 Moteur.Avancer(0.6f);
                 Assert.False(Lucioles());
                 Assert.False(p.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet));
-                Assert.Contains(forme.m_mods, m => m.m_type == HitData.DamageType.Frost && m.m_modifier == HitData.DamageModifier.Immune);
-                Assert.Equal(-0.5f, forme.m_runStaminaDrainModifier);
-                Assert.Equal(0f, forme.m_sneakStaminaUseModifier);
+                vie = p.GetHealth();
+                p.Damage(Gel());
+                Assert.Equal(vie, p.GetHealth());
 
                 // 5: fireflies over a wounded creature, gone once it heals; 10: longer running.
+                Niveau(p, 9f);
+                Moteur.Avancer(0.6f);
+                float course = Endurance(true);
                 Niveau(p, 10f);
                 Moteur.Avancer(0.6f);
                 Assert.True(Lucioles());
-                Assert.Equal(-0.65f, forme.m_runStaminaDrainModifier);
+                Assert.InRange(Endurance(true), 0.01f, course - 0.5f);
                 loup.Heal(1000f);
                 Moteur.Avancer(0.6f);
                 Assert.False(Lucioles());
@@ -444,15 +472,27 @@ namespace SheWolf.Tests
                 Moteur.Avancer(1f);
 
                 // 40: free sneaking, and the first strike from the ambush pose is doubled; 45: night healing.
+                Niveau(p, 39f);
+                Moteur.Avancer(0.6f);
+                Assert.True(Endurance(false) > 0f);
+                Niveau(p, 40f);
+                Moteur.Avancer(0.6f);
+                Assert.True(Endurance(false) <= 0f);
                 Niveau(p, 45f);
                 CorpsTests.Commandes(p, Vector3.zero, accroupi: true);
                 EnvMan.Nuit = true;
                 Moteur.Avancer(1.5f);
-                Assert.Equal(-1f, forme.m_sneakStaminaUseModifier);
-                Assert.Equal(1.5f, forme.m_healthRegenMultiplier);
                 Assert.Equal(26f, Total(p, 10f), 3);
                 Assert.Equal(13f, Total(p, 10f), 3);
                 CorpsTests.Commandes(p, Vector3.zero, accroupi: true);
+                float nuit = Soin();
+                EnvMan.Nuit = false;
+                Moteur.Avancer(0.6f);
+                Assert.True(nuit > Soin() + 0.1f);
+                EnvMan.Nuit = true;
+                Niveau(p, 44f);
+                Moteur.Avancer(0.6f);
+                Assert.True(nuit > Soin() + 0.1f);
 
                 // 65: her tamed wolves hit harder, more so during Ragnarök.
                 Character ami = Loup(2f, 0f);
@@ -500,9 +540,9 @@ namespace SheWolf.Tests
                 Assert.EndsWith("plus grands que leur place : " + trop.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length, arbre);
 
                 string magie = MagieLouve.EssaiBanc(dossier);
-                Assert.Contains("fx_Fader_Roar ABSENT", magie);
-                Assert.Contains("matières : pixels « Louve_Secours »", magie);
-                Assert.DoesNotContain("ABSENTE", magie);
+                Assert.Contains("fx_Fader_Roar 1 systèmes, 0 lumières", magie);
+                Assert.Contains("matières : pixels « pixel_additive »", magie);
+                Assert.DoesNotContain("ABSENT", magie);
                 Assert.EndsWith("nos systèmes : fabriqués", magie);
                 Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), ps => ps.name == "Louve_Rune");
             }

@@ -172,7 +172,15 @@ namespace SheWolf.Tests
         [Fact]
         public void LEsquiveEstUnBondInvincible()
         {
-            Player p = TransformationTests.Boire();
+            // Right after a drink a human neither attacks nor dodges; she does both.
+            Player p = Player.m_localPlayer;
+            p.UseItem(null, Ajouter(p, "MeadHealthMinor"), false);
+            Commandes(p, Vector3.zero, attaque: true);
+            Commandes(p, Vector3.zero, esquive: true);
+            Assert.False(p.InAttack() || p.InDodge());
+            Moteur.Avancer(1f);
+            p = TransformationTests.Boire();
+            HitData Coup() => new HitData { m_damage = { m_blunt = 5f }, m_dodgeable = true };
             try
             {
                 p.transform.rotation = Quaternion.identity;
@@ -183,8 +191,13 @@ namespace SheWolf.Tests
                 Assert.True(p.InDodge());
                 Assert.True(p.IsDodgeInvincible());
                 Assert.True(p.GetStamina() < endurance);
+                float vie = p.GetHealth();
+                p.Damage(Coup());
+                Assert.Equal(vie, p.GetHealth());
                 Moteur.Avancer(0.6f);
                 Assert.False(p.InDodge());
+                p.Damage(Coup());
+                Assert.True(p.GetHealth() < vie);
                 Assert.InRange((p.transform.position - depart).x, 3.3f, 3.9f);
 
                 depart = p.transform.position;
@@ -193,9 +206,14 @@ namespace SheWolf.Tests
                 Assert.True(p.InDodge());
                 Moteur.Avancer(0.6f);
                 Assert.InRange((p.transform.position - depart).z, -3.9f, -3.3f);
-                Assert.False(p.InMinorAction());
 
+                p.UseItem(null, Ajouter(p, "MeadHealthMinor"), false);
+                Commandes(p, Vector3.zero, esquive: true);
+                Assert.True(p.InDodge());
+                Moteur.Avancer(0.5f);
+                p.UseItem(null, Ajouter(p, "MeadHealthMinor"), false);
                 Commandes(p, Vector3.zero, attaque: true);
+                Assert.True(p.InAttack());
                 Commandes(p, Vector3.zero, esquive: true);
                 Assert.False(p.InDodge());
             }
@@ -237,19 +255,33 @@ namespace SheWolf.Tests
         }
 
         [Fact]
-        public void LaLouveMeurtEnLoup()
+        public void LaLouveMeurtEnLoupEtGardeSonTemps()
         {
             Player p = TransformationTests.Boire();
+            Moteur.Avancer(2f);
+            int messages = Messages.Count;
+            p.Damage(new HitData { m_damage = { m_blunt = 1000f } });
+            Assert.Equal("Wolf_ragdoll(Clone)", Traverse.Create(p).Field("m_ragdoll").GetValue<Ragdoll>().name);
+            Moteur.Frame();
+            float reste = float.Parse(p.m_customData[Louve.CleRestant]);
+            Assert.InRange(reste, 2690f, 2699f);
+            Assert.Equal(messages, Messages.Count);
+
+            Player q = Game.instance.SpawnPlayer(Vector3.zero);
             try
             {
-                Traverse.Create(p).Method("CreateDeathEffects").GetValue();
-                Ragdoll corps = Traverse.Create(p).Field("m_ragdoll").GetValue<Ragdoll>();
-                Assert.Equal("Wolf_ragdoll(Clone)", corps.name);
-                Object.Destroy(corps.gameObject);
+                Moteur.Avancer(1.5f);
+                Assert.Null(TransformationTests.Forme(q));
+                Moteur.Avancer(1f);
+                Assert.True(Louve.EstLouve(q));
+                Assert.InRange(TransformationTests.Forme(q).GetRemaningTime(), reste - 2f, reste);
+                Assert.Contains(Textes.T("encore_louve", 45), Messages);
+                Assert.True(q.GetComponent<LouveJoueur>().Transforme);
             }
             finally
             {
-                TransformationTests.Finir(p);
+                foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) Object.Destroy(r.gameObject);
+                TransformationTests.Finir(q);
             }
         }
 

@@ -71,7 +71,7 @@ namespace SheWolf.Tests
             try
             {
                 float max = p.GetMaxHealth();
-                p.SetHealth(max * 0.5f);
+                p.SetHealth(max * 0.5f - 0.1f);
                 Moteur.Frame();
                 Assert.Equal(Mathf.CeilToInt(p.GetHealth()).ToString(), Texte("CadranVie/Vie"));
                 Assert.Equal(Mathf.CeilToInt(max).ToString(), Texte("CadranVie/VieMax"));

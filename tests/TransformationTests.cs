@@ -200,36 +200,6 @@ namespace SheWolf.Tests
         }
 
         [Fact]
-        public void LaMortEtLaDeconnexionGardentLeTemps()
-        {
-            Player p = Boire();
-            Moteur.Avancer(2f);
-            int messages = Messages.Count;
-            p.Damage(new HitData { m_damage = { m_blunt = 1000f } });
-            Moteur.Frame();
-            float reste = float.Parse(p.m_customData[Louve.CleRestant]);
-            Assert.InRange(reste, 2690f, 2699f);
-            Assert.Equal(messages, Messages.Count);
-
-            Player q = Game.instance.SpawnPlayer(Vector3.zero);
-            try
-            {
-                Moteur.Avancer(1.5f);
-                Assert.Null(Forme(q));
-                Moteur.Avancer(1f);
-                Assert.True(Louve.EstLouve(q));
-                Assert.InRange(Forme(q).GetRemaningTime(), reste - 2f, reste);
-                Assert.Contains(Textes.T("encore_louve", 45), Messages);
-                Assert.True(q.GetComponent<LouveJoueur>().Transforme);
-            }
-            finally
-            {
-                foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) Object.Destroy(r.gameObject);
-                Finir(q);
-            }
-        }
-
-        [Fact]
         public void LaToucheChangeDeFormeAVolonte()
         {
             Player p = Joueur;

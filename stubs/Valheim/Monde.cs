@@ -134,6 +134,17 @@ public static class Monde
         gerbe.transform.SetParent(frimas.transform, false);
         gerbe.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "frost" };
         scene.m_nonNetViewPrefabs.Add(frimas);
+        // The game's effects that the mod plays by name: each a particle system; two carry the
+        // materials the mod takes from them.
+        foreach (string nom in new[] { "fx_Fader_Roar", "fx_JotunWitch_MagicBlast", "fx_ShieldCharge_5", "fx_summon_spirit_spawn", "vfx_odin_despawn", "fx_perfectdodge",
+            "fx_GP_Activation", "fx_fenring_icenova", "vfx_ghost_death", "fx_Potion_frostresist", "fx_GoblinShieldHit", "vfx_Potion_health_medium" })
+        {
+            GameObject effet = Prefab(nom);
+            ParticleSystemRenderer rendu = effet.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>();
+            if (nom == "fx_perfectdodge") rendu.sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "pixel_additive" };
+            if (nom == "fx_GP_Activation") rendu.sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "light_glow" };
+            scene.m_nonNetViewPrefabs.Add(effet);
+        }
         ObjectDB db = Scene.AddComponent<ObjectDB>();
         db.m_items = Objets.ToList();
         db.m_recipes = new List<Recipe> { recette };

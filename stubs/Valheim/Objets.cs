@@ -304,12 +304,50 @@ public class HitData
             m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier;
             m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
         }
+        /// <summary>Each type of damage is weighed by the receiver's modifier for it.</summary>
+        public void Apply(DamageModifiers m)
+        {
+            m_blunt *= Facteur(m.m_blunt); m_slash *= Facteur(m.m_slash); m_pierce *= Facteur(m.m_pierce); m_chop *= Facteur(m.m_chop); m_pickaxe *= Facteur(m.m_pickaxe);
+            m_fire *= Facteur(m.m_fire); m_frost *= Facteur(m.m_frost); m_lightning *= Facteur(m.m_lightning); m_poison *= Facteur(m.m_poison); m_spirit *= Facteur(m.m_spirit);
+        }
+    }
+
+    /// <summary>What a modifier leaves of a damage: immune and ignore none, resistant half, weak half again.</summary>
+    public static float Facteur(DamageModifier m)
+    {
+        switch (m)
+        {
+            case DamageModifier.Immune: case DamageModifier.Ignore: return 0f;
+            case DamageModifier.VeryResistant: return 0.25f;
+            case DamageModifier.Resistant: return 0.5f;
+            case DamageModifier.SlightlyResistant: return 0.75f;
+            case DamageModifier.SlightlyWeak: return 1.25f;
+            case DamageModifier.Weak: return 1.5f;
+            case DamageModifier.VeryWeak: return 2f;
+            default: return 1f;
+        }
     }
 
     [Serializable]
     public struct DamageModifiers
     {
         public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+
+        /// <summary>The pairs' modifiers replace those they improve on, for each type they name.</summary>
+        public void Apply(List<DamageModPair> mods)
+        {
+            foreach (DamageModPair p in mods)
+            {
+                Mieux(ref m_blunt, p, DamageType.Blunt); Mieux(ref m_slash, p, DamageType.Slash); Mieux(ref m_pierce, p, DamageType.Pierce);
+                Mieux(ref m_chop, p, DamageType.Chop); Mieux(ref m_pickaxe, p, DamageType.Pickaxe); Mieux(ref m_fire, p, DamageType.Fire);
+                Mieux(ref m_frost, p, DamageType.Frost); Mieux(ref m_lightning, p, DamageType.Lightning); Mieux(ref m_poison, p, DamageType.Poison);
+                Mieux(ref m_spirit, p, DamageType.Spirit);
+            }
+        }
+        private static void Mieux(ref DamageModifier actuel, DamageModPair p, DamageType type)
+        {
+            if ((p.m_type & type) != 0 && Facteur(p.m_modifier) < Facteur(actuel)) actuel = p.m_modifier;
+        }
     }
 
     public DamageTypes m_damage;
@@ -371,6 +409,8 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifyWalkVelocity(ref Vector3 vel) { }
     public virtual void ModifyRunStaminaDrain(float baseDrain, ref float drain) { }
     public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
+    public virtual void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
+    public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
     public float GetRemaningTime() { return m_ttl - m_time; }
     public void ResetTime() { m_time = 0f; }
 }
@@ -392,6 +432,9 @@ public class SE_Stats : StatusEffect
 
     public override void ModifyWalkVelocity(ref Vector3 vel) { vel *= 1f + m_speedModifier; }
     public override void ModifyRunStaminaDrain(float baseDrain, ref float drain) { drain += baseDrain * m_runStaminaDrainModifier; }
+    public override void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse) { staminaUse += baseStaminaUse * m_sneakStaminaUseModifier; }
+    public override void ModifyHealthRegen(ref float regenMultiplier) { regenMultiplier *= m_healthRegenMultiplier; }
+    public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { modifiers.Apply(m_mods); }
 }
 
 /// <summary>A character's status effects: each frame they run, and those whose time has passed stop.</summary>
@@ -458,6 +501,18 @@ public class SEMan
     public void ModifyRunStaminaDrain(float baseDrain, ref float drain)
     {
         foreach (StatusEffect se in effets.ToList()) se.ModifyRunStaminaDrain(baseDrain, ref drain);
+    }
+    public void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse)
+    {
+        foreach (StatusEffect se in effets) se.ModifySneakStaminaUsage(baseStaminaUse, ref staminaUse);
+    }
+    public void ModifyHealthRegen(ref float regenMultiplier)
+    {
+        foreach (StatusEffect se in effets) se.ModifyHealthRegen(ref regenMultiplier);
+    }
+    public void ModifyDamageMods(ref HitData.DamageModifiers modifiers)
+    {
+        foreach (StatusEffect se in effets) se.ModifyDamageMods(ref modifiers);
     }
 }
 

@@ -79,12 +79,14 @@ public class Character : MonoBehaviour, Hoverable
     protected virtual void UpdateMotion(float dt)
     {
         float vitesse = m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed;
+        if (this is Player joueur && joueur.InMinorActionSlowdown()) vitesse *= 0.5f;
         Vector3 vel = m_moveDir * vitesse;
         m_currentVel = vel;
         m_seman.ModifyWalkVelocity(ref vel);
-        m_rootMotion = Vector3.zero;
+        // An attack's animation carries the body forward (root motion, as a velocity).
+        m_rootMotion = InAttack() ? transform.forward * 2f : Vector3.zero;
         AddRootMotion(ref vel);
-        transform.position += vel * dt + m_rootMotion;
+        transform.position += vel * dt;
         // Nothing holds a body up: off the ground and not rising, it falls back to it.
         if (vel.y <= 0f && transform.position.y > Physics.Sol) transform.position = new Vector3(transform.position.x, Mathf.Max(Physics.Sol, transform.position.y - 10f * dt), transform.position.z);
         if (m_moveDir.sqrMagnitude > 0.01f) m_lookDir = m_moveDir.normalized;
@@ -178,7 +180,12 @@ public class Character : MonoBehaviour, Hoverable
     private void RPC_Damage(long sender, HitData hit)
     {
         if (m_dead || GetHealth() <= 0f) return;
+        // A dodgeable blow misses a player while the dodge keeps her out of reach.
+        if (hit.m_dodgeable && this is Player joueur && joueur.IsDodgeInvincible()) return;
         m_lastHit = hit;
+        HitData.DamageModifiers mods = m_damageModifiers;
+        m_seman.ModifyDamageMods(ref mods);
+        hit.m_damage.Apply(mods);
         float degats = hit.GetTotalDamage();
         if (hit.m_pushForce > 0f && hit.m_dir != Vector3.zero) transform.position += hit.m_dir.normalized * (hit.m_pushForce * 0.01f);
         if (degats * hit.m_staggerMultiplier > GetMaxHealth() * 0.4f) Stagger(hit.m_dir);
@@ -209,6 +216,7 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_hiddenLeftItem;
     protected Attack m_currentAttack;
     protected float m_finAttaque;
+    protected float m_finActionMineure;
 
     public Inventory GetInventory() { return m_inventory; }
 
@@ -219,6 +227,7 @@ public class Humanoid : Character
         if (item.IsWeapon()) { if (m_rightItem != null) m_rightItem.m_equipped = false; m_rightItem = item; }
         else if (item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Shield or ItemDrop.ItemData.ItemType.Torch or ItemDrop.ItemData.ItemType.Tool) { if (m_leftItem != null) m_leftItem.m_equipped = false; m_leftItem = item; }
         item.m_equipped = true;
+        if (triggerEquipEffects) m_finActionMineure = Time.time + 0.5f;
         return true;
     }
 
@@ -287,7 +296,7 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
-        if (InAttack() || IsDead()) return false;
+        if (InAttack() || IsDead() || this is Player joueur && joueur.InMinorAction()) return false;
         ItemDrop.ItemData arme = GetCurrentWeapon();
         if (arme == null) return false;
         Attack attaque = secondaryAttack ? arme.m_shared.m_secondaryAttack : arme.m_shared.m_attack;
@@ -392,7 +401,16 @@ public class Player : Humanoid
             f.m_time -= dt;
             if (f.m_time <= 0f) m_foods.Remove(f);
         }
-        if (!InAttack() && !InDodge()) m_stamina = Mathf.Min(m_maxStamina, m_stamina + 6f * dt);
+        // Running or sneaking while moving costs stamina, through the effects' modifiers; stamina
+        // comes back only while none is spent. Health comes back at its rate times the effects'.
+        float cout = 0f;
+        if (IsRunning()) { float baseCout = 10f * dt; cout = baseCout; m_seman.ModifyRunStaminaDrain(baseCout, ref cout); }
+        else if (IsCrouching() && m_moveDir.sqrMagnitude > 0.01f) { float baseCout = 5f * dt; cout = baseCout; m_seman.ModifySneakStaminaUsage(baseCout, ref cout); }
+        if (cout > 0f) UseStamina(cout);
+        else if (!InAttack() && !InDodge()) m_stamina = Mathf.Min(m_maxStamina, m_stamina + 6f * dt);
+        float regen = 1f;
+        m_seman.ModifyHealthRegen(ref regen);
+        Heal(0.5f * regen * dt);
     }
 
     /// <summary>The frame's input: move direction, attacks, block, jump, crouch, run and dodge.</summary>
@@ -404,7 +422,7 @@ public class Player : Humanoid
         if (crouch) m_crouchToggled = !m_crouchToggled;
         if (attack) StartAttack(null, false);
         else if (secondaryAttack) StartAttack(null, true);
-        if (dodge && IsOnGround() && !InAttack() && HaveStamina(m_dodgeStaminaUsage))
+        if (dodge && IsOnGround() && !InAttack() && !InMinorAction() && HaveStamina(m_dodgeStaminaUsage))
         {
             UseStamina(m_dodgeStaminaUsage);
             m_finEsquive = Time.time + 0.6f;
@@ -420,11 +438,11 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool InDodge() { return Time.time < m_finEsquive; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool IsDodgeInvincible() { return InDodge(); }
+    public bool IsDodgeInvincible() { return Time.time < m_finEsquive; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool InMinorAction() { return false; }
+    public bool InMinorAction() { return Time.time < m_finActionMineure; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool InMinorActionSlowdown() { return false; }
+    public bool InMinorActionSlowdown() { return InMinorAction(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override string GetHoverText() { return GetPlayerName(); }
@@ -457,6 +475,7 @@ public class Player : Humanoid
         if (item.m_shared.m_food > 0f && !(CanEat(item, false) && EatFood(item))) return false;
         inventory.RemoveOneItem(item);
         if (item.m_shared.m_consumeStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_consumeStatusEffect, true);
+        m_finActionMineure = Time.time + 0.5f;
         return true;
     }
 
@@ -484,8 +503,8 @@ public class Player : Humanoid
     public override void OnDeath()
     {
         m_dead = true;
-        m_seman.RemoveAllStatusEffects();
         CreateDeathEffects();
+        m_seman.RemoveAllStatusEffects();
         Game.instance?.Mort(this);
         ZNetScene.instance?.Destroy(gameObject);
     }
@@ -568,6 +587,7 @@ public class MonsterAI : BaseAI
             d.y = 0f;
             m_character.SetMoveDir(d.magnitude > 3f ? d.normalized : Vector3.zero);
         }
+        else if (m_character != null) m_character.SetMoveDir(Vector3.zero);
         return true;
     }
     public void MakeTame()
