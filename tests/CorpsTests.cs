@@ -291,21 +291,23 @@ namespace SheWolf.Tests
             FejdStartup menu = new GameObject("menu").AddComponent<FejdStartup>();
             menu.m_playerPrefab = ZNetScene.instance.GetPrefab("Player");
             PlayerProfile profil = new PlayerProfile("Louve");
+            void Apercu() => Traverse.Create(menu).Method("SetupCharacterPreview", profil).GetValue();
+            GameObject Instance() => Traverse.Create(menu).Field("m_playerInstance").GetValue<GameObject>();
             try
             {
-                menu.Apercu(profil);
-                Assert.Null(menu.Instance().transform.Find("LouveVisuel"));
-                Assert.Equal(Vector3.one, menu.Instance().transform.Find("Visual").localScale);
+                Apercu();
+                Assert.Null(Instance().transform.Find("LouveVisuel"));
+                Assert.Equal(Vector3.one, Instance().transform.Find("Visual").localScale);
                 profil.m_customData[Louve.CleRestant] = "600";
-                menu.Apercu(profil);
+                Apercu();
                 Moteur.Avancer(0.1f);
-                Transform loup = menu.Instance().transform.Find("LouveVisuel");
+                Transform loup = Instance().transform.Find("LouveVisuel");
                 Assert.NotNull(loup.GetComponent<MarquesLouve>());
-                Assert.Equal(Vector3.zero, menu.Instance().transform.Find("Visual").localScale);
+                Assert.Equal(Vector3.zero, Instance().transform.Find("Visual").localScale);
                 profil.m_customData[Metamorphose.ClePause] = "1";
-                menu.Apercu(profil);
+                Apercu();
                 Moteur.Avancer(0.1f);
-                Assert.Null(menu.Instance().transform.Find("LouveVisuel"));
+                Assert.Null(Instance().transform.Find("LouveVisuel"));
             }
             finally
             {

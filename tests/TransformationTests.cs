@@ -39,7 +39,7 @@ namespace SheWolf.Tests
         {
             Player p = Joueur;
             ItemDrop.ItemData essence = p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Louve.NomEssence), 1);
-            Assert.True(p.UseItem(null, essence, false));
+            p.UseItem(null, essence, false);
             Moteur.Avancer(0.5f);
             return p;
         }

@@ -26,7 +26,7 @@ namespace UnityEngine
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
     /// <summary>
-    /// Keeps its parameters by hash (a trigger is a bool that stays set until reset). Each frame,
+    /// Keeps its parameters by hash (a trigger is a bool that stays set). Each frame,
     /// between Update and LateUpdate, it writes its bodies' bones back to their first pose, as an
     /// evaluated clip would: what LateUpdate adds to a bone lasts one frame.
     /// </summary>
@@ -39,7 +39,6 @@ namespace UnityEngine
         public AnimatorUpdateMode updateMode;
         public AnimatorCullingMode cullingMode;
         private readonly Dictionary<int, float> flottants = new Dictionary<int, float>();
-        private readonly Dictionary<int, int> entiers = new Dictionary<int, int>();
         private readonly Dictionary<int, bool> booleens = new Dictionary<int, bool>();
         internal readonly List<AnimationPlayableOutput> sorties = new List<AnimationPlayableOutput>();
 
@@ -58,18 +57,12 @@ namespace UnityEngine
         public void SetFloat(int id, float value) { flottants[id] = value; }
         public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
         public float GetFloat(int id) { return flottants.TryGetValue(id, out float v) ? v : 0f; }
-        public void SetInteger(string name, int value) { entiers[StringToHash(name)] = value; }
-        public void SetInteger(int id, int value) { entiers[id] = value; }
-        public int GetInteger(string name) { return GetInteger(StringToHash(name)); }
-        public int GetInteger(int id) { return entiers.TryGetValue(id, out int v) ? v : 0; }
         public void SetBool(string name, bool value) { booleens[StringToHash(name)] = value; }
         public void SetBool(int id, bool value) { booleens[id] = value; }
         public bool GetBool(string name) { return GetBool(StringToHash(name)); }
         public bool GetBool(int id) { return booleens.TryGetValue(id, out bool v) && v; }
         public void SetTrigger(string name) { SetBool(name, true); }
         public void SetTrigger(int id) { SetBool(id, true); }
-        public void ResetTrigger(string name) { SetBool(name, false); }
-        public void ResetTrigger(int id) { SetBool(id, false); }
 
         private Dictionary<Transform, Quaternion> pose;
         internal void Evaluer()
@@ -100,12 +93,6 @@ namespace UnityEngine
         {
             int debut = offsetSamples * channels;
             Array.Copy(data, 0, donnees, debut, Math.Min(data.Length, donnees.Length - debut));
-            return true;
-        }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int debut = offsetSamples * channels;
-            Array.Copy(donnees, debut, data, 0, Math.Min(data.Length, donnees.Length - debut));
             return true;
         }
     }
@@ -166,7 +153,6 @@ namespace UnityEngine.Playables
 
         public static PlayableGraph Create(string name) { return new PlayableGraph { g = new Graphe { nom = name } }; }
         public bool IsValid() { return g != null && !g.detruit; }
-        public bool IsPlaying() { return IsValid() && g.joue; }
         public void SetTimeUpdateMode(DirectorUpdateMode value) { foreach (var j in g.jouables) j.Caler(); g.mode = value; }
         public void Play() { foreach (var j in g.jouables) j.Caler(); g.joue = true; }
         public void Destroy() { g.detruit = true; }
@@ -197,11 +183,9 @@ namespace UnityEngine.Animations
             return o;
         }
         public bool IsOutputValid() { return s != null && s.graphe.IsValid(); }
-        public Animator GetTarget() { return s.cible; }
         public void SetSourcePlayable(AnimationClipPlayable value) { s.source = value; }
         public AnimationClipPlayable GetSourcePlayable() { return s.source; }
         public void SetWeight(float value) { s.poids = value; }
-        public float GetWeight() { return s.poids; }
     }
 
     public struct AnimationClipPlayable

@@ -15,7 +15,6 @@ namespace UnityEngine
         private static int prochainId = 1;
         private readonly int id = prochainId++;
         public virtual string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
 
         public Object() { Moteur.Vivants.Add(this); }
 
@@ -65,15 +64,11 @@ namespace UnityEngine
         }
     }
 
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> composants = new List<Component>();
         internal bool actif = true;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
@@ -96,7 +91,6 @@ namespace UnityEngine
         /// <summary>A prefab asset: a root kept out of the scene (its copies are in it).</summary>
         public bool Modele;
         public bool activeInHierarchy { get { return actif && !Modele && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
-        public Scene scene { get { return default(Scene); } }
 
         public void SetActive(bool value)
         {
@@ -123,24 +117,12 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return transform.GetComponent<T>(); }
         public Component GetComponent(Type type) { return transform.GetComponent(type); }
-        public T[] GetComponents<T>() { return transform.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return transform.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return transform.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>() { return transform.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return transform.GetComponentsInChildren<T>(includeInactive); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { transform.GetComponentsInChildren(includeInactive, result); }
         public T GetComponentInParent<T>() { return transform.GetComponentInParent<T>(); }
-        public bool CompareTag(string t) { return tag == t; }
-
-        public static GameObject Find(string name)
-        {
-            return Moteur.Vivants.OfType<GameObject>().FirstOrDefault(g => g && g.name == name && g.activeInHierarchy);
-        }
-    }
-
-    public struct Scene
-    {
-        public string name { get { return "main"; } }
     }
 
     public class Component : Object
@@ -151,12 +133,9 @@ namespace UnityEngine
         public GameObject gameObject { get { return go; } internal set { go = value; } }
         public Transform transform { get { return go == null ? null : go.transform; } }
         public override string name { get { return go == null ? base.name : go.name; } set { if (go != null) go.name = value; else base.name = value; } }
-        public string tag { get { return go.tag; } set { go.tag = value; } }
-        public bool CompareTag(string t) { return go.tag == t; }
 
         public T GetComponent<T>() { return (T)(object)go.composants.FirstOrDefault(c => c is T && c); }
         public Component GetComponent(Type type) { return go.composants.FirstOrDefault(c => type.IsInstanceOfType(c) && c); }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { return go.composants.Where(c => c is T && c).Cast<T>().ToArray(); }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
@@ -187,12 +166,6 @@ namespace UnityEngine
             }
             return default(T);
         }
-        public T[] GetComponentsInParent<T>()
-        {
-            List<T> liste = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent) liste.AddRange(t.GetComponents<T>());
-            return liste.ToArray();
-        }
     }
 
     public class Behaviour : Component
@@ -216,36 +189,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time)
         {
             Moteur.Appels.Add((Time.time + time, this, methodName));
-        }
-        public void CancelInvoke() { Moteur.Appels.RemoveAll(a => a.cible == this); }
-        public void CancelInvoke(string methodName) { Moteur.Appels.RemoveAll(a => a.cible == this && a.methode == methodName); }
-        public bool IsInvoking(string methodName) { return Moteur.Appels.Any(a => a.cible == this && a.methode == methodName); }
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            Coroutine c = new Coroutine { routine = routine, proprietaire = this };
-            Moteur.Routines.Add(c);
-            c.Avancer();
-            return c;
-        }
-        public void StopCoroutine(Coroutine routine) { Moteur.Routines.Remove(routine); }
-        public void StopAllCoroutines() { Moteur.Routines.RemoveAll(r => r.proprietaire == this); }
-    }
-
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal float duree;
-        public WaitForSeconds(float seconds) { duree = seconds; }
-    }
-    public sealed class Coroutine : YieldInstruction
-    {
-        internal IEnumerator routine;
-        internal MonoBehaviour proprietaire;
-        internal float reveil;
-        internal void Avancer()
-        {
-            if (!proprietaire || !routine.MoveNext()) { Moteur.Routines.Remove(this); return; }
-            reveil = routine.Current is WaitForSeconds w ? Time.time + w.duree : 0f;
         }
     }
 
@@ -276,7 +219,6 @@ namespace UnityEngine
         internal static readonly List<Object> Vivants = new List<Object>();
         internal static readonly List<(float quand, Object obj)> Differes = new List<(float, Object)>();
         internal static readonly List<(float quand, MonoBehaviour cible, string methode)> Appels = new List<(float, MonoBehaviour, string)>();
-        internal static readonly List<Coroutine> Routines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> Methodes = new Dictionary<(Type, string), MethodInfo>();
 
         internal static void Message(object cible, string nom)
@@ -383,7 +325,6 @@ namespace UnityEngine
                 }
                 if (etape == "Update")
                 {
-                    foreach (Coroutine r in Routines.Where(r => r.reveil <= Time.time).ToArray()) r.Avancer();
                     foreach (Animator a in Vivants.OfType<Animator>().ToArray()) if (a && a.enabled && a.gameObject.activeInHierarchy) a.Evaluer();
                 }
             }
@@ -437,7 +378,6 @@ namespace UnityEngine
             GameObject copie = new GameObject(source.name, source.transform.GetType());
             copie.actif = source.actif;
             copie.layer = source.layer;
-            copie.tag = source.tag;
             table[source] = copie;
             table[source.transform] = copie.transform;
             CopierChamps(source.transform, copie.transform, table);

@@ -66,7 +66,6 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) { SetTexture(Shader.Noms[nameID], value); }
         public Texture GetTexture(string name) { return valeurs.TryGetValue(name, out object v) ? v as Texture : null; }
         public void SetFloat(string name, float value) { valeurs[name] = value; }
-        public float GetFloat(string name) { return valeurs.TryGetValue(name, out object v) && v is float f ? f : 0f; }
 
         public void EnableKeyword(string keyword) { motsCles.Add(keyword); }
         public bool IsKeywordEnabled(string keyword) { return motsCles.Contains(keyword); }

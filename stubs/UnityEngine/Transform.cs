@@ -1,5 +1,5 @@
 // Stand-in for Unity's Transform and the engine's small static services (Time, Input, KeyCode,
-// Debug, Resources, Physics, LayerMask, PlayerPrefs, Screen, Application), written from what the
+// Debug, Resources, Physics, LayerMask, PlayerPrefs, Screen), written from what the
 // mod calls.
 using System;
 using System.Collections;
@@ -43,7 +43,6 @@ namespace UnityEngine
             set { localRotation = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value; }
         }
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
         public Vector3 lossyScale { get { return parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale); } }
         public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
         public Vector3 right { get { return rotation * Vector3.right; } }
@@ -53,13 +52,8 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public Vector3 TransformVector(Vector3 v) { return localToWorldMatrix.MultiplyVector(v); }
-        public Vector3 InverseTransformVector(Vector3 v) { return worldToLocalMatrix.MultiplyVector(v); }
         public void LookAt(Vector3 cible) { Vector3 d = cible - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d); }
         public void LookAt(Transform cible) { LookAt(cible.position); }
-        public void Rotate(Vector3 euler) { localRotation = localRotation * Quaternion.Euler(euler); }
-        public void Translate(Vector3 d) { position += d; }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
@@ -106,7 +100,6 @@ namespace UnityEngine
             parentT.enfants.Insert(Mathf.Clamp(index, 0, parentT.enfants.Count), this);
         }
         public void SetAsFirstSibling() { SetSiblingIndex(0); }
-        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
     }
 
@@ -116,10 +109,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get { return deltaTime; } }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup { get { return unscaledTime; } }
     }
 
     public enum KeyCode
@@ -133,24 +123,16 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2
     }
 
-    /// <summary>Keys are pressed by the host (Appuyer) for the next frame, held with Tenir.</summary>
+    /// <summary>Keys are pressed by the host (Appuyer) for the next frame.</summary>
     public static class Input
     {
         private static readonly HashSet<KeyCode> appuyees = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> tenues = new HashSet<KeyCode>();
-        public static Vector3 mousePosition { get; set; }
 
         public static void Appuyer(KeyCode touche) { appuyees.Add(touche); }
-        public static void Tenir(KeyCode touche, bool oui) { if (oui) tenues.Add(touche); else tenues.Remove(touche); }
         internal static void Relacher() { appuyees.Clear(); }
 
         public static bool GetKeyDown(KeyCode key) { return appuyees.Contains(key); }
-        public static bool GetKey(KeyCode key) { return appuyees.Contains(key) || tenues.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return false; }
-        public static bool GetMouseButtonDown(int button) { return false; }
     }
-
-    public interface ILogHandler { }
 
     public static class Debug
     {
@@ -167,7 +149,6 @@ namespace UnityEngine
         {
             return Moteur.Vivants.OfType<T>().Where(o => o).ToArray();
         }
-        public static T Load<T>(string path) where T : Object { return null; }
     }
 
     public struct RaycastHit
@@ -175,13 +156,11 @@ namespace UnityEngine
         public Vector3 point;
         public Vector3 normal;
         public float distance;
-        public Collider collider;
     }
 
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
     }
 
     public struct Ray
@@ -236,20 +215,12 @@ namespace UnityEngine
 
     public static class PlayerPrefs
     {
-        private static readonly Dictionary<string, string> valeurs = new Dictionary<string, string>();
-        public static string GetString(string key, string defaultValue) { return valeurs.TryGetValue(key, out string v) ? v : defaultValue; }
-        public static void SetString(string key, string value) { valeurs[key] = value; }
+        public static string GetString(string key, string defaultValue) { return defaultValue; }
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-    }
-
-    public static class Application
-    {
-        public static string version { get { return "0.0.0"; } }
-        public static bool isBatchMode { get { return true; } }
     }
 }

@@ -16,12 +16,6 @@ public interface Interactable
     bool Interact(Humanoid user, bool hold, bool alt);
 }
 
-public interface Hoverable
-{
-    string GetHoverText();
-    string GetHoverName();
-}
-
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
@@ -58,7 +52,6 @@ public class GuiBar : MonoBehaviour
         if (m_bar != null) m_bar.color = color;
     }
     public void ResetColor() { SetColor(m_originalColor); }
-    public Color GetColor() { return m_bar != null ? m_bar.color : couleur; }
 }
 
 public class InventoryGui : MonoBehaviour
@@ -159,8 +152,6 @@ public class FejdStartup : MonoBehaviour
         finally { ZNetView.m_forceDisableInit = avant; }
         if (profile != null) m_playerInstance.GetComponent<Player>().m_customData = profile.m_customData;
     }
-    public void Apercu(PlayerProfile profile) { SetupCharacterPreview(profile); }
-    public GameObject Instance() { return m_playerInstance; }
 }
 
 public class Heightmap : MonoBehaviour
@@ -219,18 +210,11 @@ public class MaterialMan
 }
 
 /// <summary>An area that hurts and pushes what stands in it.</summary>
-public class Aoe : MonoBehaviour
-{
-    public HitData.DamageTypes m_damage;
-}
+public class Aoe : MonoBehaviour { }
 
 public class TimedDestruction : MonoBehaviour
 {
     public float m_timeout = 1f;
-    public bool m_triggerOnAwake;
-    private void Awake() { if (m_triggerOnAwake) Object.Destroy(gameObject, m_timeout); }
-    public void Trigger() { Object.Destroy(gameObject, m_timeout); }
-    public void Trigger(float timeout) { Object.Destroy(gameObject, timeout); }
 }
 
 public class Door : MonoBehaviour, Interactable
@@ -294,7 +278,6 @@ public class CookingStation : MonoBehaviour, Interactable
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public float m_cookTime = 10f;
     }
 
     public List<ItemConversion> m_conversion = new List<ItemConversion>();

@@ -13,7 +13,6 @@ using Object = UnityEngine.Object;
 
 public static class Monde
 {
-    private static readonly List<GameObject> prefabs = new List<GameObject>();
     private static readonly List<GameObject> objets = new List<GameObject>();
     public static GameObject Scene;
 
@@ -188,7 +187,6 @@ public static class Monde
     private static GameObject Prefab(string nom)
     {
         GameObject go = new GameObject(nom) { Modele = true };
-        prefabs.Add(go);
         return go;
     }
 

@@ -48,7 +48,7 @@ public class ObjectDB : MonoBehaviour
     public StatusEffect GetStatusEffect(int nameHash) { return m_StatusEffects.FirstOrDefault(s => s != null && s.NameHash() == nameHash); }
 }
 
-public class ItemDrop : MonoBehaviour, Interactable, Hoverable
+public class ItemDrop : MonoBehaviour, Interactable
 {
     public ItemData m_itemData = new ItemData();
 
@@ -58,8 +58,6 @@ public class ItemDrop : MonoBehaviour, Interactable, Hoverable
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, AttachAtgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
-        public int m_quality = 1;
         public bool m_equipped;
         public Vector2i m_gridPos;
         public SharedData m_shared = new SharedData();
@@ -80,7 +78,6 @@ public class ItemDrop : MonoBehaviour, Interactable, Hoverable
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime = 1800f;
-            public float m_foodRegen;
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_attackStatusEffect;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
@@ -125,8 +122,6 @@ public class ItemDrop : MonoBehaviour, Interactable, Hoverable
         ZNetScene.instance?.Destroy(gameObject);
         return true;
     }
-    public string GetHoverText() { return m_itemData.m_shared.m_name; }
-    public string GetHoverName() { return m_itemData.m_shared.m_name; }
 
     /// <summary>Drops a copy of the item's prefab at a place.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
@@ -269,7 +264,6 @@ public class Attack
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
-    public float m_speedFactor = 0.2f;
     public float m_attackDuree = 0.6f;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_startEffect = new EffectList();
@@ -356,11 +350,8 @@ public class HitData
     public float m_pushForce;
     public float m_staggerMultiplier = 1f;
     public float m_backstabBonus = 1f;
-    public Skills.SkillType m_skill;
-    public float m_skillRaiseAmount = 1f;
     public ZDOID m_attacker;
     public bool m_dodgeable;
-    public bool m_blockable;
 
     public void ApplyModifier(float multiplier) { m_damage.Modify(multiplier); }
     public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
@@ -383,7 +374,6 @@ public class StatusEffect : ScriptableObject
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public string m_stopMessage = "";
     public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
-    public EffectList m_startEffects = new EffectList();
     [NonSerialized] public float m_time;
     [NonSerialized] public Character m_character;
     private int m_nameHash;
@@ -427,7 +417,6 @@ public class SE_Stats : StatusEffect
     public float m_stealthModifier;
     public float m_sneakStaminaUseModifier;
     public float m_healthRegenMultiplier = 1f;
-    public float m_staminaRegenMultiplier = 1f;
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
 
     public override void ModifyWalkVelocity(ref Vector3 vel) { vel *= 1f + m_speedModifier; }
@@ -483,7 +472,6 @@ public class SEMan
     }
     public bool HaveStatusEffect(int nameHash) { return GetStatusEffect(nameHash) != null; }
     public StatusEffect GetStatusEffect(int nameHash) { return effets.FirstOrDefault(s => s.NameHash() == nameHash); }
-    public List<StatusEffect> GetStatusEffects() { return effets; }
 
     public void Update(float dt)
     {
@@ -547,7 +535,6 @@ public class Skills : MonoBehaviour
             return true;
         }
         private float GetNextLevelRequirement() { return Mathf.Pow(Mathf.Floor(m_level + 1f), 1.5f) * 0.5f + 0.5f; }
-        public float GetLevelPercentage() { return m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement()); }
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();

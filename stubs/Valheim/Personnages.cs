@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-public class Character : MonoBehaviour, Hoverable
+public class Character : MonoBehaviour
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
 
@@ -20,10 +20,8 @@ public class Character : MonoBehaviour, Hoverable
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
-    public float m_jumpForce = 8f;
     public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_deathEffects = new EffectList();
-    public EffectList m_hitEffects = new EffectList();
     public bool m_tamed;
     protected ZNetView m_nview;
     protected ZSyncAnimation m_zanim;
@@ -283,14 +281,15 @@ public class Humanoid : Character
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         inventory = inventory ?? m_inventory;
-        if (item == null || !inventory.ContainsItem(item)) return false;
-        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && this is Player p) return p.ConsumeItem(inventory, item, true);
-        return item.IsEquipable() && (IsItemEquiped(item) ? Retirer(item) : EquipItem(item));
+        if (item == null || !inventory.ContainsItem(item)) return;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && this is Player p) { p.ConsumeItem(inventory, item, true); return; }
+        if (!item.IsEquipable()) return;
+        if (IsItemEquiped(item)) UnequipItem(item);
+        else EquipItem(item);
     }
-    private bool Retirer(ItemDrop.ItemData item) { UnequipItem(item); return true; }
 
     /// <summary>Starts the current weapon's attack (or secondary attack); it lasts a moment.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -348,7 +347,6 @@ public class Player : Humanoid
         public float m_time;
         public float m_health;
         public float m_stamina;
-        public float m_eitr;
         public bool CanEatAgain() { return m_time < m_item.m_shared.m_foodBurnTime / 2f; }
     }
 
@@ -535,7 +533,6 @@ public class BaseAI : MonoBehaviour
     public static readonly List<BaseAI> BaseAIInstances = new List<BaseAI>();
     protected Character m_character;
     protected ZNetView m_nview;
-    protected float m_finFuite;
 
     protected virtual void Awake()
     {
@@ -598,7 +595,7 @@ public class MonsterAI : BaseAI
     public GameObject GetFollowTarget() { return m_follow; }
 }
 
-public class Tameable : MonoBehaviour, Interactable, Hoverable
+public class Tameable : MonoBehaviour, Interactable
 {
     public float m_fedDuration = 600f;
     private ZNetView m_nview;
@@ -609,8 +606,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     /// <summary>The animal has eaten: it is fed for m_fedDuration seconds.</summary>
     public void OnConsumedItem(ItemDrop item) { m_nourri = ZNet.instance.GetTimeSeconds(); }
     public bool Interact(Humanoid user, bool hold, bool alt) { return GetComponent<Character>()?.IsTamed() ?? false; }
-    public string GetHoverText() { return GetComponent<Character>()?.GetHoverName() ?? ""; }
-    public string GetHoverName() { return GetHoverText(); }
 }
 
 public class Procreation : MonoBehaviour
@@ -620,7 +615,6 @@ public class Procreation : MonoBehaviour
     public int m_maxCreatures = 4;
     public float m_partnerCheckRange = 3f;
     public float m_pregnancyChance = 0.5f;
-    public float m_pregnancyDuration = 10f;
     public int m_requiredLovePoints = 4;
     public GameObject m_offspring;
     public int m_minOffspringLevel;
@@ -715,11 +709,8 @@ public class ZSyncAnimation : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetFloat(int hash, float value) { if (m_animator != null) m_animator.SetFloat(hash, value); }
     public void SetFloat(string name, float value) { SetFloat(Animator.StringToHash(name), value); }
-    public void SetBool(int hash, bool value) { if (m_animator != null) m_animator.SetBool(hash, value); }
-    public void SetBool(string name, bool value) { SetBool(Animator.StringToHash(name), value); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetTrigger(string name) { if (m_animator != null) m_animator.SetTrigger(name); }
-    public void SetSpeed(float speed) { if (m_animator != null) m_animator.speed = speed; }
 }
 
 public class CharacterAnimEvent : MonoBehaviour { }
@@ -727,8 +718,6 @@ public class CharacterAnimEvent : MonoBehaviour { }
 public class VisEquipment : MonoBehaviour
 {
     public Transform m_rightHand;
-    public Transform m_leftHand;
-    public Transform m_helmet;
 }
 
 public class Ragdoll : MonoBehaviour

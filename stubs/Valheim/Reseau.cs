@@ -115,8 +115,6 @@ public class ZDO
     public ZDOID GetZDOID(string name) { return GetZDOID(GetHashZDOID(name)); }
 
     public bool IsOwner() { return true; }
-    public long GetOwner() { return ZNet.Id; }
-    public void SetOwner(long uid) { }
     public Vector3 GetPosition() { return m_position; }
 }
 
@@ -146,9 +144,6 @@ public static class ZDOVars
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_maxHealth = "max_health".GetStableHashCode();
     public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
-    public static readonly int s_pregnant = "pregnant".GetStableHashCode();
-    public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
-    public static readonly int s_follow = "follow".GetStableHashCode();
 }
 
 public class ZNetView : MonoBehaviour
@@ -156,7 +151,6 @@ public class ZNetView : MonoBehaviour
     public const long Everybody = 0L;
     /// <summary>While set, a new ZNetView makes no ZDO (copies of prefabs made for effects).</summary>
     public static bool m_forceDisableInit;
-    public bool m_persistent = true;
     private ZDO zdo;
     private readonly Dictionary<int, Delegate> rpcs = new Dictionary<int, Delegate>();
 
@@ -178,13 +172,11 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() { return zdo; }
     public bool IsValid() { return zdo != null; }
     public bool IsOwner() { return zdo != null; }
-    public void ClaimOwnership() { }
 
     public void Register(string name, Action<long> f) { rpcs[name.GetStableHashCode()] = f; }
     public void Register<T>(string name, Action<long, T> f) { rpcs[name.GetStableHashCode()] = f; }
     public void Register<T, U>(string name, Action<long, T, U> f) { rpcs[name.GetStableHashCode()] = f; }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { rpcs[name.GetStableHashCode()] = f; }
-    public void Unregister(string name) { rpcs.Remove(name.GetStableHashCode()); }
 
     /// <summary>To the owner: here, this peer.</summary>
     public void InvokeRPC(string method, params object[] parameters) { InvokeRPC(ZNet.Id, method, parameters); }
@@ -208,7 +200,6 @@ public class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
-        public long m_userInfo;
         public ZDOID m_characterID;
         public bool m_publicPosition;
         public Vector3 m_position;
@@ -220,15 +211,12 @@ public class ZNet : MonoBehaviour
     private void Update() { Horloge += Time.deltaTime; }
 
     public double GetTimeSeconds() { return Horloge; }
-    public static long GetUID() { return Id; }
-    public bool IsServer() { return true; }
 
     public List<PlayerInfo> GetPlayerList()
     {
         return Player.GetAllPlayers().Select(p => new PlayerInfo
         {
             m_name = p.GetPlayerName(),
-            m_userInfo = Id,
             m_characterID = p.GetZDOID(),
             m_publicPosition = true,
             m_position = p.transform.position,
