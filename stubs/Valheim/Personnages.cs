@@ -440,7 +440,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool InMinorAction() { return Time.time < m_finActionMineure; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool InMinorActionSlowdown() { return InMinorAction(); }
+    public bool InMinorActionSlowdown() { return Time.time < m_finActionMineure; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override string GetHoverText() { return GetPlayerName(); }
