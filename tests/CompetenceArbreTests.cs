@@ -301,11 +301,11 @@ namespace SheWolf.Tests
                 TransformationTests.Touche(KeyCode.Alpha3);
                 Assert.True(p.IsDodgeInvincible());
                 float vie = p.GetHealth();
-                p.Damage(new HitData { m_damage = { m_blunt = 5f }, m_dodgeable = true });
+                p.Damage(CorpsTests.Coup());
                 Assert.Equal(vie, p.GetHealth());
                 Moteur.Avancer(0.6f);
                 Assert.InRange((p.transform.position - depart).z, 9f, 11f);
-                p.Damage(new HitData { m_damage = { m_blunt = 5f }, m_dodgeable = true });
+                p.Damage(CorpsTests.Coup());
                 Assert.True(p.GetHealth() < vie);
                 Assert.Equal((35f + 25f) * 1.44f * 1.15f, loup.GetMaxHealth() - loup.GetHealth(), 1);
                 Moteur.Avancer(1f);

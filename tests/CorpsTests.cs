@@ -113,6 +113,9 @@ namespace SheWolf.Tests
             }
         }
 
+        /// <summary>A blow that a dodge keeps off.</summary>
+        internal static HitData Coup() => new HitData { m_damage = { m_blunt = 5f }, m_dodgeable = true };
+
         internal static void Commandes(Player p, Vector3 dir, bool attaque = false, bool secondaire = false, bool garde = false, bool saut = false, bool accroupi = false, bool esquive = false, bool course = false)
             => p.SetControls(dir, attaque, attaque, secondaire, secondaire, garde, garde, saut, accroupi, course, false, esquive);
 
@@ -180,7 +183,6 @@ namespace SheWolf.Tests
             Assert.False(p.InAttack() || p.InDodge());
             Moteur.Avancer(1f);
             p = TransformationTests.Boire();
-            HitData Coup() => new HitData { m_damage = { m_blunt = 5f }, m_dodgeable = true };
             try
             {
                 p.transform.rotation = Quaternion.identity;

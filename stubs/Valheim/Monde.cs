@@ -140,8 +140,8 @@ public static class Monde
         {
             GameObject effet = Prefab(nom);
             ParticleSystemRenderer rendu = effet.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>();
-            if (nom == "fx_perfectdodge") rendu.sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "pixel_additive" };
-            if (nom == "fx_GP_Activation") rendu.sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "light_glow" };
+            string matiere = nom == "fx_perfectdodge" ? "pixel_additive" : nom == "fx_GP_Activation" ? "light_glow" : null;
+            if (matiere != null) rendu.sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = matiere };
             scene.m_nonNetViewPrefabs.Add(effet);
         }
         ObjectDB db = Scene.AddComponent<ObjectDB>();
@@ -186,8 +186,7 @@ public static class Monde
     /// <summary>A prefab: it sleeps under the inactive root until copied.</summary>
     private static GameObject Prefab(string nom)
     {
-        GameObject go = new GameObject(nom) { Modele = true };
-        return go;
+        return new GameObject(nom) { Modele = true };
     }
 
     private static ItemDrop.ItemData.SharedData Objet(string nom, ItemDrop.ItemData.ItemType type, string jeton)
