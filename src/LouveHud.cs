@@ -69,6 +69,9 @@ public partial class LouveHud : MonoBehaviour
   private CanvasGroup? santeDuJeu;
   private Vector3 pouvoirDuJeuOrigine;
   private bool pouvoirDuJeuDeplace;
+  private Vector3 barresDuJeuOrigine;
+  private Vector3 eitrDuJeuOrigine;
+  private bool barresDuJeuDeplacees;
   private readonly List<GameObject> decors = new();
   // HashSet pour ne pas recréer le cadre ni muter le fond à chaque image.
   // A HashSet, so no frame is rebuilt and no background mutated at every frame.
@@ -181,6 +184,13 @@ public partial class LouveHud : MonoBehaviour
     // The power is put back only if it was moved, since its original position is stored only then.
     if (pouvoirDuJeuDeplace && hud != null && hud.m_gpRoot != null) hud.m_gpRoot.localPosition = pouvoirDuJeuOrigine;
     pouvoirDuJeuDeplace = false;
+    // The bars likewise go back to where they were before the first move.
+    if (barresDuJeuDeplacees && hud != null)
+    {
+      if (hud.m_staminaBar2Root != null) hud.m_staminaBar2Root.localPosition = barresDuJeuOrigine;
+      if (hud.m_eitrBarRoot != null) hud.m_eitrBarRoot.localPosition = eitrDuJeuOrigine;
+    }
+    barresDuJeuDeplacees = false;
     // Les fonds retrouvent leur couleur première. Backgrounds get their own colour back.
     foreach (KeyValuePair<Image, Color> f in fondsDuJeu)
       if (f.Key != null) f.Key.color = f.Value;
@@ -542,8 +552,16 @@ public partial class LouveHud : MonoBehaviour
     float sousLouve = racine.TransformPoint(new Vector3(0f, racine.rect.yMin + 161f + 14f, 0f)).y;
     if (sousLouve - basBarres <= 0.5f) return;
     Vector3 delta = new(0f, sousLouve - basBarres, 0f);
-    barres.position += delta;
     RectTransform? eitr = hud!.m_eitrBarRoot;
+    // The original positions are captured once, before the first move, so Desactiver can put
+    // them back.
+    if (!barresDuJeuDeplacees)
+    {
+      barresDuJeuOrigine = barres.localPosition;
+      if (eitr != null) eitrDuJeuOrigine = eitr.localPosition;
+      barresDuJeuDeplacees = true;
+    }
+    barres.position += delta;
     // The eitr bar moves by the same amount only when it is not a child of the stamina root;
     // otherwise it would be moved twice.
     if (eitr != null && !eitr.IsChildOf(barres)) eitr.position += delta;

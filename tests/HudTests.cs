@@ -27,12 +27,15 @@ namespace SheWolf.Tests
             Hud hud = Hud.instance;
             Sprite reticule = hud.m_crosshair.sprite;
             Color vie = hud.m_healthBarFast.m_bar.color, endurance = hud.m_staminaBar2Fast.m_bar.color;
+            Vector3 barres = hud.m_staminaBar2Root.position, eitr = hud.m_eitrBarRoot.position;
             void CommeLeJeu()
             {
                 Assert.True(Calque == null || !Calque.gameObject.activeSelf);
                 Assert.Same(reticule, hud.m_crosshair.sprite);
                 Assert.Equal(vie, hud.m_healthBarFast.m_bar.color);
                 Assert.Equal(endurance, hud.m_staminaBar2Fast.m_bar.color);
+                Assert.Equal(barres, hud.m_staminaBar2Root.position);
+                Assert.Equal(eitr, hud.m_eitrBarRoot.position);
                 CanvasGroup sante = hud.m_healthPanel.GetComponent<CanvasGroup>();
                 Assert.True(sante == null || sante.alpha == 1f);
             }
@@ -46,6 +49,8 @@ namespace SheWolf.Tests
                 Assert.Equal(new Color(0.78f, 0.1f, 0.07f), hud.m_healthBarFast.m_bar.color);
                 Assert.Equal(Ambre, hud.m_staminaBar2Fast.m_bar.color);
                 Assert.Equal(0f, hud.m_healthPanel.GetComponent<CanvasGroup>().alpha);
+                // The game's bars stand above the she-wolf's plates.
+                Assert.True(hud.m_staminaBar2Root.position.y > barres.y && hud.m_eitrBarRoot.position.y > eitr.y);
 
                 LouveHud.Active.Value = false;
                 Moteur.Frame();
