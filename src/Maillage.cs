@@ -92,8 +92,10 @@ public class Maillage
     {
         int centreIdx = Sommet(centre, normale, new Vector2(0.5f, 0.5f));
         int[] bord = new int[cotes + 1];
+        // Rim texture coordinates go round the circle of radius 0.5 about the centre's.
         for (int c = 0; c <= cotes; c++)
-            bord[c] = Sommet(sommets[anneau + c], normale, new Vector2(0.5f, 0.5f));
+            bord[c] = Sommet(sommets[anneau + c], normale, new Vector2(
+                0.5f + 0.5f * Mathf.Cos(Mathf.PI * 2f * c / cotes), 0.5f + 0.5f * Mathf.Sin(Mathf.PI * 2f * c / cotes)));
         for (int c = 0; c < cotes; c++)
             tri.AddRange(debut ? [bord[c + 1], bord[c], centreIdx] : [bord[c], bord[c + 1], centreIdx]);
     }
@@ -130,7 +132,7 @@ public class Maillage
         {
             float theta = Mathf.PI * 2f * k / cotes;
             Sommet(centre + (droite * Mathf.Cos(theta) + haut * Mathf.Sin(theta)) * rayon, normale,
-                new Vector2(0.5f, 0.5f));
+                new Vector2(0.5f + 0.5f * Mathf.Cos(theta), 0.5f + 0.5f * Mathf.Sin(theta)));
         }
         for (int k = 0; k < cotes; k++)
             tri.AddRange([premier + k, premier + k + 1, centreIdx]);

@@ -150,6 +150,10 @@ namespace SheWolf.Tests
                 Assert.Equal("Neck", collier.parent.name);
                 Assert.False(collier.gameObject.activeSelf);
                 Assert.Equal("Head", os.Single(t => t.name == "Louve_Meche").parent.name);
+                // The collar's medal (disks) and the lock's capped strands have a tangent at every vertex.
+                foreach (string nom in new[] { "Louve_Collier", "Louve_Meche" })
+                    Assert.DoesNotContain(os.Single(t => t.name == nom).GetComponent<MeshFilter>().sharedMesh.tangents,
+                        t => new Vector3(t.x, t.y, t.z).sqrMagnitude < 0.5f);
                 SkinnedMeshRenderer peau = visuel.GetComponentInChildren<SkinnedMeshRenderer>();
                 Assert.NotNull(visuel.GetComponent<MarquesLouve>());
                 Assert.Equal("Louve_Marques", peau.material.GetTexture("_EmissionMap").name);
