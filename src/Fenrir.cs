@@ -462,6 +462,7 @@ namespace MelvoLin
         private Color couleur;
         private float prochain;
         private bool parti;
+        private Material materiau;
 
         private static readonly int IdCouleur = Shader.PropertyToID("_Color");
         private static readonly int IdEmission = Shader.PropertyToID("_EmissionColor");
@@ -494,6 +495,7 @@ namespace MelvoLin
                 {
                     // Reading material makes a per-instance copy, so only this wolf darkens.
                     var mat = cape.material;     // assombri
+                    materiau = mat;              // détruite avec lui dans OnDestroy
                     mat.SetColor(IdCouleur, new Color(0.10f, 0.11f, 0.14f, 1f));
                     mat.EnableKeyword("_EMISSION"); mat.SetColor(IdEmission, couleur * 0.85f);
 
@@ -528,6 +530,11 @@ namespace MelvoLin
                 // Failure here only loses the looks; resistances above are already applied.
                 Debug.LogWarning($"[{Hote.Nom}] Allure d'un loup-esprit : {e.Message}");
             }
+        }
+
+        private void OnDestroy()
+        {
+            if (materiau != null) Destroy(materiau);
         }
 
         // Au moins résistant, sans rien enlever à une résistance plus forte.

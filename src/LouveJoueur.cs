@@ -40,6 +40,7 @@ namespace MelvoLin
         private CharacterAnimEvent evtLouve;
         private float prochainMasquage;
         private GameObject collier;
+        private GameObject meche;
         private Transform anneau;
         private GameObject corde;
         private Mesh maillageCorde;
@@ -713,12 +714,21 @@ namespace MelvoLin
             {
                 CompetenceLoup.Oublier();
             }
+            // Les maillages faits pour cette louve partent avec elle.
+            foreach (GameObject fait in new[] { collier, meche })
+            {
+                if (fait != null)
+                {
+                    Destroy(fait.GetComponent<MeshFilter>().sharedMesh);
+                }
+            }
             if (Visuel != null)
             {
                 Destroy(Visuel);
             }
             Visuel = null;
             collier = null;
+            meche = null;
             anneau = null;
             osCou = osTete = osMachoire = null;
             hurlementDebut = -99f;
@@ -783,7 +793,7 @@ namespace MelvoLin
             Vector3 axe = dirTete.normalized;
             Vector3 centre = base_ + axe * (longueur * 0.35f);
             Vector3[] monde = PointsMonde(peau);
-            Meche.Construire(peau, monde, tete, Visuel.transform.forward, Visuel.layer);
+            meche = Meche.Construire(peau, monde, tete, Visuel.transform.forward, Visuel.layer);
             // The collar's "down" direction is the world vertical flattened onto the plane of the
             // neck. If the neck is nearly vertical, the world forward axis is used instead.
             Vector3 bas = Vector3.ProjectOnPlane(Vector3.down, axe).normalized;

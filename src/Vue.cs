@@ -479,9 +479,12 @@ namespace MelvoLin
                 .GroupBy(i => poids[i].boneIndex0 < os.Length ? os[poids[i].boneIndex0].name
                                                               : "queue ajoutée " + ((poids[i].boneIndex0 - os.Length) / 4 + 1))
                 .Select(g => g.Key + " x" + g.Count());
-            return string.Format("{0} : {1} sommets, {2} poses, {3} queues ; sommets ajoutés par os : {4}",
+            var bilan = string.Format("{0} : {1} sommets, {2} poses, {3} queues ; sommets ajoutés par os : {4}",
                 ressource, modele.Maillage.vertexCount, modele.Maillage.bindposes.Length, modele.Ecarts.Length,
                 string.Join(", ", ajouts));
+            // The mesh served only to be counted.
+            UnityEngine.Object.Destroy(modele.Maillage);
+            return bilan;
         }
     }
 
