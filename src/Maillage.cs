@@ -94,8 +94,10 @@ public class Maillage
         int[] bord = new int[cotes + 1];
         // Rim texture coordinates go round the circle of radius 0.5 about the centre's.
         for (int c = 0; c <= cotes; c++)
-            bord[c] = Sommet(sommets[anneau + c], normale, new Vector2(
-                0.5f + 0.5f * Mathf.Cos(Mathf.PI * 2f * c / cotes), 0.5f + 0.5f * Mathf.Sin(Mathf.PI * 2f * c / cotes)));
+        {
+            float theta = Mathf.PI * 2f * c / cotes;
+            bord[c] = Sommet(sommets[anneau + c], normale, new Vector2(0.5f + 0.5f * Mathf.Cos(theta), 0.5f + 0.5f * Mathf.Sin(theta)));
+        }
         for (int c = 0; c < cotes; c++)
             tri.AddRange(debut ? [bord[c + 1], bord[c], centreIdx] : [bord[c], bord[c + 1], centreIdx]);
     }
