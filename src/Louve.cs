@@ -26,8 +26,8 @@ public static class Louve
     public const string CleLouve = "ralvevel_louve";
     public const string CleLaisse = "ralvevel_louve_laisse";
     public const string RpcLaisse = "RalvevelLouve_Laisse";
-    public static readonly int HashLouve = "ralvevel_louve".GetStableHashCode();
-    public static readonly KeyValuePair<int, int> HashLaisse = ZDO.GetHashZDOID("ralvevel_louve_laisse");
+    public static readonly int HashLouve = CleLouve.GetStableHashCode();
+    public static readonly KeyValuePair<int, int> HashLaisse = ZDO.GetHashZDOID(CleLaisse);
 
     private static ItemDrop crocs;
     private static Attack[] combo;
@@ -275,7 +275,7 @@ public static class Louve
             ?? db.m_items.FirstOrDefault(i => i != null
                 && i.GetComponent<ItemDrop>() is { } d
                 && d.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable
-                && i.GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect != null);
+                && d.m_itemData.m_shared.m_consumeStatusEffect != null);
         if (modele == null)
         {
             return null;
@@ -345,30 +345,30 @@ public static class Louve
         }, 16);
 
         // Cordelette : anneau autour du col.
-        var bouchon = new List<Vector3>();
+        var anneau = new List<Vector3>();
         // 25 points from 0 to 2 pi: the last point repeats the first so the ring closes.
         for (int i = 0; i <= 24; i++)
         {
             float angle = 2 * Mathf.PI * i / 24;
-            bouchon.Add(new Vector3(Mathf.Cos(angle) * 0.0102f, 0.082f, Mathf.Sin(angle) * 0.0102f));
+            anneau.Add(new Vector3(Mathf.Cos(angle) * 0.0102f, 0.082f, Mathf.Sin(angle) * 0.0102f));
         }
 
-        Maillage.Reperes(bouchon, Vector3.up, out Vector3[] t1, out Vector3[] n1);
-        float[] r1 = Enumerable.Repeat(0.0016f, bouchon.Count).ToArray();
-        m.Tube(2, bouchon, t1, n1, r1, r1, 8, 2f, false, false);
+        Maillage.Reperes(anneau, Vector3.up, out Vector3[] t1, out Vector3[] n1);
+        float[] r1 = Enumerable.Repeat(0.0016f, anneau.Count).ToArray();
+        m.Tube(2, anneau, t1, n1, r1, r1, 8, 2f, false, false);
 
         // Brin de la cordelette qui pend le long du flacon.
-        var nez = new List<Vector3>
+        var brin = new List<Vector3>
         {
             new Vector3(0f, 0.082f, -0.0105f), new Vector3(0f, 0.075f, -0.018f),
             new Vector3(0f, 0.068f, -0.027f), new Vector3(0f, 0.061f, -0.0355f),
         };
-        Maillage.Reperes(nez, Vector3.right, out Vector3[] t2, out Vector3[] n2);
-        float[] r2 = Enumerable.Repeat(0.0012f, nez.Count).ToArray();
-        m.Tube(2, nez, t2, n2, r2, r2, 6, 2f, true, true);
+        Maillage.Reperes(brin, Vector3.right, out Vector3[] t2, out Vector3[] n2);
+        float[] r2 = Enumerable.Repeat(0.0012f, brin.Count).ToArray();
+        m.Tube(2, brin, t2, n2, r2, r2, 6, 2f, true, true);
 
         // Pendentif-croc : effilé et légèrement recourbé.
-        var corde = new List<Vector3>();
+        var croc = new List<Vector3>();
         var rayons = new List<float>();
         const int anneaux = 10;
         for (int i = 0; i <= anneaux; i++)
@@ -376,14 +376,14 @@ public static class Louve
             float t = (float)i / anneaux;
             // The fang goes down 2.7 cm and bends outward along t squared, so the curve grows
             // towards the tip.
-            corde.Add(new Vector3(0f, 0.061f - (0.027f * t), -0.037f - (0.007f * t * t)));
+            croc.Add(new Vector3(0f, 0.061f - (0.027f * t), -0.037f - (0.007f * t * t)));
             // The radius shrinks from 4.8 mm to 0.4 mm; the exponent 0.9 makes the taper a little
             // faster than linear.
             rayons.Add(Mathf.Lerp(0.0048f, 0.0004f, Mathf.Pow(t, 0.9f)));
         }
 
-        Maillage.Reperes(corde, Vector3.right, out Vector3[] t3, out Vector3[] n3);
-        m.Tube(3, corde, t3, n3, rayons, rayons, 10, 2f, true, false);
+        Maillage.Reperes(croc, Vector3.right, out Vector3[] t3, out Vector3[] n3);
+        m.Tube(3, croc, t3, n3, rayons, rayons, 10, 2f, true, false);
 
         // The order matches the part indices given to Tube: 0 glass, 1 cork, 2 cord, 3 fang.
         materiaux = new[]
@@ -469,9 +469,8 @@ public static class Louve
 
         // The mead cauldron is preferred; the ordinary cauldron is only a fallback. Recipe
         // stations come before scene prefabs, so the first match among recipes wins.
-        CraftingStation station = stations.FirstOrDefault(s => s.m_name == "$piece_meadcauldron")
+        return stations.FirstOrDefault(s => s.m_name == "$piece_meadcauldron")
             ?? stations.FirstOrDefault(s => s.m_name == "$piece_cauldron");
-        return station;
     }
 
     // Enregistrement dans la scène : gouttes ajoutées aux drops du loup, recette liée au
@@ -564,10 +563,10 @@ public static class Louve
 
         GameObject loup = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Wolf") : null;
         Humanoid loupHumanoide = loup != null ? loup.GetComponent<Humanoid>() : null;
-        ItemDrop roues = joueur.m_unarmedWeapon;
+        ItemDrop mainsNues = joueur.m_unarmedWeapon;
         // Without the wolf prefab or a bare-hand weapon, no fangs are made and null is returned;
         // the next call tries again.
-        if (loupHumanoide == null || roues == null)
+        if (loupHumanoide == null || mainsNues == null)
         {
             return null;
         }
@@ -603,10 +602,10 @@ public static class Louve
                 ?? attaques.First()).m_itemData.m_shared.m_attack;
         Attack mordille = Anim("attack1");
         Attack coupDePatte = Anim("attack2");
-        Attack mirroir = Anim("attack3");
+        Attack coupFinal = Anim("attack3");
 
         // Copie de l'arme à mains nues, rebaptisée et réglée pour les crocs.
-        GameObject prefab = UnityEngine.Object.Instantiate(roues.gameObject, Hote.Conteneur(), false);
+        GameObject prefab = UnityEngine.Object.Instantiate(mainsNues.gameObject, Hote.Conteneur(), false);
         prefab.name = "LouveCrocs";
 
         var crocsDrop = prefab.GetComponent<ItemDrop>();
@@ -628,13 +627,13 @@ public static class Louve
         {
             Coup(mordille, endurance: 8f, degats: 1f, force: 1f, etourdissement: 1f),
             Coup(coupDePatte, endurance: 8f, degats: 1.1f, force: 1f, etourdissement: 1f),
-            Coup(mirroir, endurance: 12f, degats: 1.4f, force: 1.8f, etourdissement: BoostDegatsAncien, angle: 100f),
+            Coup(coupFinal, endurance: 12f, degats: 1.4f, force: 1.8f, etourdissement: 1.5f, angle: 100f),
         };
         // The combo starts on its first strike; PreparerAttaque replaces it before each primary
         // attack.
         infos.m_attack = combo[0];
         // The pounce reuses the bite with 1.5 times the damage and force, and costs 24 stamina.
-        infos.m_secondaryAttack = Coup(mordille, endurance: 24f, degats: BoostDegatsAncien, force: BoostDegatsAncien, etourdissement: 0.6f);
+        infos.m_secondaryAttack = Coup(mordille, endurance: 24f, degats: 1.5f, force: 1.5f, etourdissement: 0.6f);
 
         return crocs = crocsDrop;
     }

@@ -51,7 +51,7 @@ namespace MelvoLin
         private bool echecVisuel;
         private int coupPrevu;
         private bool invincibleReseau;
-        private float holderAbsentDepuis;
+        private float tenantAbsentDepuis;
         private float prochaineTeleportation;
         private float prochainRappel;
         private float prochainInstinct;
@@ -111,9 +111,9 @@ namespace MelvoLin
             Tous[joueur] = this;
             if (nview != null && nview.GetZDO() != null)
             {
-                nview.Register<ZDOID>("RalvevelLouve_Laisse", RPC_Laisse);
-                nview.Register("RalvevelLouve_Hurler", RPC_Hurler);
-                nview.Register<int, Vector3, Vector3>("Louve_Magie", RPC_Magie);
+                nview.Register<ZDOID>(MelvoLin.Louve.RpcLaisse, RPC_Laisse);
+                nview.Register(Hurlement.Rpc, RPC_Hurler);
+                nview.Register<int, Vector3, Vector3>(MagieLouve.Rpc, RPC_Magie);
             }
             restaurationA = Time.time + 2f;
         }
@@ -528,7 +528,7 @@ namespace MelvoLin
             {
                 return false;
             }
-            nview.InvokeRPC(ZNetView.Everybody, "RalvevelLouve_Hurler");
+            nview.InvokeRPC(ZNetView.Everybody, Hurlement.Rpc);
             CompetenceLoup.Hurlement(joueur);
             return true;
         }
@@ -787,11 +787,11 @@ namespace MelvoLin
             }
 
             // Axe du cou, de l'os du cou vers la tête ; le collier est centré au tiers de cette longueur.
-            Vector3 base_ = cou.position;
-            Vector3 dirTete = tete != null && tete != cou ? tete.position - base_ : cou.TransformDirection(Vector3.up);
+            Vector3 baseCou = cou.position;
+            Vector3 dirTete = tete != null && tete != cou ? tete.position - baseCou : cou.TransformDirection(Vector3.up);
             float longueur = Mathf.Max(0.05f, dirTete.magnitude);
             Vector3 axe = dirTete.normalized;
-            Vector3 centre = base_ + axe * (longueur * 0.35f);
+            Vector3 centre = baseCou + axe * (longueur * 0.35f);
             Vector3[] monde = PointsMonde(peau);
             meche = Meche.Construire(peau, monde, tete, Visuel.transform.forward, Visuel.layer);
             // The collar's "down" direction is the world vertical flattened onto the plane of the
@@ -848,20 +848,20 @@ namespace MelvoLin
                 float a = Mathf.PI * 2f * i / 36f;
                 arceauPts.Add(centre + bas * (Mathf.Cos(a) * rayonBas) + cote * (Mathf.Sin(a) * rayonCote));
             }
-            Vector3[] tangArceau = new Vector3[arceauPts.Count];
-            Vector3[] axeArceau = new Vector3[arceauPts.Count];
+            Vector3[] droitesArceau = new Vector3[arceauPts.Count];
+            Vector3[] hautsArceau = new Vector3[arceauPts.Count];
             for (int i = 0; i < arceauPts.Count; i++)
             {
                 Vector3 tangente = (arceauPts[Mathf.Min(arceauPts.Count - 1, i + 1)]
                     - arceauPts[Mathf.Max(0, i - 1)]).normalized;
-                Vector3 rayonAnneau = (arceauPts[i] - centre).normalized;
-                axeArceau[i] = rayonAnneau;
-                tangArceau[i] = Vector3.Cross(rayonAnneau, tangente).normalized;
+                Vector3 rayonArceau = (arceauPts[i] - centre).normalized;
+                hautsArceau[i] = rayonArceau;
+                droitesArceau[i] = Vector3.Cross(rayonArceau, tangente).normalized;
             }
             // The tube is 42 % of the larger radius, kept between 2 and 5 cm, and is then
             // flattened to half of that with a thickness of 8 mm.
             float rayonTube = Mathf.Clamp(Mathf.Max(rayonBas, rayonCote) * 0.42f, 0.02f, 0.05f);
-            forme.Tube(0, arceauPts, tangArceau, axeArceau,
+            forme.Tube(0, arceauPts, droitesArceau, hautsArceau,
                 Enumerable.Repeat(rayonTube * 0.5f, arceauPts.Count).ToArray(),
                 Enumerable.Repeat(0.008f, arceauPts.Count).ToArray(), 12, 4f, false, false);
 
@@ -930,16 +930,16 @@ namespace MelvoLin
                         // towards the origin in proportion to their weight.
                         monde[i] = os[i] != null ? os[i].localToWorldMatrix * liaisons[i] : Matrix4x4.zero;
                     }
-                    Vector3[] soude = new Vector3[sommets.Length];
+                    Vector3[] sommetsPoses = new Vector3[sommets.Length];
                     for (int i = 0; i < sommets.Length; i++)
                     {
                         BoneWeight p = poids[i];
-                        soude[i] = monde[p.boneIndex0].MultiplyPoint3x4(sommets[i]) * p.weight0
+                        sommetsPoses[i] = monde[p.boneIndex0].MultiplyPoint3x4(sommets[i]) * p.weight0
                                  + monde[p.boneIndex1].MultiplyPoint3x4(sommets[i]) * p.weight1
                                  + monde[p.boneIndex2].MultiplyPoint3x4(sommets[i]) * p.weight2
                                  + monde[p.boneIndex3].MultiplyPoint3x4(sommets[i]) * p.weight3;
                     }
-                    return soude;
+                    return sommetsPoses;
                 }
             }
             Mesh figé = new Mesh();
@@ -947,9 +947,9 @@ namespace MelvoLin
             Vector3[] depuisMesh = figé.vertices;
             Destroy(figé);
             Matrix4x4 m = peau.transform.localToWorldMatrix;
-            Matrix4x4 ls = Matrix4x4.TRS(peau.transform.position, peau.transform.rotation, Vector3.one);
+            Matrix4x4 matriceSansEchelle = Matrix4x4.TRS(peau.transform.position, peau.transform.rotation, Vector3.one);
             Vector3[] avecEchelle = depuisMesh.Select(p => m.MultiplyPoint3x4(p)).ToArray();
-            Vector3[] sansEchelle = depuisMesh.Select(p => ls.MultiplyPoint3x4(p)).ToArray();
+            Vector3[] sansEchelle = depuisMesh.Select(p => matriceSansEchelle.MultiplyPoint3x4(p)).ToArray();
             // Keeps whichever version, with or without the renderer's scale, has a diagonal
             // closest to the renderer's bounds, since BakeMesh may or may not apply the scale.
             return Mathf.Abs(Boite(avecEchelle).size.magnitude - peau.bounds.size.magnitude)
@@ -1062,7 +1062,7 @@ namespace MelvoLin
             {
                 nview.GetZDO().Set(MelvoLin.Louve.HashLaisse, tenant);
                 joueur.Message(MessageHud.MessageType.Center, Textes.T("laisse_passee_par", nomTenant));
-                holderAbsentDepuis = 0f;
+                tenantAbsentDepuis = 0f;
             }
         }
 
@@ -1088,15 +1088,15 @@ namespace MelvoLin
             if (cible == null)
             {
                 // Position du tenant inconnue : on attend un peu, puis on lâche la laisse.
-                holderAbsentDepuis += Time.deltaTime;
+                tenantAbsentDepuis += Time.deltaTime;
                 // After 10 s with no known position for the holder, the leash is released.
-                if (holderAbsentDepuis > 10f)
+                if (tenantAbsentDepuis > 10f)
                 {
                     nview.GetZDO().Set(MelvoLin.Louve.HashLaisse, ZDOID.None);
                 }
                 return;
             }
-            holderAbsentDepuis = 0f;
+            tenantAbsentDepuis = 0f;
             float distance = Vector3.Distance(cible.Value, joueur.transform.position);
             float longueur = Mathf.Max(1f, MelvoLin.Louve.LongueurLaisse.Value);
 
@@ -1246,14 +1246,14 @@ namespace MelvoLin
                 cordeNormales = new Vector3[cordeSommets.Length];
             }
 
-            float corde_ = Vector3.Distance(a, b);
+            float ecart = Vector3.Distance(a, b);
             // Sag of the leash. For a slack rope of length L spanning a distance d, a parabola
             // gives a sag of about sqrt(3·d·(L−d)/8). The sag is capped at 0.025 + 0.085·d and
             // then gets 1 cm added. For example, with L = 5 and d = 3, sqrt(3·3·2/8) = 1.5, the
             // cap is 0.28, so the sag is 0.29 m. When d ≥ L the square root term is 0 and only the
             // cap and the 1 cm remain.
-            float ethylene = Mathf.Min(Mathf.Sqrt(3f * corde_ * Mathf.Max(0f, Mathf.Max(1f, MelvoLin.Louve.LongueurLaisse.Value) - corde_) / 8f),
-                0.025f + 0.085f * corde_) + 0.01f;
+            float fleche = Mathf.Min(Mathf.Sqrt(3f * ecart * Mathf.Max(0f, Mathf.Max(1f, MelvoLin.Louve.LongueurLaisse.Value) - ecart) / 8f),
+                0.025f + 0.085f * ecart) + 0.01f;
             // The ground raycasts only run every 0.1 s; between runs the rope reuses the last
             // samples.
             if (Time.time >= prochainSol)
@@ -1275,7 +1275,7 @@ namespace MelvoLin
                 float r = i / (float)(18 - 1);
                 // The term 4·r·(1−r) is a parabola that is 0 at both ends and 1 at r = 0.5, so the
                 // deepest point of the sag sits at the middle of the rope.
-                Vector3 p = Vector3.Lerp(a, b, r) + Vector3.down * (ethylene * 4f * r * (1f - r));
+                Vector3 p = Vector3.Lerp(a, b, r) + Vector3.down * (fleche * 4f * r * (1f - r));
                 // Maps r onto one of the three ground samples, which were taken at 1/4, 2/4 and
                 // 3/4 of the span. For example, r = 0.5 gives round(2) − 1 = 1, the middle sample.
                 // The ends are clamped to the first and last sample.
@@ -1359,7 +1359,7 @@ namespace MelvoLin
             // decision in RPC_Laisse.
             bool retirer = Tenant == id;
             // Le propriétaire de la louve traite la demande et tranche.
-            nview.InvokeRPC("RalvevelLouve_Laisse", id);
+            nview.InvokeRPC(MelvoLin.Louve.RpcLaisse, id);
             tenant.Message(MessageHud.MessageType.Center,
                 Textes.T(retirer ? "tu_retires_laisse" : "tu_passes_laisse", joueur.GetPlayerName()));
             return true;
