@@ -146,7 +146,7 @@ namespace MelvoLin
             float vh = new Vector2(v.x, v.z).magnitude;
             // Low two bits of the pose must both be clear to count as on the ground; bit 4 marks
             // the curled-up pose used by the mist.
-            bool auSol = (pose & 3) == 0;
+            bool auSol = (pose & (AllureLouve.EnAir | AllureLouve.EnEsquive)) == 0;
 
             // Les braises : dès le niveau 10, au pas de course, au sol.
             court = niv >= 10 && auSol && vh > 5.2f;
@@ -167,7 +167,7 @@ namespace MelvoLin
             if (givre != null) Emettre(givre, froid);
 
             // La brume : recroquevillée dans sa sphère d'ombre, la louve n'est plus visible (niveau 40).
-            voile = niv >= 40 && (pose & 4) != 0;
+            voile = niv >= 40 && (pose & AllureLouve.Affut) != 0;
             if (voile && brume == null) brume = Brume();
             // SetActive only on a change, to avoid touching the object every tick.
             if (brume != null && brume.activeSelf != voile) brume.SetActive(voile);
@@ -185,14 +185,14 @@ namespace MelvoLin
             }
         }
 
-        private static void Emettre(ParticleSystem ps, bool oui)
+        private static void Emettre(ParticleSystem ps, bool actif)
         {
             if (ps == null) return;
             var emission = ps.emission;
             // Disabling emission lets existing particles finish their life instead of vanishing.
-            if (emission.enabled != oui) emission.enabled = oui;
+            if (emission.enabled != actif) emission.enabled = actif;
             // Only started when needed; a stopped system resumes when its effect is wanted again.
-            if (oui && !ps.isPlaying) ps.Play();
+            if (actif && !ps.isPlaying) ps.Play();
         }
 
         private bool Froid()
@@ -219,8 +219,8 @@ namespace MelvoLin
             var shape = ps.shape; shape.enabled = true; shape.shapeType = ParticleSystemShapeType.Box;
             shape.scale = new Vector3(0.45f, 0.05f, 1.1f);
             MagieLouve.Flotter(ps, 0.6f, 0.9f);
-            var col = ps.sizeOverLifetime; col.enabled = true;
-            col.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0, 1f, 1, 0.15f));
+            var taille = ps.sizeOverLifetime; taille.enabled = true;
+            taille.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0, 1f, 1, 0.15f));
             // Assigned before tinting because TeinterBraises works on the braises field, not on
             // the local.
             braises = ps;
@@ -288,7 +288,7 @@ namespace MelvoLin
                 main.startColor = new Color(0.34f, 0.38f, 0.46f, Mathf.Clamp01(c.a * 0.9f));
             }
 
-            foreach (Light lo in frost.GetComponentsInChildren<Light>(true)) lo.enabled = false;
+            foreach (Light lumiere in frost.GetComponentsInChildren<Light>(true)) lumiere.enabled = false;
             return frost;
         }
 
@@ -569,8 +569,8 @@ namespace MelvoLin
             if (ia != null && ia.GetFollowTarget() == null)
             {
                 // Only found if that player is currently loaded.
-                Player m = Player.GetPlayer(z.GetLong(EspritsLouve.CleMaitresse, 0L));
-                if (m != null) ia.SetFollowTarget(m.gameObject);
+                Player maitresse = Player.GetPlayer(z.GetLong(EspritsLouve.CleMaitresse, 0L));
+                if (maitresse != null) ia.SetFollowTarget(maitresse.gameObject);
             }
 
             // Son temps n'est pas fini.
@@ -579,9 +579,9 @@ namespace MelvoLin
             // Set before destroying so no later tick repeats the departure.
             parti = true;
             Vector3 pos = transform.position;
-            Player joueurLePlusProche = Player.m_localPlayer;
-            if (joueurLePlusProche != null && Louve.EstLouve(joueurLePlusProche))
-                MagieLouve.Lancer(joueurLePlusProche, Sorte.EspritDisparait, pos, Vector3.forward);
+            Player joueurLocal = Player.m_localPlayer;
+            if (joueurLocal != null && Louve.EstLouve(joueurLocal))
+                MagieLouve.Lancer(joueurLocal, Sorte.EspritDisparait, pos, Vector3.forward);
             else
                 // Sans louve ici, un simple effet à la couleur de l'esprit.
                 MagieLouve.Effet("vfx_odin_despawn", pos + Vector3.up * 0.5f, Quaternion.identity, couleur, 0f, 1f);

@@ -43,53 +43,53 @@ namespace MelvoLin
                 LouveJoueur etat = Louve.Etat(louve);
                 GameObject visuel = etat != null ? etat.Visuel : null;
                 // Offsets below are in world up, in metres above the given point.
-                Vector3 pied = Vector3.up;
+                Vector3 haut = Vector3.up;
                 // An unknown number matches no case and plays nothing.
                 switch ((Sorte)sorte)
                 {
                     case Sorte.Hati:
-                        Effet("fx_Fader_Roar", point + pied * 0.9f, Quaternion.identity, couleur);
-                        Effet("fx_JotunWitch_MagicBlast", point + pied * 0.7f, Quaternion.identity, couleur);
-                        Etincelles(point + pied, couleur, 60, 9f, 1.1f, 0.09f);
-                        Eclat(point + pied * 1.2f, couleur, 15f, 0.9f, 3.5f);
+                        Effet("fx_Fader_Roar", point + haut * 0.9f, Quaternion.identity, couleur);
+                        Effet("fx_JotunWitch_MagicBlast", point + haut * 0.7f, Quaternion.identity, couleur);
+                        Etincelles(point + haut, couleur, 60, 9f, 1.1f, 0.09f);
+                        Eclat(point + haut * 1.2f, couleur, 15f, 0.9f, 3.5f);
                         break;
                     case Sorte.BondDepart:
                         if (visuel != null) Trainee(visuel.transform, Uni(couleur), 0.45f, 0.9f);
-                        Etincelles(point + pied * 0.4f, couleur, 16, 2.5f, 0.6f, 0.07f);
+                        Etincelles(point + haut * 0.4f, couleur, 16, 2.5f, 0.6f, 0.07f);
                         break;
                     case Sorte.BondArrivee:
-                        Effet("fx_ShieldCharge_5", point + pied * 0.3f, Quaternion.identity, couleur);
-                        Etincelles(point + pied * 0.5f, couleur, 34, 5f, 0.8f, 0.08f);
-                        Eclat(point + pied * 0.6f, couleur, 7f, 0.45f, 2.6f);
+                        Effet("fx_ShieldCharge_5", point + haut * 0.3f, Quaternion.identity, couleur);
+                        Etincelles(point + haut * 0.5f, couleur, 34, 5f, 0.8f, 0.08f);
+                        Eclat(point + haut * 0.6f, couleur, 7f, 0.45f, 2.6f);
                         break;
                     case Sorte.EspritApparait:
                         Effet("fx_summon_spirit_spawn", point, Quaternion.identity, couleur);
-                        Eclat(point + pied, couleur, 8f, 1.2f, 2.4f);
+                        Eclat(point + haut, couleur, 8f, 1.2f, 2.4f);
                         break;
                     case Sorte.EspritDisparait:
-                        Effet("vfx_odin_despawn", point + pied * 0.5f, Quaternion.identity, couleur);
-                        Etincelles(point + pied * 0.7f, couleur, 26, 1.6f, 1.6f, 0.08f, montee: 1.4f);
+                        Effet("vfx_odin_despawn", point + haut * 0.5f, Quaternion.identity, couleur);
+                        Etincelles(point + haut * 0.7f, couleur, 26, 1.6f, 1.6f, 0.08f, montee: 1.4f);
                         break;
                     case Sorte.BifrostDepart:
                         if (visuel != null) Trainee(visuel.transform, ArcEnCiel(), 0.36f, 1.5f, 0.75f);
-                        Effet("fx_perfectdodge", point + pied * 0.7f, Regard(direction), couleur);
-                        Eclat(point + pied, couleur, 9f, 0.4f, 3f);
+                        Effet("fx_perfectdodge", point + haut * 0.7f, Regard(direction), couleur);
+                        Eclat(point + haut, couleur, 9f, 0.4f, 3f);
                         break;
                     case Sorte.BifrostArrivee:
-                        Effet("fx_JotunWitch_MagicBlast", point + pied * 0.7f, Quaternion.identity, couleur);
-                        Etincelles(point + pied * 0.7f, couleur, 40, 6f, 0.9f, 0.08f);
-                        Eclat(point + pied, couleur, 10f, 0.6f, 3.2f);
+                        Effet("fx_JotunWitch_MagicBlast", point + haut * 0.7f, Quaternion.identity, couleur);
+                        Etincelles(point + haut * 0.7f, couleur, 40, 6f, 0.9f, 0.08f);
+                        Eclat(point + haut, couleur, 10f, 0.6f, 3.2f);
                         break;
                     case Sorte.Ragnarok:
                         Effet("fx_GP_Activation", point, Quaternion.identity, couleur);
-                        Effet("fx_Fader_Roar", point + pied, Quaternion.identity, couleur);
+                        Effet("fx_Fader_Roar", point + haut, Quaternion.identity, couleur);
                         Colonne(point, couleur, 16f, 2.6f, 2.4f);
-                        Eclat(point + pied * 2f, couleur, 20f, 1.6f, 4f);
+                        Eclat(point + haut * 2f, couleur, 20f, 1.6f, 4f);
                         break;
                     case Sorte.Fenrir:
                         Effet("fx_GP_Activation", point, Quaternion.identity, couleur);
                         Effet("fx_fenring_icenova", point, Quaternion.identity, couleur);
-                        Eclat(point + pied * 1.5f, couleur, 16f, 1.2f, 4f);
+                        Eclat(point + haut * 1.5f, couleur, 16f, 1.2f, 4f);
                         if (visuel != null)
                             (visuel.GetComponent<EtatFenrir>() ?? visuel.AddComponent<EtatFenrir>()).Demarrer(22f);
                         break;
@@ -99,11 +99,11 @@ namespace MelvoLin
                             EtatFenrir fenrir = visuel.GetComponent<EtatFenrir>();
                             if (fenrir != null) fenrir.Finir();
                         }
-                        Effet("fx_JotunWitch_MagicBlast", point + pied, Quaternion.identity, couleur);
-                        Etincelles(point + pied, couleur, 70, 8f, 1.5f, 0.1f);
+                        Effet("fx_JotunWitch_MagicBlast", point + haut, Quaternion.identity, couleur);
+                        Etincelles(point + haut, couleur, 70, 8f, 1.5f, 0.1f);
                         break;
                     case Sorte.Rune:
-                        Rune(point + pied * 0.35f, couleur);
+                        Rune(point + haut * 0.35f, couleur);
                         Etincelles(point, couleur, 10, 2.2f, 0.5f, 0.06f);
                         break;
                     case Sorte.Festin:
@@ -456,9 +456,9 @@ namespace MelvoLin
                 ParticleSystem.ColorOverLifetimeModule vie = p.colorOverLifetime;
                 vie.enabled = true;
                 vie.color = Degrade(Color.white, couleur, 1f, 1f, 0f, 0.2f);
-                ParticleSystem.SizeOverLifetimeModule taillevie = p.sizeOverLifetime;
-                taillevie.enabled = true;
-                taillevie.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0.2f));
+                ParticleSystem.SizeOverLifetimeModule tailleVie = p.sizeOverLifetime;
+                tailleVie.enabled = true;
+                tailleVie.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0.2f));
                 p.Play();
                 UnityEngine.Object.Destroy(p.gameObject, duree + 0.5f);
             }

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace MelvoLin {
 
     // ============================================================
-    //  La mèche brune sur la tête de la louve (fonction 5.Meche)
+    //  La mèche brune sur la tête de la louve
     //  Elle sert à distinguer la louve des loups du jeu.
     //  Un peigne de 40 brins posés sur la peau du crâne (os "Head").
     // ============================================================
@@ -61,25 +61,25 @@ namespace MelvoLin {
                 av = Vector3.forward;
             }
             var droite = Vector3.Cross(haut, av);
-            // ed turns skull-local (right, up, forward) coordinates into world space; ee is its
-            // inverse.
-            Vector3 ed(float x, float y, float z) => origine + droite * x + haut * y + av * z;
-            Vector3 ee(Vector3 p) => new Vector3(Vector3.Dot(p - origine, droite), Vector3.Dot(p - origine, haut), Vector3.Dot(p - origine, av));
+            // VersMonde turns skull-local (right, up, forward) coordinates into world space;
+            // VersCrane is its inverse.
+            Vector3 VersMonde(float x, float y, float z) => origine + droite * x + haut * y + av * z;
+            Vector3 VersCrane(Vector3 p) => new Vector3(Vector3.Dot(p - origine, droite), Vector3.Dot(p - origine, haut), Vector3.Dot(p - origine, av));
 
             // Gabarit du squelette : oreilles (os "ear"), yeux (os "eye")
-            var oreilles = Os(tete, "ear").Select(o => ee(o.position)).ToList();
-            var yeux = Os(tete, "eye").Select(o => ee(o.position)).ToList();
+            var oreilles = Os(tete, "ear").Select(o => VersCrane(o.position)).ToList();
+            var yeux = Os(tete, "eye").Select(o => VersCrane(o.position)).ToList();
             if (oreilles.Count == 0 || yeux.Count == 0) {
                 Debug.LogWarning("[" + Hote.Nom + "] Mèche de la louve : oreilles ou yeux introuvables dans le squelette.");
                 return null;
             }
-            var z1 = oreilles.Average(o => o.z);                       // profondeur des oreilles
+            var zOreilles = oreilles.Average(o => o.z);                // profondeur des oreilles
             // The eye with the largest x, that is the one farthest along the right axis.
             var oeil = yeux.OrderByDescending(o => o.x).First();       // l'œil droit
             // Depth from ears to eye, never below 0.04; scale 1 means the 0.09 depth of the model
             // the figures were tuned on, so a 0.18 depth doubles every size.
-            var grand = Mathf.Max(0.04f, oeil.z - z1);                 // profondeur totale crâne -> œil
-            var echelle = grand / 0.09f;                               // gabarit de la maquette
+            var profondeur = Mathf.Max(0.04f, oeil.z - zOreilles);     // profondeur totale crâne -> œil
+            var echelle = profondeur / 0.09f;                          // gabarit de la maquette
 
             // Triangles de la peau proches du crâne (0.6 m)
             var tri = maillagePeau.triangles;
@@ -95,7 +95,7 @@ namespace MelvoLin {
             }
 
             // Centre de la tête, entre les oreilles et les yeux
-            var centreTete = ed(0f, ((oreilles.Average(o => o.y) + oeil.y) * 0.5f) - 0.02f * echelle, (z1 + oeil.z) * 0.5f);
+            var centreTete = VersMonde(0f, ((oreilles.Average(o => o.y) + oeil.y) * 0.5f) - 0.02f * echelle, (zOreilles + oeil.z) * 0.5f);
 
             // Le peigne : 40 brins de longueurs variées.
             var rng = new System.Random(7);
@@ -106,20 +106,20 @@ namespace MelvoLin {
                 // Each strand starts from a ray dropped onto the skull behind the ears; if no skin
                 // triangle lies under that point the strand is skipped, so fewer than 40 may be
                 // laid.
-                if (!ChercherBas(x * 0.5f * oeil.x + Aleat(rng) * 0.1f * oeil.x, z1 + grand * (0.16f + 0.14f * (float)rng.NextDouble() + 0.08f * Mathf.Abs(x)), out var pDep, out _)) {
+                if (!ChercherBas(x * 0.5f * oeil.x + Aleat(rng) * 0.1f * oeil.x, zOreilles + profondeur * (0.16f + 0.14f * (float)rng.NextDouble() + 0.08f * Mathf.Abs(x)), out var pDep, out _)) {
                     continue;
                 }
                 // The middle control point is also cast onto the skin; when that misses, it falls
                 // back to halfway between the start and the right eye, raised by 0.03 times the
                 // scale.
-                if (!ChercherBas(oeil.x * (0.25f + 0.2f * x + Aleat(rng) * 0.1f), oeil.z - grand * (0.18f - 0.05f * Aleat(rng)), out var pMil, out _)) {
-                    pMil = (pDep + ed(oeil.x, oeil.y, oeil.z)) * 0.5f + haut * 0.03f * echelle;
+                if (!ChercherBas(oeil.x * (0.25f + 0.2f * x + Aleat(rng) * 0.1f), oeil.z - profondeur * (0.18f - 0.05f * Aleat(rng)), out var pMil, out _)) {
+                    pMil = (pDep + VersMonde(oeil.x, oeil.y, oeil.z)) * 0.5f + haut * 0.03f * echelle;
                 }
-                var bout = ed(oeil.x * (1f + 0.28f * x + Aleat(rng) * 0.12f), oeil.y - grand * (0.02f + 0.12f * (float)rng.NextDouble()) + 0.04f * grand * x, oeil.z + grand * (0.06f + 0.1f * (float)rng.NextDouble()));
+                var bout = VersMonde(oeil.x * (1f + 0.28f * x + Aleat(rng) * 0.12f), oeil.y - profondeur * (0.02f + 0.12f * (float)rng.NextDouble()) + 0.04f * profondeur * x, oeil.z + profondeur * (0.06f + 0.1f * (float)rng.NextDouble()));
                 var ligne = new List<Vector3>();
                 var normales = new List<Vector3>();
-                var eparMil = new List<float>();
-                var eparEpais = new List<float>();
+                var demiLargeurs = new List<float>();
+                var epaisseurs = new List<float>();
                 var precedent = pDep;
                 var ppPrecedent = pDep;
                 for (int i = 0; i <= 18; i++) {
@@ -145,8 +145,8 @@ namespace MelvoLin {
                     // scale; thickness is kept at 2.6 times the half-width.
                     float demi = Mathf.Lerp(0.0026f, 0.0006f, Mathf.Pow(t, 0.85f)) * echelle; // demi-largeur
                     float epais = demi * 2.6f;
-                    eparMil.Add(demi);
-                    eparEpais.Add(epais);
+                    demiLargeurs.Add(demi);
+                    epaisseurs.Add(epais);
                 }
                 // Tube needs at least four points; shorter strands are dropped.
                 if (ligne.Count < 4) {
@@ -169,7 +169,7 @@ namespace MelvoLin {
                 }
                 // Every third strand (k = 1, 4, 7...) uses the lighter highlight material, index
                 // 1.
-                mailles.Tube(k % 3 == 1 ? 1 : 0, ligne, cotes, normales, eparEpais, eparMil, 6, 2.4f, true, true);
+                mailles.Tube(k % 3 == 1 ? 1 : 0, ligne, cotes, normales, epaisseurs, demiLargeurs, 6, 2.4f, true, true);
                 brins++;
             }
             if (brins == 0) {
@@ -179,22 +179,22 @@ namespace MelvoLin {
 
             // Fabrication - coordonnées locales à la TÊTE, la mèche suit donc la tête de la louve
             var plaque = mailles.Creer("Louve_Meche");
-            var idx = plaque.vertices;
+            var positions = plaque.vertices;
             var nor = plaque.normals;
             // The mesh is built in world space, then moved into head-bone space so it follows the
             // head as it moves.
-            for (int i = 0; i < idx.Length; i++) {
-                idx[i] = tete.InverseTransformPoint(idx[i]);
+            for (int i = 0; i < positions.Length; i++) {
+                positions[i] = tete.InverseTransformPoint(positions[i]);
                 nor[i] = tete.InverseTransformDirection(nor[i]).normalized;
             }
-            plaque.vertices = idx;
+            plaque.vertices = positions;
             plaque.normals = nor;
             plaque.RecalculateBounds();
             plaque.RecalculateTangents();
             var objet = Outils3D.Objet("Louve_Meche", plaque, mate, tete);
             objet.layer = calque;
-            Debug.Log($"[{Hote.Nom}] Mèche de louve : os {tete.name}, {brins}/{40} brins posés, {proches.Count} triangles de peau, " +
-                      $"oreilles z={z1:0.000}, œil droit {oeil.ToString("F3")}, échelle x{echelle:0.00}");
+            Debug.Log($"[{Hote.Nom}] Mèche de louve : os {tete.name}, {brins}/40 brins posés, {proches.Count} triangles de peau, " +
+                      $"oreilles z={zOreilles:0.000}, œil droit {oeil.ToString("F3")}, échelle x{echelle:0.00}");
             return objet;
 
             // Point de peau le plus proche d'un point donné
@@ -227,8 +227,8 @@ namespace MelvoLin {
             // Premier triangle de peau touché par un rayon tiré vers le bas, depuis 0.6 m au-dessus du crâne
             bool ChercherBas(float xLocal, float zLocal, out Vector3 point, out Vector3 normale) {
                 const float hauteur = 0.6f;
-                var devant = ed(xLocal, hauteur, zLocal);
-                var matin = -haut;
+                var origineRayon = VersMonde(xLocal, hauteur, zLocal);
+                var versLeBas = -haut;
                 float meilleur = float.MaxValue;
                 point = Vector3.zero;
                 normale = Vector3.zero;
@@ -240,20 +240,20 @@ namespace MelvoLin {
                     var ac = c - a;
                     // Ray against triangle test; parallel triangles (det near zero) are skipped,
                     // and the nearest hit with t > 0 wins.
-                    var h = Vector3.Cross(matin, ac);
+                    var h = Vector3.Cross(versLeBas, ac);
                     var det = Vector3.Dot(ab, h);
                     if (Mathf.Abs(det) < 1e-10f) continue;
                     var invDet = 1f / det;
-                    var s = devant - a;
+                    var s = origineRayon - a;
                     var u = invDet * Vector3.Dot(s, h);
                     if (u < 0f || u > 1f) continue;
                     var q = Vector3.Cross(s, ab);
-                    var v = invDet * Vector3.Dot(matin, q);
+                    var v = invDet * Vector3.Dot(versLeBas, q);
                     if (v < 0f || u + v > 1f) continue;
                     var t = invDet * Vector3.Dot(ac, q);
                     if (t <= 0f || t >= meilleur) continue;
                     meilleur = t;
-                    point = devant + matin * t;
+                    point = origineRayon + versLeBas * t;
                     normale = Vector3.Cross(ab, ac).normalized;
                 }
                 if (meilleur == float.MaxValue) {
@@ -277,22 +277,22 @@ namespace MelvoLin {
             var d1 = Vector3.Dot(ab, ap);
             var d2 = Vector3.Dot(ac, ap);
             if (d1 <= 0f && d2 <= 0f) return a;
-            var bpQ = p - b;
-            var d3 = Vector3.Dot(ab, bpQ);
-            var d4 = Vector3.Dot(ac, bpQ);
+            var bp = p - b;
+            var d3 = Vector3.Dot(ab, bp);
+            var d4 = Vector3.Dot(ac, bp);
             if (d3 >= 0f && d4 <= d3) return b;
-            var q1 = d1 * d4 - d3 * d2;
-            if (q1 <= 0f && d1 >= 0f && d3 <= 0f) return a + ab * (d1 / (d1 - d3));
-            var cpQ = p - c;
-            var d5 = Vector3.Dot(ab, cpQ);
-            var d6 = Vector3.Dot(ac, cpQ);
+            var vc = d1 * d4 - d3 * d2;
+            if (vc <= 0f && d1 >= 0f && d3 <= 0f) return a + ab * (d1 / (d1 - d3));
+            var cp = p - c;
+            var d5 = Vector3.Dot(ab, cp);
+            var d6 = Vector3.Dot(ac, cp);
             if (d6 >= 0f && d5 <= d6) return c;
-            var q6 = d5 * d2 - d1 * d6;
-            if (q6 <= 0f && d2 >= 0f && d6 <= 0f) return a + ac * (d2 / (d2 - d6));
-            var q5 = d3 * d6 - d5 * d4;
-            if (q5 <= 0f && (d4 - d3) >= 0f && (d5 - d6) >= 0f) return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
-            var inv = 1f / (q5 + q6 + q1);
-            return a + ab * (q6 * inv) + ac * (q1 * inv);
+            var vb = d5 * d2 - d1 * d6;
+            if (vb <= 0f && d2 >= 0f && d6 <= 0f) return a + ac * (d2 / (d2 - d6));
+            var va = d3 * d6 - d5 * d4;
+            if (va <= 0f && (d4 - d3) >= 0f && (d5 - d6) >= 0f) return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
+            var inv = 1f / (va + vb + vc);
+            return a + ab * (vb * inv) + ac * (vc * inv);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace MelvoLin
             try
             {
                 var peau = GetComponentsInChildren<SkinnedMeshRenderer>(true)
-                    .OrderByDescending(r => (bool)r.sharedMesh ? r.sharedMesh.vertexCount : 0).FirstOrDefault();
+                    .OrderByDescending(r => r.sharedMesh != null ? r.sharedMesh.vertexCount : 0).FirstOrDefault();
                 if (peau == null) return;
                 // The shape is swapped before the material is read, so the markings go onto the
                 // mesh actually shown.
@@ -214,10 +214,10 @@ namespace MelvoLin
                     // with the texture's pixels in Remplir.
                     if (!image.LoadImage(brut) || image.width != Taille || image.height != Taille) return null;
                     var pixels = image.GetPixels32();
-                    var alpha = new byte[pixels.Length];
+                    var masque = new byte[pixels.Length];
                     // Only the red channel is kept, as an intensity mask from 0 to 255.
-                    for (int a = 0; a < pixels.Length; a++) alpha[a] = pixels[a].r;
-                    return alpha;
+                    for (int a = 0; a < pixels.Length; a++) masque[a] = pixels[a].r;
+                    return masque;
                 }
                 finally { UnityEngine.Object.Destroy(image); }
             }
@@ -242,14 +242,14 @@ namespace MelvoLin
             {
                 // The mask value scales the level colour. A mask of 255 with a colour of 1 gives
                 // 255.
-                float reste = dessin[i];
+                float intensite = dessin[i];
                 // The eye mask is added equally to every channel, which pushes towards white. Min
                 // caps the sum at 255.
-                float noir = yeux != null ? yeux[i] : 0f;
+                float blanc = yeux != null ? yeux[i] : 0f;
                 pixels[i] = new Color32(
-                    (byte)Mathf.Min(255, reste * couleur.r + noir),
-                    (byte)Mathf.Min(255, reste * couleur.g + noir),
-                    (byte)Mathf.Min(255, reste * couleur.b + noir), 255);
+                    (byte)Mathf.Min(255, intensite * couleur.r + blanc),
+                    (byte)Mathf.Min(255, intensite * couleur.g + blanc),
+                    (byte)Mathf.Min(255, intensite * couleur.b + blanc), 255);
             }
             texture.SetPixels32(pixels);
             // Passing true rebuilds the mipmaps the texture was created with.
@@ -325,7 +325,7 @@ namespace MelvoLin
                 // The new bones go after the original ones, matching the bind-pose order built in
                 // Construire.
                 peau.bones = liste.ToArray();
-                ((Component)peau).gameObject.AddComponent<QueuesLouve>().Demarrer(depart, chaines, modele.Ecarts);
+                peau.gameObject.AddComponent<QueuesLouve>().Demarrer(depart, chaines, modele.Ecarts);
             }
             peau.sharedMesh = modele.Maillage;
             // les extrémités tournées sortent du volume prévu : l'élargit sinon culling
@@ -358,7 +358,7 @@ namespace MelvoLin
                 var bases = poses.ToArray();
                 // Tangents are carried over only if the source mesh has one per vertex. Added
                 // vertices copy their donor's tangent.
-                bool nerfBelas = tangentes.Count == sommets.Count;
+                bool avecTangentes = tangentes.Count == sommets.Count;
                 if (normales.Count != sommets.Count || uv.Count != sommets.Count ||
                     poids.Count != sommets.Count || poses.Count != os.Length) return null;
                 for (int k = 0; k < 3; k++)
@@ -370,7 +370,7 @@ namespace MelvoLin
                     if (!(i >= 0 && i < sommets.Count && (sommets[i] - attendu).sqrMagnitude <= 1e-8f)) return null;
                 }
                 var queue = ChaineQueue.Select(n => Array.FindIndex(os, o => o != null && o.name == n)).ToArray();
-                var joue = os.Select(o => o != null && Axe.Contains(o.name)).ToArray();
+                var dansLAxe = os.Select(o => o != null && Axe.Contains(o.name)).ToArray();
                 int nq = bin.ReadInt32();
                 // Copied tails need every bone of the chain to be present; otherwise nothing is
                 // built.
@@ -408,15 +408,15 @@ namespace MelvoLin
                     // statut - 2. For example, with 40 original bones and a 4-bone tail, status 3
                     // gives a first index of 44.
                     poids.Add(statut >= 2 ? SurSaQueue(w, queue, total + (statut - 2) * queue.Length)
-                                          : UnSeulOs(w, os, joue, statut == 0));
-                    if (nerfBelas) tangentes.Add(tangentes[donneur]);
+                                          : UnSeulOs(w, os, dansLAxe, statut == 0));
+                    if (avecTangentes) tangentes.Add(tangentes[donneur]);
                 }
                 for (int a = bin.ReadInt32(); a > 0; a--) triangles.Add(bin.ReadInt32());
                 var maillage = new Mesh { name = "Louve_Silhouette" };
                 maillage.SetVertices(sommets);
                 maillage.SetNormals(normales);
                 maillage.SetUVs(0, uv);
-                if (nerfBelas) maillage.SetTangents(tangentes);
+                if (avecTangentes) maillage.SetTangents(tangentes);
                 maillage.boneWeights = poids.ToArray();
                 maillage.bindposes = poses.ToArray();
                 maillage.SetTriangles(triangles, 0);
@@ -431,7 +431,7 @@ namespace MelvoLin
         {
             var idx = new[] { p.boneIndex0, p.boneIndex1, p.boneIndex2, p.boneIndex3 };
             var w = new[] { p.weight0, p.weight1, p.weight2, p.weight3 };
-            int pose = idx[0];
+            int osRetenu = idx[0];
             if (surLAxe)
             {
                 float meilleur = 0f; int choisi = -1;
@@ -445,9 +445,9 @@ namespace MelvoLin
                     int i = Array.IndexOf(os, t);
                     if (i >= 0 && axe[i]) choisi = i;
                 }
-                if (choisi >= 0) pose = choisi;
+                if (choisi >= 0) osRetenu = choisi;
             }
-            return new BoneWeight { boneIndex0 = pose, weight0 = 1f };
+            return new BoneWeight { boneIndex0 = osRetenu, weight0 = 1f };
         }
 
         // Sommet ajouté sur une queue copiée : chaque os de la queue d'origine devient sa copie,
@@ -456,13 +456,13 @@ namespace MelvoLin
         {
             // Any bone outside the original tail gives IndexOf -1. Clamping that to 0 maps the
             // bone to the copy's base.
-            Func<int, int> retour = i => premier + Mathf.Max(0, Array.IndexOf(queue, i));
+            Func<int, int> versCopie = i => premier + Mathf.Max(0, Array.IndexOf(queue, i));
             return new BoneWeight
             {
-                boneIndex0 = retour(p.boneIndex0), weight0 = p.weight0,
-                boneIndex1 = retour(p.boneIndex1), weight1 = p.weight1,
-                boneIndex2 = retour(p.boneIndex2), weight2 = p.weight2,
-                boneIndex3 = retour(p.boneIndex3), weight3 = p.weight3,
+                boneIndex0 = versCopie(p.boneIndex0), weight0 = p.weight0,
+                boneIndex1 = versCopie(p.boneIndex1), weight1 = p.weight1,
+                boneIndex2 = versCopie(p.boneIndex2), weight2 = p.weight2,
+                boneIndex3 = versCopie(p.boneIndex3), weight3 = p.weight3,
             };
         }
 
@@ -569,7 +569,7 @@ namespace MelvoLin
                 jouable.SetApplyFootIK(false);
                 // The speed stretches the clip to fit the target duration. A 1.2 s clip over 0.8 s
                 // plays at 1.5.
-                jouable.SetSpeed((double)(clip.length / dureeVoulue));
+                jouable.SetSpeed(clip.length / dureeVoulue);
                 sortie.SetSourcePlayable(jouable);
                 // The clip starts at zero weight; Suivre fades it in.
                 sortie.SetWeight(0f);
@@ -589,15 +589,15 @@ namespace MelvoLin
         public void Suivre()
         {
             if (!graphe.IsValid()) return;
-            float n = Time.time - debut;
+            float ecoule = Time.time - debut;
             // When the duration has passed, the graph is destroyed, and EnCours then reports
             // false.
-            if (n > duree) { Arreter(); return; }
+            if (ecoule > duree) { Arreter(); return; }
             // SmoothStep clamps its input, so the weight rises over the first 0.3 s and falls over
             // the last 0.4 s. Over 1 s, it is at 1 only between 0.3 and 0.6. If the duration is
             // shorter than both fades, the two ramps overlap and the weight never reaches 1.
-            float poids = Mathf.SmoothStep(0f, 1f, n / FonduEntree)
-                        * (1f - Mathf.SmoothStep(0f, 1f, (n - (duree - FonduSortie)) / FonduSortie));
+            float poids = Mathf.SmoothStep(0f, 1f, ecoule / FonduEntree)
+                        * (1f - Mathf.SmoothStep(0f, 1f, (ecoule - (duree - FonduSortie)) / FonduSortie));
             sortie.SetWeight(poids);
         }
 
