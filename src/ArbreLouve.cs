@@ -134,9 +134,9 @@ namespace MelvoLin
         // tirée de la résolution, rapportée à 1920 × 1080.
         static float EchelleDuJeu()
         {
-            Canvas du = Hud.instance != null ? Hud.instance.GetComponentInParent<Canvas>() : null;
-            if (du != null && du.rootCanvas != null && du.rootCanvas.scaleFactor > 0.05f)
-                return du.rootCanvas.scaleFactor;
+            Canvas canevasHud = Hud.instance != null ? Hud.instance.GetComponentInParent<Canvas>() : null;
+            if (canevasHud != null && canevasHud.rootCanvas != null && canevasHud.rootCanvas.scaleFactor > 0.05f)
+                return canevasHud.rootCanvas.scaleFactor;
             // Example: 2560 × 1440 gives 1.33 and 1280 × 720 gives 0.67. The floor of 0.25 keeps
             // tiny windows readable.
             return Mathf.Max(0.25f, Mathf.Min(Screen.width / 1920f, Screen.height / 1080f));
@@ -270,9 +270,9 @@ namespace MelvoLin
             ecran.renderMode = RenderMode.ScreenSpaceOverlay;
             ecran.sortingOrder = 1680;
             // Même nombre de pixels par unité que l'interface du jeu.
-            var cadence = Hud.instance != null ? Hud.instance.GetComponentInParent<CanvasScaler>() : null;
+            var echelleHud = Hud.instance != null ? Hud.instance.GetComponentInParent<CanvasScaler>() : null;
             // Without the HUD scaler, the Canvas default is kept.
-            if (cadence != null) ecran.referencePixelsPerUnit = cadence.referencePixelsPerUnit;
+            if (echelleHud != null) ecran.referencePixelsPerUnit = echelleHud.referencePixelsPerUnit;
             canvas.AddComponent<GraphicRaycaster>();
 
             // Le voile assombrit le fond ; son raycast bloque les clics.
@@ -291,24 +291,24 @@ namespace MelvoLin
             // Le cadran du niveau : 30 chevrons en cercle autour d'un disque qui porte le niveau.
             var segments = LouveHud.Rect("CadranNiveau", fenetre);
             Poser(segments, 96f, 86f, 104f, 104f);
-            var graine = LouveHud.Dessin("hud_segment", 0f);
+            var segment = LouveHud.Dessin("hud_segment", 0f);
             for (int k = 0; k < 30; k++)
             {
-                var chevron = LouveHud.Nouvelle("Chevron" + k, segments, graine, Eteint);
+                var chevron = LouveHud.Nouvelle("Chevron" + k, segments, segment, Eteint);
                 LouveHud.Etirer(chevron.rectTransform);
                 // 360 / 30 = 12 degrees between chevrons, clockwise.
                 chevron.rectTransform.localRotation = Quaternion.Euler(0f, 0f, -(360f / 30) * k);
                 chevrons.Add(chevron);
             }
-            var visage = LouveHud.Nouvelle("Disque", segments, LouveHud.Dessin("hud_disque", 0f), Color.white);
-            LouveHud.Etirer(visage.rectTransform, -10.400001f);
+            var disque = LouveHud.Nouvelle("Disque", segments, LouveHud.Dessin("hud_disque", 0f), Color.white);
+            LouveHud.Etirer(disque.rectTransform, -104f * 0.1f);
             niveauTexte = hud.Texte("Niveau", segments, 40f, Os, TextAlignmentOptions.Center, false);
             LouveHud.Etirer(niveauTexte.rectTransform);
 
-            ((TMP_Text)Ecrit(hud, "Sur", fenetre, 370f, 60f, 400f, 24f, 17f, Or,
-                TextAlignmentOptions.Left, true)).text = Textes.T("arbre_sur");
-            ((TMP_Text)Ecrit(hud, "Titre", fenetre, 370f, 100f, 400f, 60f, 56f, Os,
-                TextAlignmentOptions.Left, false)).text = Textes.T("competence_nom").ToUpperInvariant();
+            Ecrit(hud, "Sur", fenetre, 370f, 60f, 400f, 24f, 17f, Or,
+                TextAlignmentOptions.Left, true).text = Textes.T("arbre_sur");
+            Ecrit(hud, "Titre", fenetre, 370f, 100f, 400f, 60f, 56f, Os,
+                TextAlignmentOptions.Left, false).text = Textes.T("competence_nom").ToUpperInvariant();
             versTexte = Ecrit(hud, "Vers", fenetre, 930f, 60f, 500f, 24f, 18f, Gris,
                 TextAlignmentOptions.Right, true);
             // La jauge en pixels fixes.
@@ -339,10 +339,10 @@ namespace MelvoLin
                 crans.Add(new KeyValuePair<int, UnityEngine.UI.Image>(jalon,
                     Trait(new Vector2(83f, Y(jalon)), new Vector2(101f, Y(jalon)),
                         3f, Eteint)));
-                var pos = Ecrit(hud, "Graduation" + jalon, fenetre, 44f, Y(jalon),
+                var graduation = Ecrit(hud, "Graduation" + jalon, fenetre, 44f, Y(jalon),
                     60f, 26f, 22f, Gris, TextAlignmentOptions.Right, false);
-                pos.text = jalon.ToString();
-                graduations.Add(new KeyValuePair<int, TMPro.TextMeshProUGUI>(jalon, pos));
+                graduation.text = jalon.ToString();
+                graduations.Add(new KeyValuePair<int, TMPro.TextMeshProUGUI>(jalon, graduation));
             }
             // Le repère est un losange qui suit le niveau le long de l'échelle.
             repere = Forme("Repere", "hud_losange", OrVif, 108f, Y(1f), 16f).rectTransform;
@@ -358,7 +358,7 @@ namespace MelvoLin
             gouttesIcone.enabled = goutte != null;
             gouttesAffichees = null;
             // Les trois branches partent de la souche, sous la colonne du milieu.
-            var soche = new Vector2(Colonnes[1], Y(1f) + 54f);
+            var centreSouche = new Vector2(Colonnes[1], Y(1f) + 54f);
             for (int b = 0; b < 3; b++)
             {
                 Trait(new Vector2(Colonnes[b], Y(100f)), new Vector2(Colonnes[b], Y(1f)),
@@ -368,30 +368,30 @@ namespace MelvoLin
                 branche.text = Branches[b];
                 // The width of the branch title is capped at 220, so the underline and its
                 // diamonds stay near the column.
-                float etroit = Mathf.Min(220f, branche.GetPreferredValues(Branches[b]).x);
+                float largeurTitre = Mathf.Min(220f, branche.GetPreferredValues(Branches[b]).x);
                 Poser(LouveHud.Nouvelle("BrancheFilet" + b, fenetre, null,
                     new Color(Or.r, Or.g, Or.b, 0.65f)).rectTransform,
-                    Colonnes[b], 222f, etroit + 12f, 1f);
-                Forme("BranchePointeG" + b, "hud_losange", Or, Colonnes[b] - etroit / 2f - 10f, 222f, 8f);
-                Forme("BranchePointeD" + b, "hud_losange", Or, Colonnes[b] + etroit / 2f + 10f, 222f, 8f);
-                var departBranche = soche;
+                    Colonnes[b], 222f, largeurTitre + 12f, 1f);
+                Forme("BranchePointeG" + b, "hud_losange", Or, Colonnes[b] - largeurTitre / 2f - 10f, 222f, 8f);
+                Forme("BranchePointeD" + b, "hud_losange", Or, Colonnes[b] + largeurTitre / 2f + 10f, 222f, 8f);
+                var departBranche = centreSouche;
                 // Each milestone links to the previous one in its branch, the first to the root.
                 // Keying by level lets Peindre light a segment once its milestone is reached.
                 foreach (var c in Capacites.Where(c => Rang(c.Branche) == b).OrderBy(c => c.Niveau))
                 {
                     // Centre is set here and read by the loop below and by Peindre. This loop must
                     // run before them.
-                    c.Centre = new Vector2(Colonnes[b], Y(c.Niveau * 1f));
+                    c.Centre = new Vector2(Colonnes[b], Y(c.Niveau));
                     traits.Add(new KeyValuePair<int, UnityEngine.UI.Image>(c.Niveau,
                         Trait(departBranche, c.Centre, 3.5f, Eteint)));
                     departBranche = c.Centre;
                 }
             }
             // La souche, au pied de la branche du milieu.
-            Forme("SoucheBord", "hud_pastille", Or, soche.x, soche.y, 52f);
-            souche = Forme("Souche", "hud_pastille", Color.white, soche.x, soche.y, 44f);
-            ((TMP_Text)Ecrit(hud, "SoucheNiveau", fenetre, soche.x, soche.y, 44f, 26f, 21f, Encre,
-                TextAlignmentOptions.Center, false)).text = "1";
+            Forme("SoucheBord", "hud_pastille", Or, centreSouche.x, centreSouche.y, 52f);
+            souche = Forme("Souche", "hud_pastille", Color.white, centreSouche.x, centreSouche.y, 44f);
+            Ecrit(hud, "SoucheNiveau", fenetre, centreSouche.x, centreSouche.y, 44f, 26f, 21f, Encre,
+                TextAlignmentOptions.Center, false).text = "1";
             // La surbrillance se pose sur le jalon choisi.
             surbrillance = Forme("Surbrillance", "hud_losange", OrVif,
                 0f, 0f, 66f).rectTransform;
@@ -406,16 +406,16 @@ namespace MelvoLin
                     Gris, cap.Centre.x, cap.Centre.y, 40f);
 
                 // Le nom se place à droite du jalon, ou à gauche pour la dernière colonne.
-                bool ancrageATremeneur = Rang(cap.Branche) == 2;
+                bool nomAGauche = Rang(cap.Branche) == 2;
                 cap.Titre = Ecrit(hud, "Nom" + cap.Niveau, fenetre,
-                    cap.Centre.x + (ancrageATremeneur ? -166f : 166f), cap.Centre.y,
+                    cap.Centre.x + (nomAGauche ? -166f : 166f), cap.Centre.y,
                     260f, 26f, 17f, Gris,
-                    ancrageATremeneur ? TextAlignmentOptions.Right : TextAlignmentOptions.Left, true);
+                    nomAGauche ? TextAlignmentOptions.Right : TextAlignmentOptions.Left, true);
                 // Le niveau en or, du côté du jalon : « 25  Nom » ou « Nom  25 ».
                 string nomCap = Textes.T("cap_" + cap.Niveau + "_nom");
                 // This is a TextMeshPro rich-text colour tag using the hex of Or.
                 string niveauCap = "<color=#" + ColorUtility.ToHtmlStringRGB(Or) + ">" + cap.Niveau + "</color>";
-                cap.Titre.text = ancrageATremeneur ? nomCap + "  " + niveauCap : niveauCap + "  " + nomCap;
+                cap.Titre.text = nomAGauche ? nomCap + "  " + niveauCap : niveauCap + "  " + nomCap;
                 cap.Titre.enableAutoSizing = true;
                 cap.Titre.fontSizeMax = 17f;
                 cap.Titre.fontSizeMin = 12f;
@@ -425,7 +425,7 @@ namespace MelvoLin
                 zone.raycastTarget = true;
                 // The zone spans from 30 px behind the centre to 250 px past it, covering the
                 // milestone and its name.
-                Poser(zone.rectTransform, cap.Centre.x + (ancrageATremeneur ? -110f : 110f), cap.Centre.y, 280f, 26f);
+                Poser(zone.rectTransform, cap.Centre.x + (nomAGauche ? -110f : 110f), cap.Centre.y, 280f, 26f);
                 var hover = zone.gameObject.AddComponent<ZoneArbre>();
                 hover.Arbre = this;
                 hover.Index = i;
@@ -436,27 +436,27 @@ namespace MelvoLin
                 new Color(Or.r, Or.g, Or.b, 0.45f)).rectTransform, 1040f, 401f, 312f, 430f);
             Poser(LouveHud.Nouvelle("DetailFond", fenetre, null,
                 new Color(0.035f, 0.027f, 0.023f, 1f)).rectTransform, 1040f, 401f, 310f, 428f);
-            const float x0 = 1040f;
-            const float xIcone = 1142f, yJalon = 236f, wDetail = 1003f;  // colonne d'icône
+            const float xCarte = 1040f;
+            const float xIcone = 1142f, yJalon = 236f, xNom = 1003f;  // colonne d'icône
             grandBord = Forme("GrandBord", "hud_losange", Or, xIcone, yJalon, 70f);
             grandCoeur = Forme("GrandCoeur", "hud_losange", Color.white, xIcone, yJalon, 64f);
             grandIcone = Forme("GrandIcone", null, Encre, xIcone, yJalon, 64f * 0.9f);
-            etatTexte = Ecrit(hud, "Etat", fenetre, wDetail, 216f, 194f, 22f, 15f, Gris,
+            etatTexte = Ecrit(hud, "Etat", fenetre, xNom, 216f, 194f, 22f, 15f, Gris,
                 TextAlignmentOptions.Left, true);
             etatTexte.enableAutoSizing = true;
             etatTexte.fontSizeMax = 15f;
             etatTexte.fontSizeMin = 11f;
-            nomTexte = Ecrit(hud, "Nom", fenetre, wDetail, 272f, 194f, 80f, 34f, Os,
+            nomTexte = Ecrit(hud, "Nom", fenetre, xNom, 272f, 194f, 80f, 34f, Os,
                 TextAlignmentOptions.TopLeft, false);
             nomTexte.textWrappingMode = TextWrappingModes.Normal;
             nomTexte.enableAutoSizing = true;
             nomTexte.fontSizeMax = 34f;
             nomTexte.fontSizeMin = 22f;
-            genreTexte = Ecrit(hud, "Genre", fenetre, x0, 346f, 268f, 50f, 16f,
+            genreTexte = Ecrit(hud, "Genre", fenetre, xCarte, 346f, 268f, 50f, 16f,
                 Gris, TextAlignmentOptions.TopLeft, true);
             Poser(LouveHud.Nouvelle("DetailFilet", fenetre, null,
-                new Color(Or.r, Or.g, Or.b, 0.35f)).rectTransform, 1040f, 382f, 268f, 1f);
-            effetTexte = Ecrit(hud, "Effet", fenetre, x0, 476f, 268f, 160f, 19f,
+                new Color(Or.r, Or.g, Or.b, 0.35f)).rectTransform, xCarte, 382f, 268f, 1f);
+            effetTexte = Ecrit(hud, "Effet", fenetre, xCarte, 476f, 268f, 160f, 19f,
                 Os, TextAlignmentOptions.TopLeft, true);
             effetTexte.textWrappingMode = TextWrappingModes.Normal;
             toucheFond = Forme("ToucheFond", "hud_disque", Color.white, 926f, 575f, 40f).gameObject;
@@ -467,22 +467,22 @@ namespace MelvoLin
             lancerTexte.textWrappingMode = TextWrappingModes.Normal;
 
             // La légende se pose de gauche à droite, chaque part après la longueur réelle du texte précédent.
-            float memoire = 72f;
-            foreach (var (dessin, cle, etape) in new (string, string, int)[] {
+            float xLegende = 72f;
+            foreach (var (dessin, cle, numero) in new (string, string, int)[] {
                 ("hud_losange", "arbre_legende_permanent", 1),
                 ("hud_carre", "arbre_legende_pouvoir", 2),
                 ("hud_pastille", "arbre_legende_forme", 3) })
             {
-                Forme("LegendeForme" + etape, dessin, Or, memoire, 830f, 24f);
+                Forme("LegendeForme" + numero, dessin, Or, xLegende, 830f, 24f);
                 string nom = Textes.T(cle);
-                var part = Ecrit(hud, "Legende" + etape, fenetre, memoire + 20f + 15f + 75f, 830f,
+                var legende = Ecrit(hud, "Legende" + numero, fenetre, xLegende + 20f + 15f + 75f, 830f,
                     180f, 24f, 16f, Gris, TextAlignmentOptions.Left, true);
-                part.text = nom;
+                legende.text = nom;
                 // The next item starts after the icon gap, the measured text (capped at 180) and
-                // 40 px. Example: a 100-px label moves memoire from 72 to 232.
-                memoire += 20f + Mathf.Min(180f, part.GetPreferredValues(nom).x) + 40f;
+                // 40 px. Example: a 100-px label moves xLegende from 72 to 232.
+                xLegende += 20f + Mathf.Min(180f, legende.GetPreferredValues(nom).x) + 40f;
             }
-            var rappel = Ecrit(hud, "Rappel", fenetre, H, 830f, 600f, 24f, 16f,
+            var rappel = Ecrit(hud, "Rappel", fenetre, 880f, 830f, 600f, 24f, 16f,
                 Gris, TextAlignmentOptions.Right, true);
             rappel.text = Textes.T("arbre_rappel", Touche.Value);
             // The window is built hidden; Ouvrir shows it.
@@ -494,13 +494,13 @@ namespace MelvoLin
             if (joueur == null || racine == null) return;
             int niveau = CompetenceLoup.NiveauDe(joueur);
             Skills.Skill competence = joueur.GetSkills().GetSkillList().FirstOrDefault(s =>
-                s.m_info != null && (int)s.m_info.m_skill == 571301);
-            const float Principe = 1.5f, Respiration = 0.5f;
+                s.m_info != null && s.m_info.m_skill == CompetenceLoup.Type);
+            const float Exposant = 1.5f, Facteur = 0.5f;
             // This is the experience needed for the next level, from the floored level plus one.
             // Example: level 10 gives 11^1.5 ≈ 36.48, times 0.5 plus 0.5 ≈ 18.74; the accumulator
             // divided by this is the part shown. With no matching skill, level 1 is assumed.
-            float besoin = Mathf.Pow(Mathf.Floor((competence != null ? competence.m_level : 1f) + 1f), Principe)
-                           * Respiration + Respiration;
+            float besoin = Mathf.Pow(Mathf.Floor((competence != null ? competence.m_level : 1f) + 1f), Exposant)
+                           * Facteur + Facteur;
             Peindre(niveau, niveau >= 100
                 ? 1f : competence == null ? 0f : Mathf.Clamp01(competence.m_accumulator / besoin));
             Gouttes(joueur, niveau);
@@ -512,17 +512,17 @@ namespace MelvoLin
             int nombre = Metamorphose.Gouttes(joueur);
             // À partir du niveau 25, le temps de forme disponible s'ajoute au nombre de gouttes.
             string texte;
-            if (niveau >= 25)
+            if (niveau >= Metamorphose.Niveau)
             {
-                var creation = Louve.Effet != null
+                var effet = Louve.Effet != null
                     ? joueur.GetSEMan().GetStatusEffect(Louve.Effet.NameHash())
                     : null;
                 // Without the status effect, the remaining time comes from SE_Louve.Restant.
-                float reste = creation != null ? creation.GetRemaningTime() : SE_Louve.Restant(joueur);
+                float reste = effet != null ? effet.GetRemaningTime() : SE_Louve.Restant(joueur);
                 texte = Textes.T("arbre_gouttes", nombre,
                     Mathf.FloorToInt(Metamorphose.Disponible(joueur, reste) / 60f));
             }
-            else texte = Textes.T("arbre_gouttes_seules", nombre, 25);
+            else texte = Textes.T("arbre_gouttes_seules", nombre, Metamorphose.Niveau);
             // Setting TextMeshPro text rebuilds its mesh, so an unchanged string is skipped.
             if (texte == gouttesAffichees) return;   // évite la reconstruction du maillage de texte à chaque 0,25 s
             gouttesAffichees = texte;
@@ -536,7 +536,7 @@ namespace MelvoLin
         void Peindre(int niveau, float part)
         {
             // La couleur de la marque du niveau.
-            Color cadre = Marques.Couleur(niveau);
+            Color couleur = Marques.Couleur(niveau);
 
             // The gauge is repainted only on a level change or a move of more than half a percent.
             if (niveau != niveauAffiche || Mathf.Abs(part - partAffichee) > 0.005f)
@@ -548,10 +548,10 @@ namespace MelvoLin
                     // chevrons, allume = 15 - (29 - k): k = 15..29 are full and k = 14 is 0. With
                     // part = 0.51 the value is 15.3, so k = 14 is lit at 0.3.
                     float allume = Mathf.Clamp01(part * chevrons.Count - (chevrons.Count - 1 - k));
-                    chevrons[k].color = allume > 0f ? Color.Lerp(Eteint, cadre, 0.35f + 0.65f * allume) : Eteint;
+                    chevrons[k].color = allume > 0f ? Color.Lerp(Eteint, couleur, 0.35f + 0.65f * allume) : Eteint;
                 }
                 jaugePleine.sizeDelta = new Vector2(556f * part, 10f);
-                jaugePleine.GetComponent<UnityEngine.UI.Image>().color = cadre;
+                jaugePleine.GetComponent<UnityEngine.UI.Image>().color = couleur;
                 versTexte.text = niveau >= 100 ? Textes.T("arbre_max")
                     : Textes.T("arbre_vers", niveau + 1, Mathf.RoundToInt(part * 100f));
             }
@@ -562,17 +562,17 @@ namespace MelvoLin
                 choisieAffichee = -1;   // les contours suivent la couleur du niveau atteint
                 niveauTexte.text = niveau.ToString();
                 echellePleine.sizeDelta = new Vector2(5f, Y(1f) - Y(niveau));
-                echellePleine.GetComponent<UnityEngine.UI.Image>().color = cadre;
+                echellePleine.GetComponent<UnityEngine.UI.Image>().color = couleur;
                 repere.anchoredPosition = new Vector2(108f, -Y(niveau));
-                foreach (var cran in crans) cran.Value.color = cran.Key <= niveau ? cadre : Eteint;
+                foreach (var cran in crans) cran.Value.color = cran.Key <= niveau ? couleur : Eteint;
                 foreach (var graduation in graduations) graduation.Value.color = graduation.Key <= niveau ? Os : Gris;
-                foreach (var trait in traits) trait.Value.color = trait.Key <= niveau ? cadre : Eteint;
-                souche.color = cadre;
+                foreach (var trait in traits) trait.Value.color = trait.Key <= niveau ? couleur : Eteint;
+                souche.color = couleur;
                 foreach (var c in Capacites)
                 {
                     bool fait = c.Niveau <= niveau;
                     c.Bord.color = fait ? Or : BordEteint;
-                    c.Coeur.color = fait ? cadre : Encre;
+                    c.Coeur.color = fait ? couleur : Encre;
                     c.Icone.color = fait ? Encre : Gris;
                 }
             }
@@ -587,16 +587,16 @@ namespace MelvoLin
             surbrillance.GetComponent<UnityEngine.UI.Image>().sprite = LouveHud.Dessin(cap.Dessin, 0f);
 
             bool atteinte = niveau >= cap.Niveau;
-            bool en_service = CapacitesLouve.EnJeu.Contains(cap.Niveau);
+            bool enJeu = CapacitesLouve.EnJeu.Contains(cap.Niveau);
             grandBord.sprite = grandCoeur.sprite = LouveHud.Dessin(cap.Dessin, 0f);
             grandBord.color = atteinte ? Or : BordEteint;
-            grandCoeur.color = atteinte ? cadre : Encre;
+            grandCoeur.color = atteinte ? couleur : Encre;
             grandIcone.sprite = LouveHud.Dessin("hud_icone_" + cap.Niveau, 0f);
             grandIcone.color = atteinte ? Encre : Gris;
-            etatTexte.text = !en_service ? Textes.T("arbre_pas_en_jeu")
+            etatTexte.text = !enJeu ? Textes.T("arbre_pas_en_jeu")
                 : atteinte ? Textes.T("arbre_debloquee")
                 : Textes.T("arbre_dans", cap.Niveau);
-            etatTexte.color = !atteinte || !en_service ? Gris : cadre;
+            etatTexte.color = !atteinte || !enJeu ? Gris : couleur;
 
             nomTexte.text = Textes.T("cap_" + cap.Niveau + "_nom");
             string branche = Branches[Rang(cap.Branche)];
@@ -610,10 +610,10 @@ namespace MelvoLin
 
             var pouvoir = cap.Pouvoir ? CapacitesLouve.Trouver(cap.Niveau) : null;
             // La touche s'affiche pour un pouvoir qui en a une et pour la métamorphose.
-            bool code = pouvoir != null && pouvoir.Code || cap.Forme && Metamorphose.Touche != null;
-            toucheFond.SetActive(code);
+            bool avecTouche = pouvoir != null && pouvoir.Code || cap.Forme && Metamorphose.Touche != null;
+            toucheFond.SetActive(avecTouche);
             toucheTexte.text = cap.Forme && Metamorphose.Touche != null ? Metamorphose.Touche.Value.ToString()
-                : code ? CapacitesLouve.NomTouche(pouvoir) : "";
+                : avecTouche ? CapacitesLouve.NomTouche(pouvoir) : "";
             Attente();
         }
 
@@ -624,9 +624,9 @@ namespace MelvoLin
             var cap = Capacites[Mathf.Clamp(choisie, 0, Capacites.Length - 1)];
             if (cap.Forme)
             {
-                string cle = Textes.T("arbre_meta_touche");
+                string rappel = Textes.T("arbre_meta_touche");
                 // Assigning only on change avoids rebuilding the text mesh at each refresh.
-                if (lancerTexte.text != cle) lancerTexte.text = cle;
+                if (lancerTexte.text != rappel) lancerTexte.text = rappel;
                 return;
             }
             var pouvoir = cap.Pouvoir ? CapacitesLouve.Trouver(cap.Niveau) : null;
@@ -637,10 +637,10 @@ namespace MelvoLin
             }
             float attente = CapacitesLouve.Attente(cap.Niveau);
             // Rounds up, so 0.2 s left shows as 1 and "ready" appears only at 0.
-            string prochain = attente > 0f
+            string ligne = attente > 0f
                 ? Textes.T("arbre_pret_dans", Mathf.CeilToInt(attente))
                 : Textes.T("arbre_lance");
-            if (lancerTexte.text != prochain) lancerTexte.text = prochain;
+            if (lancerTexte.text != ligne) lancerTexte.text = ligne;
         }
 
         // Banc de mesure : ouvre et ferme l'arbre, puis le bâtit dans chaque langue et compare chaque texte
@@ -658,17 +658,17 @@ namespace MelvoLin
             // menu.
             Arbre_Menu_Patch.Postfix(ref compte);
             if (arbre.racine == null || arbre.ecran == null) return "fenêtre non construite";
-            Vector3[] l = new Vector3[4];
-            arbre.fenetre.GetWorldCorners(l);
+            Vector3[] coins = new Vector3[4];
+            arbre.fenetre.GetWorldCorners(coins);
             rapport.Append($"touche {Touche.Value} | ouverture : ouvert={Ouvert}, objet actif={arbre.racine.gameObject.activeInHierarchy}, " +
                 $"écran actif={arbre.ecran.isActiveAndEnabled}, écran racine={arbre.ecran.isRootCanvas}, mode {arbre.ecran.renderMode}, " +
                 $"ordre {arbre.ecran.sortingOrder}, compte comme un menu={compte}, " +
-                $"fenêtre de ({l[0].x:0}, {l[0].y:0}) à ({l[2].x:0}, {l[2].y:0}) dans {Screen.width} × {Screen.height} | ");
+                $"fenêtre de ({coins[0].x:0}, {coins[0].y:0}) à ({coins[2].x:0}, {coins[2].y:0}) dans {Screen.width} × {Screen.height} | ");
             arbre.Fermer("essai");
             rapport.Append($"fermeture : ouvert={Ouvert}, objet actif={arbre.racine.gameObject.activeSelf} | ");
 
             var trop = new List<string>();
-            int compte_textes = 0;
+            int textesMesures = 0;
             foreach (string langue in Traductions.Langues)
             {
                 Textes.LangueEssai = langue;
@@ -688,9 +688,9 @@ namespace MelvoLin
                     foreach (var texte in arbre.racine.GetComponentsInChildren<TextMeshProUGUI>(true))
                     {
                         if (string.IsNullOrEmpty(texte.text)) continue;
-                        compte_textes++;
+                        textesMesures++;
                         var place = texte.rectTransform.rect;
-                        bool passe_sans_mot = texte.textWrappingMode != TextWrappingModes.NoWrap;
+                        bool passeALaLigne = texte.textWrappingMode != TextWrappingModes.NoWrap;
                         // Un texte qui s'ajuste seul est mesuré à sa plus petite taille.
                         bool ajuste = texte.enableAutoSizing;
                         // An auto-sizing text is measured at its smallest size, the tightest it
@@ -698,11 +698,11 @@ namespace MelvoLin
                         if (ajuste) { texte.enableAutoSizing = false; texte.fontSize = texte.fontSizeMin; }
                         // A wrapping text is measured at its box width, so only its height can
                         // overflow. A single-line text is measured unbounded.
-                        Vector2 mesure = passe_sans_mot ? texte.GetPreferredValues(texte.text, place.width, 0f)
+                        Vector2 mesure = passeALaLigne ? texte.GetPreferredValues(texte.text, place.width, 0f)
                             : new Vector2(texte.preferredWidth, texte.preferredHeight);
                         texte.enableAutoSizing = ajuste;
                         // Trop grand : plus large que sa place, ou plus haut quand il passe à la ligne.
-                        if (mesure.x > place.width + 1f || (passe_sans_mot && mesure.y > place.height + 1f))
+                        if (mesure.x > place.width + 1f || (passeALaLigne && mesure.y > place.height + 1f))
                             trop.Add($"{langue} {texte.name} « {texte.text.Replace("\n", " / ")} » {mesure.x:0} × {mesure.y:0} pour {place.width:0} × {place.height:0}");
                     }
                 }
@@ -711,7 +711,7 @@ namespace MelvoLin
             // Clearing the test language and rebuilding leaves the game with the window in its own
             // language.
             arbre.Construire(LouveHud.Instance);   // rend au jeu la fenêtre bâtie dans sa langue
-            rapport.Append($"{Traductions.Langues.Length} langues, {compte_textes} textes mesurés, plus grands " +
+            rapport.Append($"{Traductions.Langues.Length} langues, {textesMesures} textes mesurés, plus grands " +
                 $"que leur place : {trop.Distinct().Count()}");
             // Each text appears once per milestone, so duplicates are removed before writing.
             System.IO.File.WriteAllLines(System.IO.Path.Combine(dossier, "arbre_textes_trop_grands.txt"), trop.Distinct().ToArray());

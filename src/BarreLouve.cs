@@ -108,8 +108,8 @@ namespace MelvoLin
                 // A power counts only when Code is set and the wolf level has reached the power's
                 // level. A locked slot shows its required level in place of a timer.
                 var acquis = a.Pouvoir.Code && niveauLoup >= a.Pouvoir.Niveau;
-                var recharge = acquis ? CapacitesLouve.Attente(a.Pouvoir.Niveau) : 0f;
-                var secondes = acquis ? Mathf.CeilToInt(recharge) : -1;
+                var attente = acquis ? CapacitesLouve.Attente(a.Pouvoir.Niveau) : 0f;
+                var secondes = acquis ? Mathf.CeilToInt(attente) : -1;
 
                 if (secondes != a.Secondes || acquis != a.Acquis || niveauLoup != niveau)
                 {
@@ -127,7 +127,7 @@ namespace MelvoLin
 
                 // The denominator is held at 1 or more, so a zero or tiny Recharge cannot divide
                 // by zero. The result is clamped to 0..1.
-                var fraction = recharge > 0f ? Mathf.Clamp01(recharge / Mathf.Max(1f, CapacitesLouve.Recharge(a.Pouvoir))) : 0f;
+                var fraction = attente > 0f ? Mathf.Clamp01(attente / Mathf.Max(1f, CapacitesLouve.Recharge(a.Pouvoir))) : 0f;
                 // Skips changes under 0.004 to avoid needless redraws, but always clears a veil
                 // that is still showing once the cooldown has ended.
                 if (Mathf.Abs(a.Voile.fillAmount - fraction) > 0.004f || (fraction == 0f && a.Voile.fillAmount != 0f))

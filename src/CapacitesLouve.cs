@@ -93,7 +93,7 @@ namespace MelvoLin
             {
                 // Only a value still equal to the old default is changed, so a bonus the player
                 // set by hand is kept; the version is then raised so this runs once.
-                if (Mathf.Approximately(Louve.BoostDegats.Value, 1.5f)) Louve.BoostDegats.Value = 1.2f;
+                if (Mathf.Approximately(Louve.BoostDegats.Value, Louve.BoostDegatsAncien)) Louve.BoostDegats.Value = Louve.BoostDegatsDefaut;
                 Louve.VersionReglages.Value = 3;
             }
         }
@@ -173,10 +173,10 @@ namespace MelvoLin
         // boutons de la manette) ; sinon 0.
         public static int Raccourci(Pouvoir p)
         {
-            var k = p.Touche != null ? p.Touche.Value : KeyCode.None;
+            var touche = p.Touche != null ? p.Touche.Value : KeyCode.None;
             // Only Alpha1..Alpha8 map to hotbar slots; e.g. Alpha3 gives 3, any other key gives 0.
-            if (k < KeyCode.Alpha1 || k > KeyCode.Alpha8) return 0;
-            return (int)k - (int)KeyCode.Alpha1 + 1;
+            if (touche < KeyCode.Alpha1 || touche > KeyCode.Alpha8) return 0;
+            return (int)touche - (int)KeyCode.Alpha1 + 1;
         }
 
         public static string NomTouche(Pouvoir p)
@@ -294,20 +294,20 @@ namespace MelvoLin
             }
             else voileDepuis = -1f;
 
-            var s = Louve.Effet != null ? joueur.GetSEMan().GetStatusEffect(Louve.Effet.NameHash()) as SE_Stats : null;
-            if (s != null)
+            var effet = Louve.Effet != null ? joueur.GetSEMan().GetStatusEffect(Louve.Effet.NameHash()) as SE_Stats : null;
+            if (effet != null)
             {
                 // L'endurance tient plus longtemps a la course a partir de 10.
-                s.m_runStaminaDrainModifier = n >= 10 ? -0.65f : -0.5f;
+                effet.m_runStaminaDrainModifier = n >= 10 ? -0.65f : -0.5f;
                 // A 45, la nuit elle se soigne une fois et demie plus vite.
-                s.m_healthRegenMultiplier = (n >= 45 && EnvMan.IsNight()) ? 1.5f : 1f;
+                effet.m_healthRegenMultiplier = (n >= 45 && EnvMan.IsNight()) ? 1.5f : 1f;
                 // A 40, se faufiler ne lui coute plus d'endurance.
-                s.m_sneakStaminaUseModifier = n >= 40 ? -1f : 0f;
-                s.m_stealthModifier = sansBruit ? -0.8f : 0f;
-                s.m_noiseModifier = sansBruit ? -0.8f : 0f;
+                effet.m_sneakStaminaUseModifier = n >= 40 ? -1f : 0f;
+                effet.m_stealthModifier = sansBruit ? -0.8f : 0f;
+                effet.m_noiseModifier = sansBruit ? -0.8f : 0f;
                 // Always the Niflheim list, so frost immunity applies at every level through this
                 // effect.
-                s.m_mods = Fourrure(true);
+                effet.m_mods = Fourrure(true);
             }
             // Wet is removed on every tick, so the wolf never keeps that status.
             joueur.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectWet, true);
@@ -331,7 +331,7 @@ namespace MelvoLin
         // lucioles tant qu'elles restent blessees, vivantes et assez proches.
         static void Flairer(Player joueur, int n)
         {
-            Vector3 toi = joueur.transform.position;
+            Vector3 ici = joueur.transform.position;
             foreach (var c in Character.GetAllCharacters())
             {
                 if (c == null || c == joueur || c.IsPlayer() || c.IsTamed() || c.IsDead()) continue;
@@ -339,7 +339,7 @@ namespace MelvoLin
                 // A creature counts as wounded below 98% health; the small margin ignores rounding
                 // near full health.
                 if (c.GetHealth() >= c.GetMaxHealth() * 0.98f) continue;
-                if ((c.transform.position - toi).sqrMagnitude > 30f * 30f) continue;
+                if ((c.transform.position - ici).sqrMagnitude > 30f * 30f) continue;
 
                 pistes[c] = MagieLouve.Lucioles(c, Marques.Couleur(n));
             }
@@ -349,7 +349,7 @@ namespace MelvoLin
                 // Removal uses 1200 (about 34.6 m squared) against 900 for adding, so a creature
                 // at the 30 m edge does not flicker its lights on and off.
                 if (c == null || c.IsDead() || c.GetHealth() >= c.GetMaxHealth() * 0.98f
-                    || (c.transform.position - toi).sqrMagnitude > 1200f)
+                    || (c.transform.position - ici).sqrMagnitude > 1200f)
                 {
                     if (pistes[c] != null) UnityEngine.Object.Destroy(pistes[c]);
                     pistes.Remove(c);
@@ -444,14 +444,14 @@ namespace MelvoLin
         // du corps, pas aux pieds.
         static void Traverser(Player joueur)
         {
-            Vector3 toi = joueur.GetCenterPoint();
+            Vector3 centre = joueur.GetCenterPoint();
             foreach (var c in Character.GetAllCharacters().ToList())
             {
                 if (c == null || c == joueur || c.IsDead() || mordus.Contains(c)) continue;
                 if (!BaseAI.IsEnemy(joueur, c)) continue;
                 // Range is measured between body centres and grows with the target's radius, so
                 // large creatures are hit from farther away.
-                if (Vector3.Distance(c.GetCenterPoint(), toi) > 1.7f + c.GetRadius()) continue;
+                if (Vector3.Distance(c.GetCenterPoint(), centre) > 1.7f + c.GetRadius()) continue;
 
                 mordus.Add(c);
 
@@ -530,15 +530,15 @@ namespace MelvoLin
             foreach (var c in Character.GetAllCharacters().ToList())
             {
                 if (c == null || c == joueur || c.IsPlayer() || c.IsTamed() || c.IsDead()) continue;
-                Vector3 de = c.transform.position - joueur.transform.position;
+                Vector3 ecart = c.transform.position - joueur.transform.position;
                 // Full 3D distance is used for range, then the height is dropped so the push is
                 // horizontal.
-                if (de.magnitude > rayon) continue;
+                if (ecart.magnitude > rayon) continue;
 
-                de.y = 0f;
-                var dir = de.sqrMagnitude > 0.01f ? de.normalized : joueur.transform.forward;
+                ecart.y = 0f;
+                var dir = ecart.sqrMagnitude > 0.01f ? ecart.normalized : joueur.transform.forward;
 
-                var h = new HitData
+                var coup = new HitData
                 {
                     m_point = c.GetCenterPoint(),
                     m_dir = dir,
@@ -546,9 +546,9 @@ namespace MelvoLin
                     m_staggerMultiplier = 4f
                 };
                 // A token hit is needed so the game applies push force and stagger.
-                h.m_damage.m_spirit = 1f;   // ne blesse pas, ou si peu
-                h.SetAttacker(joueur);
-                c.Damage(h);
+                coup.m_damage.m_spirit = 1f;   // ne blesse pas, ou si peu
+                coup.SetAttacker(joueur);
+                c.Damage(coup);
                 c.Stagger(dir);
 
                 if (fuite > 0f && !c.IsBoss())
@@ -574,15 +574,15 @@ namespace MelvoLin
                 // Fast exit keeps the per-creature AI cost low when nobody is frightened.
                 if (effrayes.Count == 0) return true;
                 var c = Bete(__instance);
-                KeyValuePair<float, Vector3> e;
-                if (c == null || !effrayes.TryGetValue(c, out e)) return true;
-                if (Time.time > e.Key || c.IsDead()) { effrayes.Remove(c); return true; }
+                KeyValuePair<float, Vector3> peur;
+                if (c == null || !effrayes.TryGetValue(c, out peur)) return true;
+                if (Time.time > peur.Key || c.IsDead()) { effrayes.Remove(c); return true; }
 
                 var nv = Vue(__instance);
                 // Only the network owner of the creature steers it; elsewhere normal AI runs.
                 if (nv == null || !nv.IsValid() || !nv.IsOwner()) return true;
 
-                Fuir(__instance, dt, e.Value);
+                Fuir(__instance, dt, peur.Value);
                 // Skips the original UpdateAI for this tick, so fleeing fully replaces the
                 // creature's own behaviour.
                 __result = true;

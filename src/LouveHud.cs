@@ -116,7 +116,7 @@ public partial class LouveHud : MonoBehaviour
     }
     catch (Exception ex)
     {
-      global::UnityEngine.Debug.LogWarning((object)string.Format("[{0}] Interface louve désactivée : {1}", (object)Hote.Nom, (object)ex));
+      UnityEngine.Debug.LogWarning(string.Format("[{0}] Interface louve désactivée : {1}", Hote.Nom, ex));
       enPanne = true;
       Desactiver();
     }
@@ -219,18 +219,18 @@ public partial class LouveHud : MonoBehaviour
 
     // Emblème : logo au bord droit, entouré des chevrons du temps de transformation.
     // Emblem: logo at the right edge, ringed by the transformation time chevrons.
-    RectTransform emblemeVie = Rect("Embleme", racine);
-    Placer(emblemeVie, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-22f, BasEmbleme),
+    RectTransform embleme = Rect("Embleme", racine);
+    Placer(embleme, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-22f, BasEmbleme),
            new Vector2(TailleEmbleme, TailleEmbleme));
     Sprite segment = Dessin("hud_segment");
     for (int i = 0; i < Chevrons; i++)
     {
-      Image chevron = Nouvelle("Chevron" + i, emblemeVie, segment, Ambre);
+      Image chevron = Nouvelle("Chevron" + i, embleme, segment, Ambre);
       Etirer(chevron.rectTransform, 0f);
       chevron.rectTransform.localRotation = Quaternion.Euler(0f, 0f, -360f * i / Chevrons);
       chevrons.Add(chevron);
     }
-    Etirer(Nouvelle("Logo", emblemeVie, Dessin("hud_logo"), Color.white).rectTransform, -21.4f);
+    Etirer(Nouvelle("Logo", embleme, Dessin("hud_logo"), Color.white).rectTransform, -TailleEmbleme * MargeLogo);
 
     // Plaque de l'état : titre, temps, laisse, cœurs et pattes.
     // State plate: title, time, leash, hearts and paws.
@@ -248,7 +248,7 @@ public partial class LouveHud : MonoBehaviour
     Placer(plaque.rectTransform, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-110f, ancreEtat - depassement),
            new Vector2(520f, hauteurTitre + 2f * depassement));
     // Taking the emblem's sibling index puts the plate just before it, so the emblem draws on top.
-    plaque.transform.SetSiblingIndex(emblemeVie.GetSiblingIndex());  // derrière l'emblème
+    plaque.transform.SetSiblingIndex(embleme.GetSiblingIndex());  // derrière l'emblème
     TMP_Text titre = Texte("Titre", etat, 38f, Ambre, TextAlignmentOptions.BottomRight, false);
     Placer(titre.rectTransform, new Vector2(0f, 1f), new Vector2(1f, 1f),
            new Vector2(0f, 0f), Vector2.zero, new Vector2(0f, -44f), Vector2.zero);
@@ -315,7 +315,7 @@ public partial class LouveHud : MonoBehaviour
       chevron.rectTransform.localRotation = Quaternion.Euler(0f, 0f, -360f * i / Chevrons);
       chevronsVie.Add(chevron);
     }
-    Etirer(Nouvelle("Disque", cadran, Dessin("hud_disque"), Color.white).rectTransform, -21.4f);
+    Etirer(Nouvelle("Disque", cadran, Dessin("hud_disque"), Color.white).rectTransform, -TailleEmbleme * MargeLogo);
     vieTexte = Texte("Vie", cadran, 74f, new Color(1f, 0.98f, 0.93f), TextAlignmentOptions.Center, false);
     Placer(vieTexte.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
            new Vector2(0f, 6f), new Vector2(160f, 80f));
@@ -365,7 +365,7 @@ public partial class LouveHud : MonoBehaviour
       // Chevron i lights once part*30 passes 29-i, so chevron 29 fills first and chevron 0 last;
       // the fill is rounded up to tenths. Example: part 0.5 gives 15, so chevrons 15 to 29 are
       // full and chevron 14 is empty.
-      float plein = Mathf.Ceil(Mathf.Clamp01(part * 30f - (29 - i)) * 10f) / 10f;
+      float plein = Mathf.Ceil(Mathf.Clamp01(part * Chevrons - (Chevrons - 1 - i)) * 10f) / 10f;
       Color c = plein > 0f ? Color.Lerp(Sombre, couleur, 0.35f + 0.65f * plein) : Sombre;
       // Colours are written only when they change, so an unchanged ring is not redrawn every
       // frame.
@@ -454,7 +454,7 @@ public partial class LouveHud : MonoBehaviour
     {
       // Same fill rule as the life ring: with part 0.1 the value is 3, so only chevrons 27 to 29
       // glow, and below 0.15 they pulse red instead of amber.
-      float plein = Mathf.Ceil(Mathf.Clamp01(part * 30f - (29 - i)) * 10f) / 10f;
+      float plein = Mathf.Ceil(Mathf.Clamp01(part * Chevrons - (Chevrons - 1 - i)) * 10f) / 10f;
       chevrons[i].color = plein > 0f ? Color.Lerp(Sombre, couleur, 0.35f + 0.65f * plein) : Sombre;
     }
 
@@ -490,7 +490,7 @@ public partial class LouveHud : MonoBehaviour
     // Required love is clamped to 1..5 so it never points past the five hearts built; 3 is used
     // when there is no model.
     int requis = modele != null ? Mathf.Clamp(modele.m_requiredLovePoints, 1, coeurs.Count) : 3;
-    int amour = Mathf.RoundToInt(Portee.Lire(p, "ralvevel_louve_amour"));
+    int amour = Mathf.RoundToInt(Portee.Lire(p, Portee.CleAmour));
     for (int i = 0; i < pattes.Count; i++)
     {
       pattes[i].enabled = gestation > 0f && i < 3;
@@ -549,7 +549,7 @@ public partial class LouveHud : MonoBehaviour
     // Target height is the top of the wolf plates (161 + 14 units above the root's bottom). The
     // bars only move up, and only by more than half a unit, so a frame with the bars already high
     // enough does nothing.
-    float sousLouve = racine.TransformPoint(new Vector3(0f, racine.rect.yMin + 161f + 14f, 0f)).y;
+    float sousLouve = racine.TransformPoint(new Vector3(0f, racine.rect.yMin + BarreLouve.Sommet + 14f, 0f)).y;
     if (sousLouve - basBarres <= 0.5f) return;
     Vector3 delta = new(0f, sousLouve - basBarres, 0f);
     RectTransform? eitr = hud!.m_eitrBarRoot;
@@ -617,12 +617,12 @@ public partial class LouveHud : MonoBehaviour
     // A missing resource gives null; callers receive a null sprite.
     if (flux == null) { UnityEngine.Debug.LogWarning("[" + Hote.Nom + "] Image " + nom + ".png absente de la DLL."); return null!; }
     var octets = new byte[flux.Length]; flux.Read(octets, 0, octets.Length);
-    var image = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "LouveHud_" + nom };
-    ImageConversion.LoadImage(image, octets, true);
-    image.wrapMode = TextureWrapMode.Clamp;       // pas de bavure aux bords
-    image.filterMode = FilterMode.Trilinear;
-    image.anisoLevel = 2;
-    Sprite sprite = Sprite.Create(image, new Rect(0, 0, image.width, image.height), new Vector2(0.5f, 0.5f),
+    var texture = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "LouveHud_" + nom };
+    ImageConversion.LoadImage(texture, octets, true);
+    texture.wrapMode = TextureWrapMode.Clamp;       // pas de bavure aux bords
+    texture.filterMode = FilterMode.Trilinear;
+    texture.anisoLevel = 2;
+    Sprite sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f),
                              100f, 0, SpriteMeshType.FullRect, bords);
     sprite.name = "LouveHud_" + nom;
     return Images[cle] = sprite;
