@@ -55,7 +55,7 @@ namespace MelvoLin
                 {
                     m_skill = Type,
                     m_icon = LouveHud.Dessin("hud_logo", 0f),
-                    m_description = "$skill_571301_description",
+                    m_description = "$" + Jeton + "_description",
                     m_increseStep = 1f
                 };
             }
@@ -204,7 +204,7 @@ namespace MelvoLin
                 {
                     // The duplicate check keeps the skill from being added twice to the same list.
                     if (!__instance.m_skills.Any(
-                            s => s != null && (int)s.m_skill == 571301))
+                            s => s != null && s.m_skill == Type))
                     {
                         __instance.m_skills.Add(Definition());
                     }
@@ -218,7 +218,7 @@ namespace MelvoLin
             public static void Postfix(Skills.SkillType type, ref bool __result)
             {
                 // Forces the game to accept this skill type, which its own enum does not define.
-                if ((int)type == 571301) __result = true;
+                if (type == Type) __result = true;
             }
         }
 

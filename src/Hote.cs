@@ -5,7 +5,7 @@ namespace MelvoLin
 {
     public static class Hote
     {
-        public static string Nom { get { return "She Wolf"; } }
+        public static string Nom { get { return SheWolf.SheWolfPlugin.PluginName; } }
 
         private static AudioMixerGroup groupeEffets;
 

@@ -57,10 +57,9 @@ public static class Hurlement
             : $"[{Hote.Nom}] Hurlement de la louve : aucun son de loup du jeu trouvé, hurlement synthétisé");
         // Modèle de repli, ou filet de sécurité : un son de remplacement qui a servi
         // est mis en cache, pour ne pas tout recréer à chaque cri.
-        var solution = son != null ? son : Synthese();
         // Caches the synthesized clip too, so it is built at most once.
-        son = solution;
-        return solution;
+        son = son != null ? son : Synthese();
+        return son;
     }
 
     // Filet de sécurité : un vrai hurlement synthétisé (glissando montant, puis
@@ -73,7 +72,7 @@ public static class Hurlement
 
         // 22050 × 3.4 = 74970 mono samples.
         int n = (int)(rythme * duree);
-        float[] yeux = new float[n];
+        float[] echantillons = new float[n];
         // Fixed seed, so the breath noise is the same on every run and every machine.
         System.Random rng = new(3);
         double phase = 0;
@@ -110,11 +109,11 @@ public static class Hurlement
                               (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - 2.8f) / 0.6f)));
             // Worst case (1 + 0.5 + 0.25 + 0.06) × 0.42 ≈ 0.76 plus a small noise term, times 0.8,
             // stays below 1 and does not clip.
-            yeux[i] = (corde * 0.42f + air * 0.5f) * enveloppe * 0.8f;
+            echantillons[i] = (corde * 0.42f + air * 0.5f) * enveloppe * 0.8f;
         }
 
-        AudioClip echantillon = AudioClip.Create("LouveHurlement_Synthese", n, 1, rythme, false);
-        echantillon.SetData(yeux, 0);
-        return echantillon;
+        AudioClip cri = AudioClip.Create("LouveHurlement_Synthese", n, 1, rythme, false);
+        cri.SetData(echantillons, 0);
+        return cri;
     }
 }

@@ -195,18 +195,18 @@ namespace MelvoLin
             try
             {
                 var animateur = GetComponentInChildren<Animator>(true);
-                var galopEn = animateur != null && animateur.runtimeAnimatorController != null
+                var clipGalop = animateur != null && animateur.runtimeAnimatorController != null
                     ? animateur.runtimeAnimatorController.animationClips.FirstOrDefault(
                           c => c != null && c.name == "C_Run")
                     : null;
                 // Without a "C_Run" clip the graph is never created, and Update stops after the
                 // pose bookkeeping.
-                if (galopEn == null) return;
+                if (clipGalop == null) return;
 
                 graphe = PlayableGraph.Create("LouveDetente");
                 graphe.SetTimeUpdateMode(DirectorUpdateMode.GameTime);
                 sortie = AnimationPlayableOutput.Create(graphe, "Louve", animateur);
-                galop = AnimationClipPlayable.Create(graphe, galopEn);
+                galop = AnimationClipPlayable.Create(graphe, clipGalop);
                 galop.SetApplyFootIK(false);
                 // Speed 0 keeps the clip frozen at whatever time Update sets.
                 galop.SetSpeed(0);          // le temps est posé image après image, la vitesse ne joue pas
@@ -214,7 +214,7 @@ namespace MelvoLin
                 // Starts at weight 0 so the graph does not override the Animator until a jump or
                 // dodge.
                 sortie.SetWeight(0f);
-                dureeGalop = galopEn.length;
+                dureeGalop = clipGalop.length;
                 graphe.Play();
             }
             catch (Exception ex)

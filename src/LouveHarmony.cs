@@ -255,23 +255,23 @@ namespace MelvoLin
         /// This uses the state's Transforme flag, not EstLouve, so it applies only while she is
         /// transformed.
         /// </summary>
-        private static bool Sans(Player p) => Louve.Etat(p)?.Transforme ?? false;
+        private static bool Transformee(Player p) => Louve.Etat(p)?.Transforme ?? false;
 
         [HarmonyPrefix]
         [HarmonyPatch("InMinorAction")]
         public static bool Mineure(Player __instance, ref bool __result)
-        { if (!Sans(__instance)) return true; __result = false; return false; }
+        { if (!Transformee(__instance)) return true; __result = false; return false; }
 
         [HarmonyPrefix]
         [HarmonyPatch("InMinorActionSlowdown")]
         public static bool Ralentie(Player __instance, ref bool __result)
-        { if (!Sans(__instance)) return true; __result = false; return false; }
+        { if (!Transformee(__instance)) return true; __result = false; return false; }
     }
 
     [HarmonyPatch(typeof(Player), nameof(Player.GetHoverText))]
     public static class Louve_Survol_Patch
     {
         public static void Postfix(Player __instance, ref string __result)
-        { string col = Louve.Etat(__instance)?.TexteSurvol(); if (!string.IsNullOrEmpty(col)) __result = col; }
+        { string texte = Louve.Etat(__instance)?.TexteSurvol(); if (!string.IsNullOrEmpty(texte)) __result = texte; }
     }
 }

@@ -139,7 +139,7 @@ namespace MelvoLin
                 }
                 // The stored time is written with the invariant culture and no decimals, so one
                 // drop always reads back as exactly "60".
-                p.m_customData["ralvevel_louve_restant"] = SecondesParGoutte.ToString("0", CultureInfo.InvariantCulture);
+                p.m_customData[Louve.CleRestant] = SecondesParGoutte.ToString("0", CultureInfo.InvariantCulture);
             }
 
             p.m_customData.Remove(ClePause);
@@ -211,7 +211,7 @@ namespace MelvoLin
                     return;
                 }
 
-                __instance.m_customData.Remove("ralvevel_louve_restant");
+                __instance.m_customData.Remove(Louve.CleRestant);
                 __instance.m_customData.Remove(ClePause);
             }
         }

@@ -202,10 +202,10 @@ namespace MelvoLin
                 // Rejected wolves within 15 metres are collected into a diagnostic line. Only six
                 // such logs are written per session, since the counter is static.
                 if (distance > portee) { if (distance < 15f) detail += string.Format(" {0:0.0} m (trop loin)", distance); continue; }
-                var faim = instance.GetComponent<Tameable>();
-                if (faim != null && faim.IsHungry()) { affame = candidat; detail += string.Format(" {0:0.0} m (affamé)", distance); continue; }
-                var moi = instance.GetComponent<Procreation>();
-                if (moi != null && !moi.ReadyForProcreation()) { detail += string.Format(" {0:0.0} m (pas prêt)", distance); continue; }
+                var apprivoisement = instance.GetComponent<Tameable>();
+                if (apprivoisement != null && apprivoisement.IsHungry()) { affame = candidat; detail += string.Format(" {0:0.0} m (affamé)", distance); continue; }
+                var procreation = instance.GetComponent<Procreation>();
+                if (procreation != null && !procreation.ReadyForProcreation()) { detail += string.Format(" {0:0.0} m (pas prêt)", distance); continue; }
                 if (distance < distanceMeilleure) { distanceMeilleure = distance; partenaire = candidat; }
             }
             if (partenaire == null)

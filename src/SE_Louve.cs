@@ -9,30 +9,30 @@ namespace MelvoLin
 
         public override void Setup(Character character)
         {
-            float num = (character is Player player) ? Restant(player) : 0f;
-            if (num > 0f && num < m_ttl)
+            float reste = (character is Player player) ? Restant(player) : 0f;
+            if (reste > 0f && reste < m_ttl)
             {
                 // Resume with only the saved remainder: elapsed time becomes ttl minus remainder,
                 // e.g. ttl 600 and 150 saved gives m_time 450. A saved value of zero or at least
                 // ttl is ignored and the effect starts full.
-                m_time = m_ttl - num;
-                m_startMessage = Textes.T("encore_louve", Mathf.CeilToInt(num / 60f));
+                m_time = m_ttl - reste;
+                m_startMessage = Textes.T("encore_louve", Mathf.CeilToInt(reste / 60f));
             }
-            if (Metamorphose.ArriveeVoulue && character is Player player2)
+            if (Metamorphose.ArriveeVoulue && character is Player joueur)
             {
-                m_startMessage = Textes.T("meta_louve", Metamorphose.Duree(Metamorphose.Disponible(player2, m_ttl - m_time)));
+                m_startMessage = Textes.T("meta_louve", Metamorphose.Duree(Metamorphose.Disponible(joueur, m_ttl - m_time)));
             }
             base.Setup(character);
-            if (character is Player inst)
+            if (character is Player louve)
             {
-                Louve.Debut(inst);
+                Louve.Debut(louve);
                 Sauver();
             }
         }
 
         public static float Restant(Player joueur)
         {
-            if (!joueur.m_customData.TryGetValue("ralvevel_louve_restant", out string value) || !float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float result))
+            if (!joueur.m_customData.TryGetValue(Louve.CleRestant, out string value) || !float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float result))
             {
                 return 0f;
             }
@@ -45,7 +45,7 @@ namespace MelvoLin
             {
                 // Stored as whole seconds, never below 1, so a save taken at expiry still reads
                 // back as positive and resumes.
-                player.m_customData["ralvevel_louve_restant"] = Mathf.Max(1f, m_ttl - m_time).ToString("0", CultureInfo.InvariantCulture);
+                player.m_customData[Louve.CleRestant] = Mathf.Max(1f, m_ttl - m_time).ToString("0", CultureInfo.InvariantCulture);
             }
         }
 
@@ -53,12 +53,12 @@ namespace MelvoLin
         {
             if (m_ttl > 0f && m_character is Player player)
             {
-                float num = Metamorphose.Prolonger(player, m_ttl - m_time - dt);
-                if (num > 0f)
+                float ajout = Metamorphose.Prolonger(player, m_ttl - m_time - dt);
+                if (ajout > 0f)
                 {
                     // An extension lowers elapsed time rather than raising ttl; clamped so m_time
                     // never goes negative.
-                    m_time = Mathf.Max(0f, m_time - num);
+                    m_time = Mathf.Max(0f, m_time - ajout);
                     Sauver();
                 }
             }
@@ -78,19 +78,19 @@ namespace MelvoLin
             {
                 // Dying before the time runs out keeps the remainder for later, and the stop
                 // message is cleared.
-                bool flag = player.IsDead() && !IsDone();
+                bool mort = player.IsDead() && !IsDone();
                 // A requested pause only counts when the player did not die, so the two cases
                 // never overlap.
-                bool flag2 = !flag && Metamorphose.PauseDemandee;
-                if (flag || flag2)
+                bool enPause = !mort && Metamorphose.PauseDemandee;
+                if (mort || enPause)
                 {
                     Sauver();
                 }
-                if (flag)
+                if (mort)
                 {
                     m_stopMessage = "";
                 }
-                else if (flag2)
+                else if (enPause)
                 {
                     m_stopMessage = Textes.T("meta_humaine", Metamorphose.Duree(Metamorphose.Disponible(player, m_ttl - m_time)));
                 }
@@ -100,7 +100,7 @@ namespace MelvoLin
                 }
                 // Reset on every stop so the flag cannot carry into a later transformation.
                 Metamorphose.PlusDeGouttes = false;
-                Louve.Fin(player, flag || flag2, !flag);
+                Louve.Fin(player, mort || enPause, !mort);
             }
             base.Stop();
         }

@@ -77,8 +77,8 @@ namespace MelvoLin
         AjouterMot(traduction, Prefixe + cle, Traductions.Format(cle, langue, Valeurs(cle)));
       }
 
-      AjouterMot(traduction, "skill_571301", Traductions.Format("competence_nom", langue, null));
-      AjouterMot(traduction, "skill_571301_description", Traductions.Format("competence_desc", langue, null));
+      AjouterMot(traduction, CompetenceLoup.Jeton, Traductions.Format("competence_nom", langue, null));
+      AjouterMot(traduction, CompetenceLoup.Jeton + "_description", Traductions.Format("competence_desc", langue, null));
 
       // Remove before Add: ConditionalWeakTable.Add throws on an existing key, and a language
       // change registers the same instance again.
@@ -92,7 +92,7 @@ namespace MelvoLin
       {
         case "gouttes_desc":
           // Falls back to 30 drops per essence when the setting is not yet bound.
-          return new object[] { Louve.GouttesParEssence?.Value ?? 30, 25 };
+          return new object[] { Louve.GouttesParEssence?.Value ?? 30, Metamorphose.Niveau };
 
         case "essence_desc":
           return new object[] { Louve.DureeMinutes?.Value ?? 45f, Louve.BoostDegats?.Value ?? 1.5f };

@@ -77,7 +77,7 @@ namespace SheWolf
             // Calling this again on the same database never adds duplicate items, recipes or
             // effects.
             Ajouter(db, Louve.Gouttes, null, null);
-            Ajouter(db, Louve.Essence, "Recipe_LouvePheromoneEssence", () => Louve.CreerRecette(db));
+            Ajouter(db, Louve.Essence, Louve.NomRecetteEssence, () => Louve.CreerRecette(db));
             if (Louve.Effet != null && !db.m_StatusEffects.Contains(Louve.Effet))
             {
                 db.m_StatusEffects.Add(Louve.Effet);
